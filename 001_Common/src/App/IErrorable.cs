@@ -1,0 +1,7 @@
+namespace Common.App
+{
+    public interface IErrorable
+    {
+        string ErrorMessage { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Common.App
+{
+    public interface IKillable
+    {
+        bool IsDying { get; }
+        void Die();
+    }
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Common.Chat.Messages
+{
+    public class AlertMonitorRequestPayload
+    {
+        [JsonProperty(PropertyName = "alert_text")]
+        public string AlertText { get; set; }
+    }
+}

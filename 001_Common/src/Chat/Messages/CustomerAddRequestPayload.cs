@@ -1,0 +1,34 @@
+using Newtonsoft.Json;
+
+namespace Common.Chat.Messages
+{
+    public class CustomerAddRequestPayload
+    {
+        [JsonProperty(PropertyName = "nickname")]
+        public string NickName { get; set; }
+        [JsonProperty(PropertyName = "id")]
+        public string Id { get; set; }
+        [JsonProperty(PropertyName = "token")]
+        public string Token { get; set; }
+        [JsonProperty(PropertyName = "type")]
+        public string CustomerType { get; set; }
+        [JsonProperty(PropertyName = "font_color")]
+        public string FontColor { get; set; }
+        [JsonProperty(PropertyName = "VIP")]
+        public string Vip { get; set; }
+        [JsonProperty(PropertyName = "memberSince")]
+        public string MemberSince { get; set; }
+        [JsonProperty(PropertyName = "ip")]
+        public string Ip { get; set; }
+        [JsonProperty(PropertyName = "bits")]
+        public string Bits { get; set; }
+        [JsonProperty(PropertyName = "status")]
+        public string Status { get; set; }
+        [JsonProperty(PropertyName = "level")]
+        public string Level { get; set; }
+        [JsonProperty(PropertyName = "referred")]
+        public bool Referred { get; set; }
+        [JsonProperty(PropertyName = "converted")]
+        public bool Converted { get; set; }
+    }
+}

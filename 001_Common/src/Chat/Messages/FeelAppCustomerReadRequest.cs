@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Common.Chat.Messages
+{
+    public class FeelAppCustomerReadRequest : Message
+    {
+        [JsonProperty(PropertyName = "data")]
+        public FeelAppCustomerReadRequestPayload Data { get; set; }
+    }
+}

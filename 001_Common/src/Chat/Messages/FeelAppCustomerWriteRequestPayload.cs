@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+
+namespace Common.Chat.Messages
+{
+	public class FeelAppCustomerWriteRequestPayload
+	{
+		[JsonProperty(PropertyName = "token")]
+		public string Token { get; set; }
+
+		[JsonProperty(PropertyName = "success")]
+		public string Success { get; set; }
+	}
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Common.Chat.Messages
+{
+    public class FlashCamStopRequest : Message
+    {
+        [JsonProperty(PropertyName = "data")]
+        public FlashCamStopRequestPayload Data { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Chat.Messages
+{
+    public class GenericPayload
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Common.Chat.Messages
+{
+	public class MonitorUpdateTopicRequestPayload
+	{
+		[JsonProperty(PropertyName = "topic_text")]
+		public string TopicText { get; set; }
+	}
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Common.Chat.Messages
+{
+    public class NegotiationAcceptRequest : Message
+    {
+        [JsonProperty(PropertyName = "data")]
+        public NegotiationAcceptRequestPayload Data { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+
+namespace Common.Chat.Messages
+{
+    public class NegotiationCounterOfferRequestPayload
+    {
+        [JsonProperty(PropertyName = "offer_id")]
+        public string OfferId { get; set; }
+        [JsonProperty(PropertyName = "offer_cpm")]
+        public string OfferCPM { get; set; }
+        [JsonProperty(PropertyName = "offer_min_duration")]
+        public string OfferMinDuration { get; set; }
+    }
+}
