@@ -36,6 +36,11 @@ namespace Common.Chat
 
         private const string httpPrineVelStaging = "http://staging.advice-site.example";
 
+		public enum ACCOUNT_TYPE
+		{
+			USER = 1
+		}
+
 		public static bool DevMode
 		{
 			get

@@ -342,7 +342,8 @@ namespace Common.Chat
         public enum PERFORMER_SITE_TYPE
         {
             ADULT = 1,
-            PSYCHIC = 2
+            PSYCHIC = 2,
+            FAMILY = PSYCHIC
         }
 
         #endregion

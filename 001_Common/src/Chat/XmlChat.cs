@@ -20,6 +20,18 @@ namespace Common.Chat
 		private static UInt64 messageId = 0;
 		#endregion
 
+		#region request types
+		/// <summary>
+		/// Commands sent to the chat manager
+		/// </summary>
+		public static class REQUEST_TYPES
+		{
+			public const int AUTHENTICATE_CHAT_CLIENT = 1;
+			public const int START_CHAT_SERVER = 2;
+			public const int SEND_BROADCAST_INFO = 3;
+		}
+		#endregion
+
 		#region encoding
 		/// <summary>
 		/// Valid encoding methods

@@ -1,0 +1,11 @@
+using System;
+
+namespace Common.Util
+{
+    public class RuntimeException : Exception
+    {
+        public RuntimeException( Exception cause ) : base( cause.Message, cause )
+        {
+        }
+    }
+}
