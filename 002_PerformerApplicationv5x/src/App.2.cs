@@ -14,17 +14,14 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 using System.IO;
 using System.Threading;
-using System.Xml.Serialization;
 using System.Text;
 using System.Diagnostics;
 using System.Linq;
-using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using System.Web;
@@ -33,14 +30,8 @@ using Common.Chat;
 using Common.Util;
 
 using Performer_Application_v5.x;
-using Common.Chat.Chat;
-using Performer_Application_v5.x.general_classes;
-using System.Web.UI;
-using System.Windows.Media.Animation;
-using Common.Chat.Filter;
-using System.Linq.Expressions;
 using Performer_Application_v5.x.Browser;
-using System.Runtime.InteropServices.ComTypes;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {
@@ -753,25 +744,25 @@ namespace Performer_Application_v5.x
                                     switch (commaSeperatedInformation[0])
                                     {
                                         case "YUV420P":
-                                            forceCapturePixFmt = (int)DirectX.Capture.VideoFormat.YUV420P;
+                                            forceCapturePixFmt = (int)Broadcaster.VIDEO_CAPTURE_FORMAT.I420;
                                             break;
                                         case "RGB24":
-                                            forceCapturePixFmt = (int)DirectX.Capture.VideoFormat.RGB24;
+                                            forceCapturePixFmt = (int)Broadcaster.VIDEO_CAPTURE_FORMAT.RGB24;
                                             break;
                                         case "YUYV":
-                                            forceCapturePixFmt = (int)DirectX.Capture.VideoFormat.YUYV;
+                                            forceCapturePixFmt = (int)Broadcaster.VIDEO_CAPTURE_FORMAT.YUYV;
                                             break;
                                         case "YUY2":
-                                            forceCapturePixFmt = (int)DirectX.Capture.VideoFormat.YUY2;
+                                            forceCapturePixFmt = (int)Broadcaster.VIDEO_CAPTURE_FORMAT.YUY2;
                                             break;
                                         case "MJPG":
-                                            forceCapturePixFmt = (int)DirectX.Capture.VideoFormat.MJPG;
+                                            forceCapturePixFmt = (int)Broadcaster.VIDEO_CAPTURE_FORMAT.MJPEG;
                                             break;
                                         case "UYVY":
-                                            forceCapturePixFmt = (int)DirectX.Capture.VideoFormat.UYVY;
+                                            forceCapturePixFmt = (int)Broadcaster.VIDEO_CAPTURE_FORMAT.UYVY;
                                             break;
                                         case "HDYC":
-                                            forceCapturePixFmt = (int)DirectX.Capture.VideoFormat.HDYC;
+                                            forceCapturePixFmt = (int)Broadcaster.VIDEO_CAPTURE_FORMAT.HDYC;
                                             break;
                                         default:
                                             throw new ArgumentException("PixFmt entered could not be found. Check your device configurations and enter valid settings to apply.");

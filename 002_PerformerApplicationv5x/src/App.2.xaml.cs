@@ -27,6 +27,7 @@ using DirectShowLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Web;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

@@ -7,17 +7,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using DirectShowLib;
-using Common.Data;
-using Common.Code.RTA;
 using Common.Util;
-using Common.UI;
 using Common.XML;
 using Common.Chat;
 using System.Windows.Threading;
 using Performer_Application_v5.x.Properties;
 using System.Windows.Markup;
 using System.Xml;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

@@ -24,12 +24,11 @@ using Common.Util;
 using Common.Chat;
 using Common.Chat.Messages;
 
-using Microsoft.Win32;
 using Newtonsoft.Json;
 
-using Performer_Application_v5.x.Properties;
 
 using Timer = System.Timers.Timer;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Xml;
 using Common.Chat;
-using Control;
 using Common.Util;
 
 namespace Performer_Application_v5.x

@@ -20,17 +20,13 @@ using System.ComponentModel;
 using System.Threading;
 
 using System.Security;
-using System.Windows.Forms;
 
 using System.Web.Script.Serialization;
 using Newtonsoft.Json;
 
-using Common.Logging;
-using SimpleFTP;
 
-using DX9FrameGrabber;
 
-using Broadcaster;
+using static Performer_Application_v5.x.Broadcaster;
 using System.Linq;
 
 namespace Performer_Application_v5.x
@@ -124,19 +120,11 @@ namespace Performer_Application_v5.x
         private delegate void BlockBasicChatDelegate();
         private delegate void BlockGuestChatDelegate();
 
-        private delegate void ShowAudioVideoFormDelegate();
-        /// <summary>
-        /// Unlike ShowAudioVideoFormDelegate, the startup variant returns a bool to its caller.
-        /// </summary>
-        private delegate bool ShowAudioVideoFormStartupDelegate();
-
         private delegate void InitializeBroadcasterDelegate();
         private delegate void HandleChangeLoginRequestDelegate(string json);
         private delegate void HandleChangeLoginResponseDelegate(string json);
 
         private delegate void HandlePerformerShowStopDelegate();
-
-        private delegate void KillChatServerConnectionDelegate();
 
         private delegate void SwitchloginTypeDelegate();
 
@@ -165,28 +153,11 @@ namespace Performer_Application_v5.x
         private ArrayList videoDisconnects = new ArrayList();
         private ArrayList chatDisconnects = new ArrayList();
 
-        private struct Disconnect
-        {
-            public DateTime timeDisconnected;
-            public string serverHostname;
-        }
-
         private delegate void ShowOfferDelegate(string json);
         private delegate void ShowOfferCounterDelegate(string json);
 
-        private delegate void ToggleInteractiveDeviceDelegate(int deviceID);
         private delegate void ToggleNegotiationsDelegate();
         private delegate void ToggleVerboseNegotiationsDelegate();
-
-        /// <summary>
-        /// Starting a customer's video needs the host, id, name and frame size, but stopping needs
-        /// only custId.
-        /// </summary>
-        private delegate void StartCustomerVideoDelegate(string videoHost, int custId, string custName, int width, int height);
-        private delegate void StopCustomerVideoDelegate(int custId);
-        private delegate void StopAllCustomerVideoDelegate();
-
-        private delegate void RefreshDisplayedTopicDelegate(string topic);
 
         /// <summary>
         /// Each field defaults to zero, false or null until assigned, so a fresh WebAppConfig
@@ -395,8 +366,6 @@ namespace Performer_Application_v5.x
 
         private string groupCreditsReceivedText = "0";
         private string groupCreditGoalText = "0";
-
-        private delegate void UpdateInterfaceDelegate();
 
         private delegate void LoginDelegate();
         private delegate void GroupDelegate();

@@ -24,7 +24,7 @@ using System.Security.Principal;
 
 using Common;
 using Common.Chat;
-using Common.Chat.WebServices;
+using static Common.Chat.WebServices;
 using DirectShowLib;
 
 using Newtonsoft.Json.Linq;

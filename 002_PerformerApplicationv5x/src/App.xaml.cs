@@ -26,6 +26,7 @@ using Timer = System.Timers.Timer;
 using Common.Chat;
 using Common.Chat.Messages;
 using Common.Util;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {
@@ -1133,7 +1134,7 @@ namespace Performer_Application_v5.x
             // monitor's message appears. Login is then started through the dispatcher after the
             // dialog closes.
             Logout();
-            StandardDialogs.ShowInfo(mainWindow, (string)message, "Logged out by a Monitor");
+            StandardDialogs.ShowInfo((string)message, "Logged out by a Monitor");
             mainWindow.WriteSystemMessage((string)message);
 
             // Run login! 

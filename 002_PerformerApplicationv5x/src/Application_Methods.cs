@@ -24,6 +24,7 @@ namespace Performer_Application_v5.x
 	using Common.Chat.Messages;
 	using Common.Util;
 	using Performer_Application_v5.x.Properties;
+	using Common.Forms;
 
 	public partial class App : System.Windows.Application, System.ComponentModel.INotifyPropertyChanged
 	{

@@ -28,6 +28,7 @@ using System.Xml;
 
 using System.Net;
 using System.Text;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {
@@ -433,7 +434,9 @@ namespace Performer_Application_v5.x
 			RES_320X180 = 6,
 			RES_480X270 = 7,
 			RES_852X480 = 8,
-			RES_1280X720 = 9
+			RES_1280X720 = 9,
+			FULL = RES_640X480,
+			WIDESCREEN = RES_1280X720
 		}
 
 		public enum VIDEO_CAPTURE_FORMAT
@@ -2575,7 +2578,7 @@ namespace Performer_Application_v5.x
 							};
 							disconnectReason = "unknown";
 							byte[] data;
-							JsonChat.CreateRequest((int)JsonChat.Request.RequestTypes.PerformerUpdateVideoRequest, payload, out data);
+							JsonChat.CreateRequest(3010, payload, out data);
 							app.SendCommandToCS(data);
 						}
 						broadcastStarted = tmpBroadcastStarted;
@@ -2651,7 +2654,7 @@ namespace Performer_Application_v5.x
 							};
 							disconnectReason = "unknown";
 							byte[] data;
-							JsonChat.CreateRequest((int)JsonChat.Request.RequestTypes.PerformerUpdateVideoRequest, payload, out data);
+							JsonChat.CreateRequest(3010, payload, out data);
 							app.SendCommandToCS(data);
 						}
 						broadcastStarted = tmpBroadcastStarted;
@@ -4371,7 +4374,7 @@ namespace Performer_Application_v5.x
 				};
 				disconnectReason = "unknown";
 				byte[] data;
-				JsonChat.CreateRequest((int)JsonChat.Request.RequestTypes.PerformerUpdateVideoRequest, payload, out data);
+				JsonChat.CreateRequest(3010, payload, out data);
 				app.SendCommandToCS(data);
 
 				app.AddVideoDisconnect(oldFmsServerName);
@@ -4428,7 +4431,7 @@ namespace Performer_Application_v5.x
 				};
 				disconnectReason = "unknown";
 				byte[] data;
-				JsonChat.CreateRequest((int)JsonChat.Request.RequestTypes.PerformerUpdateVideoRequest, payload, out data);
+				JsonChat.CreateRequest(3010, payload, out data);
 				app.SendCommandToCS(data);
 			}
 		}
@@ -4448,7 +4451,7 @@ namespace Performer_Application_v5.x
 				LastVideo = lastVideoTick
 			};
 			byte[] data;
-			JsonChat.CreateRequest((int)JsonChat.Request.RequestTypes.PerformerUpdateVideoRequest, payload, out data);
+			JsonChat.CreateRequest(3010, payload, out data);
 			app.SendCommandToCS(data);
 
 			ErrorManager.LogMessage(3, logHeader + "Broadcast restarted (" + disconnects + "). New broadcast to " + fms.PublicName + " started at " + timeBroadcastStarted.ToString() + reason);
@@ -4471,7 +4474,7 @@ namespace Performer_Application_v5.x
 				LastVideo = lastVideoTick
 			};
 			byte[] data;
-			JsonChat.CreateRequest((int)JsonChat.Request.RequestTypes.PerformerUpdateVideoRequest, payload, out data);
+			JsonChat.CreateRequest(3010, payload, out data);
 			app.SendCommandToCS(data);
 
 			ErrorManager.LogMessage(3, logHeader + "Broadcast restarted (" + disconnects + "). New broadcast to " + egressServer + " started at " + timeBroadcastStarted.ToString() + reason);

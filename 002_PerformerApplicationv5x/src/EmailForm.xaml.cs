@@ -10,6 +10,7 @@ namespace Performer_Application_v5.x
   using System.Windows.Controls;
   
   using Common.Chat;
+  using Common.Forms;
   
   /// <summary>Interaction logic for EmailForm.xaml</summary>
   public partial class EmailForm : Window

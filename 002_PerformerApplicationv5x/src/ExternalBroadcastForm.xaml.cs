@@ -11,6 +11,7 @@ namespace Performer_Application_v5.x
   using System.Windows;
   using System.Windows.Controls;
   using System.Windows.Input;
+  using Common.Forms;
 
   /// <summary>
   /// Interaction logic for ExternalBroadcastForm.xaml

@@ -7,6 +7,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

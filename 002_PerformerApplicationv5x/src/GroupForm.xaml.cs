@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Performer_Application_v5.x;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

@@ -6,6 +6,7 @@
  */
 using Performer_Application_v5.x;
 using System.Windows;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

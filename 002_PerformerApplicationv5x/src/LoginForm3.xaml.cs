@@ -7,7 +7,7 @@
  */
 using System;
 using System.Windows.Controls;
-using Common.Chat.WebServices;
+using static Common.Chat.WebServices;
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows;

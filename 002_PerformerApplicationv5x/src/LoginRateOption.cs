@@ -10,5 +10,10 @@ namespace Performer_Application_v5.x
   public class LoginRateOption : TextBlock
   {
     public WebServices.LoginTypeInfo Info { get; set; }
+
+    public override string ToString()
+    {
+      return Info.typeText;
+    }
   }
 }

@@ -135,25 +135,4 @@ namespace Performer_Application_v5.x
         }
     }
 
-    class LoginRateOption : TextBlock
-    {
-        private LoginTypeInfo info;
-        public LoginTypeInfo Info
-        {
-            set
-            {
-                this.info = value;
-            }
-            get
-            {
-                return this.info;
-            }
-        }
-
-        public override string ToString()
-        {
-            return Info.typeText;
-        }
-    }
-
 }

@@ -32,6 +32,7 @@ using Common.Chat;
 using Common.Util;
 using mshtml;
 using Performer_Application_v5.x.Util;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

@@ -7,7 +7,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Common.Chat.SysPerformer;
+using static Common.Chat.SysPerformer;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

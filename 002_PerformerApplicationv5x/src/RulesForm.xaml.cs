@@ -3,11 +3,9 @@
  * Accept gives true, Decline gives false.
  */
 using System.Windows;
-using Common.Chat.WebServices;
 
 using System.Collections;
 using System.Collections.Generic;
-using Performer_Application_v5.x.Util;
 
 namespace Performer_Application_v5.x
 {

@@ -18,6 +18,7 @@ using System.Collections;
 using DirectShowLib;
 using Common;
 using Common.Util;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

@@ -22,23 +22,13 @@ using System.Web;
 using System.Management;
 
 using Performer_Application_v5.x;
-using Common.Base;
 using Common.Chat;
 using Common.Chat.Messages;
-using Common.Dialogs;
-using Common.History.List;
-using Common.NavigationArgs;
-using Common.Settings;
-using Common.UI;
-using Common.Upgrade;
 using Common.Util;
-using Common.Video;
-using Common.VideoGear;
 using Newtonsoft.Json;
 
-using Common.Media.Devices.Alerts;
 using System.Media;
-using Common.Media.Devices;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using Common.Chat;
 using Common.Chat.Messages;
 using Common.Util;
-using DirectShowLib;
 
 namespace Performer_Application_v5.x
 {

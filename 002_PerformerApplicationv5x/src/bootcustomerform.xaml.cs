@@ -4,6 +4,7 @@
  */
 using System;
 using System.Windows;
+using Common.Forms;
 
 namespace Performer_Application_v5.x
 {

@@ -332,7 +332,21 @@ namespace Common.Chat
             GROUP_CHAT = 14,
             CONSULTANT_FLATRATE = 15,
             DIRECT_CHAT = 16,
-            SHOW_OFFERS = 17
+            SHOW_OFFERS = 17,
+            GROUP_ID_EXTERNAL_CAM = 18,
+            GROUP_ID_GIFT_SHO = 19,
+            GROUP_ID_ONDEMAND_SHO = 20,
+            GROUP_ID_NO_CHAT = 21,
+
+            // The application's names for the groups above
+            GROUP_ID_BASIC = STANDARD,
+            GROUP_ID_STUDIO_PRIVATE_MULTI_USER = MULTIUSER,
+            LPG_PARTY = PARTY_CHAT,
+            GROUP_ID_PARTY_CHAT = PARTY_CHAT,
+            PREMIUM_VIDEO = PREMIERE,
+            GROUP_ID_SEMI_PRIVATE = SEMI_PRIVATE,
+            LPG_GROUP_SHOW = GROUP_CHAT,
+            GROUP_ID_GROUP_SHOW = GROUP_CHAT
         }
 
         #endregion
@@ -343,7 +357,9 @@ namespace Common.Chat
         {
             ADULT = 1,
             PSYCHIC = 2,
-            FAMILY = PSYCHIC
+            WST_TRIBBLE = 3,
+            FAMILY = PSYCHIC,
+            Adult = ADULT
         }
 
         #endregion
