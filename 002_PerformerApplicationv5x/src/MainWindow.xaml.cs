@@ -892,6 +892,21 @@ namespace Performer_Application_v5.x
         }
 
         /// <summary>
+        /// Each load brings a new document, so the chat writes get it as DocumentText and its
+        /// mouse, key and context-menu events are hooked up again.
+        /// </summary>
+        private void webBrowserChat_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            DocumentText = (IHTMLDocument2)((WebBrowser)sender).Document;
+            DocumentEvents = (HTMLDocumentEvents2_Event)DocumentText;
+            DocumentEvents.onmousedown += webBrowserChat_onmousedown;
+            DocumentEvents.onclick += webBrowserChat_Click;
+            DocumentEvents.ondblclick += webBrowserChat_DblClick;
+            DocumentEvents.onkeydown += webBrowserChat_KeyDown;
+            DocumentEvents.oncontextmenu += webBrowserChat_ContextMenuOpening;
+        }
+
+        /// <summary>
         /// With tip animation off, a click in chat sets stopScroll so AddMessage stops moving the
         /// view while the performer reads or selects text, and starts app.stopScrollTimer
         /// alongside.
@@ -1215,6 +1230,14 @@ namespace Performer_Application_v5.x
             }
         }
 
+        private void EmojiBrowser_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            EmojiEvents = (HTMLDocumentEvents2_Event)((WebBrowser)sender).Document;
+            EmojiEvents.onkeydown += EmojiEvents_onkeydown;
+            EmojiEvents.oncontextmenu += EmojiEvents_oncontextmenu;
+            EmojiEvents.ondragstart += EmojiEvents_ondragstart;
+        }
+
         /// <summary>
         /// Keys in the emoji popup are cancelled, and so are its context menu and drag start below,
         /// so the popup only works as a picker.
@@ -1287,6 +1310,14 @@ namespace Performer_Application_v5.x
                 e.Cancel = true;
         }
 
+        private void HelpBrowser_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            HelpEvents = (HTMLDocumentEvents2_Event)((WebBrowser)sender).Document;
+            HelpEvents.onkeydown += HelpEvents_onkeydown;
+            HelpEvents.oncontextmenu += HelpEvents_oncontextmenu;
+            HelpEvents.ondragstart += HelpEvents_ondragstart;
+        }
+
         /// <summary>
         /// Same key filter as the chat page, minus the copy keys: F1 to F10 run quick messages and
         /// everything else is cancelled.
@@ -1348,6 +1379,13 @@ namespace Performer_Application_v5.x
             {
                 e.Cancel = true;
             }
+        }
+        private void webBrowserContest_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            ContestEvents = (HTMLDocumentEvents2_Event)((WebBrowser)sender).Document;
+            ContestEvents.onkeydown += ContestEvents_onkeydown;
+            ContestEvents.oncontextmenu += ContestEvents_oncontextmenu;
+            ContestEvents.ondragstart += ContestEvents_ondragstart;
         }
         private void ContestEvents_onkeydown(IHTMLEventObj pEvtObj)
         {

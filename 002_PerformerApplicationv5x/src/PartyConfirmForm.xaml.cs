@@ -47,6 +47,17 @@ namespace Performer_Application_v5.x
         }
 
         /// <summary>
+        /// Hooks the loaded page's events so its context menu and browser shortcuts are blocked.
+        /// </summary>
+        private void WebPageDialogue_LoadCompleted(object sender, NavigationEventArgs e)
+        {
+            DocumentText = (IHTMLDocument2)PartyWebBrowser.Document;
+            DocumentEvents = (HTMLDocumentEvents2_Event)DocumentText;
+            DocumentEvents.oncontextmenu += DocumentEvents_oncontextmenu;
+            DocumentEvents.onkeydown += DocumentEvents_onkeydown;
+        }
+
+        /// <summary>
         /// Block context menu
         /// </summary>
         /// <param name="pEvtObj"></param>
