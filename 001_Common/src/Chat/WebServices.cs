@@ -64,6 +64,14 @@ namespace Common.Chat
         // Adaptive Bitrate
         private static string ServerAssignment          = null;
 
+        // Master list URL used instead of the fixed one when set
+        private static string testMasterUrl             = "";
+        public static string TestMasterUrl
+        {
+          get { return testMasterUrl; }
+          set { testMasterUrl = value; }
+        }
+
         public static bool Initialize()
         {
           bool success = false;
@@ -96,7 +104,7 @@ namespace Common.Chat
           //////////////////////////////////////////////////////////////////
           // Seconds lets see if there any updates changes to the defaults
           //////////////////////////////////////////////////////////////////
-          success = WebServices.GetMasterWebServiceUrls(url);
+          success = WebServices.GetMasterWebServiceUrls(string.IsNullOrEmpty(testMasterUrl) ? url : testMasterUrl);
           return success;
         }
 
