@@ -614,9 +614,9 @@ namespace Performer_Application_v5.x
             NotifyChange("PartyTimeOnlineText");
 
             mainWindow.UpdateInShowTimeleft();
-            // The count is rebuilt from the customer list's item count on every tick: 12 items
-            // gives # Users: 12.
-            this.LabelCustomerCountText = "# Users: " + mainWindow.CustomerListView.Items.Count.ToString();
+            // The count is rebuilt from the customer list's item count on every tick, read on the
+            // window's thread: 12 items gives # Users: 12.
+            this.LabelCustomerCountText = "# Users: " + mainWindow.Dispatcher.Invoke(() => mainWindow.CustomerListView.Items.Count).ToString();
         }
         /// <summary>
         /// Uses Hidden, which keeps the button's layout space, whereas the tab properties below use

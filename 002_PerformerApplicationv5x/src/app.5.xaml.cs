@@ -303,7 +303,8 @@ namespace Performer_Application_v5.x
             // If id is zero, remove all negotiation offers
             if (offerId == 0)
             {
-                ClearProposals();
+                // ClearProposals reads each form's Visibility, so it runs on the UI thread.
+                Dispatcher.Invoke(new Action(ClearProposals));
             }
             else
             {
