@@ -815,6 +815,7 @@ namespace Performer_Application_v5.x
                 // LoadSettings runs before the window is built so the window starts from the
                 // stored settings.
                 mainWindow = new MainWindow(this);
+                UpdateMicrophoneInterface();
                 mainWindow.Show();
                 StartTimers();
 

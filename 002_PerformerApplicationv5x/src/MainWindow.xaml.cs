@@ -893,12 +893,14 @@ namespace Performer_Application_v5.x
         }
 
         /// <summary>
-        /// Each load brings a new document, so the chat writes get it as DocumentText and its
-        /// mouse, key and context-menu events are hooked up again.
+        /// Each load brings a new document, so the chat writes get it as DocumentText, its body
+        /// markup as documentTextOriginal, and its mouse, key and context-menu events are hooked
+        /// up again.
         /// </summary>
         private void webBrowserChat_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
         {
             DocumentText = (IHTMLDocument2)((WebBrowser)sender).Document;
+            documentTextOriginal = DocumentText.body.innerHTML;
             DocumentEvents = (HTMLDocumentEvents2_Event)DocumentText;
             DocumentEvents.onmousedown += webBrowserChat_onmousedown;
             DocumentEvents.onclick += webBrowserChat_Click;
