@@ -884,9 +884,9 @@ namespace Performer_Application_v5.x
                     ErrorManager.LogError(1,
                         "Performer App v" + ChatUtil.AppVersion + ". Performer has version IE" + browser_version +
                         " installed. The performer was notified to update IE to atleast 11 or greater. OS info: " + os_version);
-                    ErrorManager.LogError(1, "model_id=" + performer.Id + "&error_text=" + "browser version: " +
+                    ErrorManager.LogError(1, "error_text=" + "browser version: " +
                         browser_version + ", os version: " + os_version);
-                    Common.Util.ServerErrorReporter.ReportError(641, "model_id=" + performer.Id + "&error_text=" + "browser version: " +
+                    Common.Util.ServerErrorReporter.ReportError(641, "error_text=" + "browser version: " +
                         browser_version + ", os version: " + os_version);
 
                     string message = "In order to have the best experience possible with the Performer App you should install Internet Explorer 11 or greater. If this is not installed the Performer App may not work as expected. Please Note: Once installed, a system restart will be required.\n";

@@ -1827,8 +1827,8 @@ namespace Performer_Application_v5.x
 			{
 				config.outWidth = app.ForceBroadcastWidth;
 				config.outHeight = app.ForceBroadcastHeight;
-				config.bitrate = app.ForceBroadcastFrameRate;
-				config.fps = app.ForceBroadcastBitRate;
+				config.bitrate = app.ForceBroadcastBitRate;
+				config.fps = app.ForceBroadcastFrameRate;
 			}
 
 			if (config.bitrate < MIN_BITRATE)
@@ -2907,8 +2907,8 @@ namespace Performer_Application_v5.x
 			{
 				config.outWidth = app.ForceBroadcastWidth;
 				config.outHeight = app.ForceBroadcastHeight;
-				config.bitrate = app.ForceBroadcastFrameRate;
-				config.fps = app.ForceBroadcastBitRate;
+				config.bitrate = app.ForceBroadcastBitRate;
+				config.fps = app.ForceBroadcastFrameRate;
 			}
 
 			string fms_url = ((SysUser)app.Performer).Id + "-" + egressServer + ".f4v";

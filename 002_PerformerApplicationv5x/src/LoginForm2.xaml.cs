@@ -13,6 +13,11 @@ namespace Performer_Application_v5.x
     {
         protected int modelID;
         protected string webServiceKey;
+        /// <summary>
+        /// Set only by Accept and Decline, so it stays null when the window is closed without
+        /// either; WPF's own ShowDialog would then give false, as for Decline.
+        /// </summary>
+        private bool? answer;
 
         public Common.Chat.SysPerformer.LogOnAgreement LogonInfo
         {
@@ -42,11 +47,13 @@ namespace Performer_Application_v5.x
         public bool? ShowDialog(int total, int index)
         {
             labelPanelHeader.Content = "Log On Agreement " + index + " of " + total;
-            return ShowDialog();
+            ShowDialog();
+            return answer;
         }
 
         private void buttonDecline_Click(object sender, RoutedEventArgs e)
         {
+            answer = false;
             DialogResult = false;
         }
 
@@ -59,6 +66,7 @@ namespace Performer_Application_v5.x
             messageForm.Close(2500);
             if (flag)
             {
+                answer = true;
                 DialogResult = true;
             }
             else

@@ -89,8 +89,8 @@ namespace Performer_Application_v5.x
             {
                 Success = "True",
                 Devices = performer.DevicesInUse.ToString(),
-                BlockingGuestChat = BlockingGuestChat && PermissionBlockBasicChat ? "True" : "False",
-                BlockingBasicChat = BlockingBasicChat && PermissionBlockGuestChat ? "True" : "False",
+                BlockingGuestChat = BlockingGuestChat && PermissionBlockGuestChat ? "True" : "False",
+                BlockingBasicChat = BlockingBasicChat && PermissionBlockBasicChat ? "True" : "False",
                 BlockingPaidWhispers = BlockingPaidWhisper ? "True" : "False",
                 BlockingFanClubWhispers = BlockingFCWhisper ? "True" : "False",
                 BlockingVipWhispers = BlockingVIPWhisper ? "True" : "False",
@@ -448,10 +448,11 @@ namespace Performer_Application_v5.x
                     else if (customerCount == 1)
                     {
                         //They must be whispering to this customer
-                        SysUser cust = (SysUser)mainWindow.CustomerListView.Items[0];
+                        SysCustomer cust = (SysCustomer)mainWindow.CustomerListView.Items[0];
                         if (cust != null)
                         {
                             outputStr = "/" + cust.Username + " " + outputStr;
+                            inputStr = "/" + cust.Username + " " + inputStr;
                         }
                     }
                     else //(customerCount > 1)
@@ -461,8 +462,8 @@ namespace Performer_Application_v5.x
                     }
                 }
 
-                // The whisper branch is chosen from the raw input, so a message auto-prefixed
-                // above still goes through the public chat branch below.
+                // The whisper branch is chosen from the input, which the semi-private rewrite
+                // above prefixes as well, so an auto-addressed message goes out as a whisper.
                 if (inputStr[0] == '/') //Send whisper
                 {
                     if (!IsOnShow && !ConfigInfo.permissionPerformerWhisper)

@@ -606,7 +606,8 @@ namespace Performer_Application_v5.x
         }
 
         /// <summary>
-        /// Restarts the broadcast when a Monitor asks for it.
+        /// Restarts the broadcast on the UI thread when a Monitor asks for it, as Help > Restart
+        /// Broadcast does.
         /// </summary>
         private void HandleMonitorRestartBroadcast(String json)
         {
@@ -621,7 +622,7 @@ namespace Performer_Application_v5.x
             }
 
             string restartBroadcastMessage = " reason: monitor requested to restart broadcast.";
-            RestartBroadcast(restartBroadcastMessage);
+            Dispatcher.Invoke(new Action(() => RestartBroadcast(restartBroadcastMessage)));
 
             ErrorManager.LogMessage(3, logHeader + "Received MONITOR_RESTART_BROADCAST.");
         }

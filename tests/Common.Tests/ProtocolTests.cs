@@ -47,5 +47,16 @@ namespace Common.Tests
             Assert.Equal("bad password", errText);
             Assert.Equal(17, errCode);
         }
+
+        [Fact]
+        public void NoEmoticonMatchesInsideEncodedChatText()
+        {
+            // The chat window HTML-encodes a line before it swaps emoticons for images.
+            string text = System.Web.HttpUtility.HtmlEncode("('ok') \"a\" <b> & c");
+            for (int i = 0; i < ChatConst.webemoticons.GetLength(0); i++)
+            {
+                Assert.DoesNotContain(System.Web.HttpUtility.HtmlEncode(ChatConst.webemoticons[i, 0]), text);
+            }
+        }
     }
 }

@@ -3,7 +3,9 @@ namespace Common.Chat
     /// <summary>
     /// Emoji and emoticon tables for the chat. emojis columns: 0 the emoji as sent, 1 its code
     /// point, 2 the markup shown in the chat page, 3 the name typed by the performer, 4 the image
-    /// file of the emoji page. webemoticons columns: 0 the emoticon, 1 its markup.
+    /// file of the emoji page. webemoticons columns: 0 the emoticon, 1 its markup. The chat line is
+    /// HTML-encoded before emoticons are replaced, so no emoticon may start with the ';' that ends
+    /// each entity the encoding writes.
     /// </summary>
     public static class ChatConst
     {
@@ -19,8 +21,7 @@ namespace Common.Chat
         public static readonly string[,] webemoticons =
         {
             { ":)", "<img class=\"emoticon\" src=\"emoticons/smile.gif\"/>" },
-            { ":(", "<img class=\"emoticon\" src=\"emoticons/sad.gif\"/>" },
-            { ";)", "<img class=\"emoticon\" src=\"emoticons/wink.gif\"/>" }
+            { ":(", "<img class=\"emoticon\" src=\"emoticons/sad.gif\"/>" }
         };
     }
 }
