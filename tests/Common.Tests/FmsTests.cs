@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Threading;
 using Common.Chat;
 using Xunit;
 
@@ -50,6 +51,7 @@ namespace Common.Tests
                 string upload;
                 Assert.True(tester.Requests.TryDequeue(out upload));
                 Assert.Equal(new string('\x01', 1000) + ",XXXX", upload);
+                Assert.True(SpinWait.SpinUntil(() => tester.ClosedByClient == 2, 5000), "connection left open");
             }
         }
     }

@@ -76,6 +76,8 @@ namespace Common.Tests
         private readonly TcpListener listener;
         private readonly Timer stopTimer;
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
+        /// <summary>How many answered connections the client closed within 5 s.</summary>
+        public int ClosedByClient;
 
         public TcpStandIn(int port = 0, int lifetimeMs = 20000)
         {
@@ -98,7 +100,7 @@ namespace Common.Tests
             return socket;
         }
 
-        /// <summary>For each connection: reads text up to endMarker, keeps it in Requests and writes reply(request).</summary>
+        /// <summary>For each connection: reads text up to endMarker, keeps it in Requests, writes reply(request) and waits for the client to close.</summary>
         public void Answer(string endMarker, Func<string, string> reply)
         {
             new Thread(() =>
@@ -115,7 +117,9 @@ namespace Common.Tests
                                 request += Encoding.UTF8.GetString(buffer, 0, socket.Receive(buffer));
                             Requests.Enqueue(request);
                             socket.Send(Encoding.UTF8.GetBytes(reply(request)));
-                            socket.Shutdown(SocketShutdown.Both);
+                            socket.Shutdown(SocketShutdown.Send);
+                            if (socket.Receive(buffer) == 0)
+                                Interlocked.Increment(ref ClosedByClient);
                         }
                     }
                 }

@@ -178,6 +178,7 @@ namespace Common.Chat
                 return performer;
             }
 
+			this.Disconnect(socketName);
 			return performer;
 		}
 
@@ -285,6 +286,7 @@ namespace Common.Chat
 			}
 
 			bool success = Query(socketName, xmlRequest.OuterXml, "</resp>", out response);
+			Disconnect(socketName);
 			if(!success)
 			{
 				errorMessage = "StartChatServer->Query failed, communication problem with ChatManager. " + errorMessage;
@@ -352,6 +354,7 @@ namespace Common.Chat
 			xmlRequest.ChildNodes[xmlRequest.ChildNodes.Count-1].AppendChild(xmlReqNode);
 
 			bool success = Query(socketName, xmlRequest.OuterXml, "</resp>", out response);
+			Disconnect(socketName);
 			if(!success)
 			{
 				errorMessage = "SendBroadcastInfo->Query failed, communication problem with ChatManager. " + errorMessage;

@@ -78,6 +78,8 @@ namespace Common.Chat
 
 		private bool reconnecting;
 
+		private readonly object reconnectLock = new object();
+
 		private Queue cmdQueue;
 
 		private SubscriptionService subscription;
@@ -268,7 +270,7 @@ namespace Common.Chat
 					ServerErrorReporter.ReportError(691, "model_id=" + performerId + "&server=" + publicName + "&error_text=" + HttpUtility.UrlEncode(lastMessageRead));
 					string text = "Unhandled exception in receive thread, exiting. Error:" + ex.Message;
 					PostSubscriptionMessage("INT," + 80103 + "," + text);
-					ErrorManager.LogError(1, errHeader + errorMessage);
+					ErrorManager.LogError(1, errHeader + text);
 				}
 			}
 			finally
@@ -279,27 +281,30 @@ namespace Common.Chat
 
 		private void StartFullReconnect(string reason)
 		{
-			if (!reconnecting)
+			lock (reconnectLock)
 			{
-				reconnecting = true;
-				if (!terminating)
+				if (!reconnecting)
 				{
-					reconnectThread = new Thread(ReconnectProc);
-					reconnectThread.Name = "CS Reconnect Full " + publicName;
-					PostSubscriptionMessage("INT," + 80104 + ",CS_FULL_RECONNECT");
-					reconnectThread.Start();
-					int code = 690;
-					string arguments = "model_id=" + performerId + "&server=" + publicName + "&error_text=" + HttpUtility.UrlEncode("Performer was disconnected: " + reason);
-					ChatUtil.ReportCommonError(code, arguments);
+					reconnecting = true;
+					if (!terminating)
+					{
+						reconnectThread = new Thread(ReconnectProc);
+						reconnectThread.Name = "CS Reconnect Full " + publicName;
+						PostSubscriptionMessage("INT," + 80104 + ",CS_FULL_RECONNECT");
+						reconnectThread.Start();
+						int code = 690;
+						string arguments = "model_id=" + performerId + "&server=" + publicName + "&error_text=" + HttpUtility.UrlEncode("Performer was disconnected: " + reason);
+						ChatUtil.ReportCommonError(code, arguments);
+					}
+					else
+					{
+						ErrorManager.LogError(2, errHeader + "Aborting reconnection, we're shutting down.");
+					}
 				}
 				else
 				{
-					ErrorManager.LogError(2, errHeader + "Aborting reconnection, we're shutting down.");
+					ErrorManager.LogError(2, errHeader + "Reconnection already in progress by another thread.");
 				}
-			}
-			else
-			{
-				ErrorManager.LogError(2, errHeader + "Reconnection already in progress by another thread.");
 			}
 		}
 
@@ -361,7 +366,7 @@ namespace Common.Chat
 			}
 			else if (frame.payloadLen >= 126)
 			{
-				result = 2;
+				result = (frame.payloadLen == 127) ? 8 : 2;
 				state = ChatServer.READ_STATE.READ_HEADER_EXT;
 			}
 			else
@@ -447,6 +452,7 @@ namespace Common.Chat
 
 		public bool SendCommand(byte[] command)
 		{
+			WebSocketConnection ws = this.ws;
 			if (ws == null)
 			{
 				return false;
@@ -459,7 +465,7 @@ namespace Common.Chat
 				if (sendError)
 				{
 					WebSocketConnection.Disconnect(ws, 2000);
-					ws = null;
+					this.ws = null;
 					StartFullReconnect("send error");
 				}
 				return !sendError;

@@ -3,6 +3,7 @@ using System.Xml;
 using System.Web;
 using System.Net;
 using System.Collections;
+using System.Globalization;
 using Common.Net;
 using Common.Util;
 
@@ -414,6 +415,8 @@ namespace Common.Chat
                         }
                     }
                 }
+
+                Disconnect(speedTest);
             }
 
             return ret;
@@ -480,6 +483,8 @@ namespace Common.Chat
                         ret = true;
                     }
                 }
+
+                Disconnect(speedTest);
             }
 
             if (ret)
@@ -535,18 +540,19 @@ namespace Common.Chat
                     else
                     {
                         string[] downloadSpeedSplit = downloadData.Split(new Char[] { ',' });
-                        if (downloadSpeedSplit.Length < 2)
+                        if (downloadSpeedSplit.Length < 2 || !double.TryParse(downloadSpeedSplit[0], NumberStyles.Float, CultureInfo.InvariantCulture, out speed) || speed <= 0)
                         {
                             ret = false;
                         }
                         else
                         {
-                            speed = double.Parse(downloadSpeedSplit[0]) / 1000.0;
+                            speed = speed / 1000.0;
+                            ret = true;
                         }
-
-                        ret = true;
                     }
                 }
+
+                Disconnect(speedTest);
             }
 
             if (ret)

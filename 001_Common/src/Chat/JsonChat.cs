@@ -32,15 +32,16 @@ namespace Common.Chat
             return frame;
         }
 
-        // Using only integer length, max at 64K
+        // Using only integer length: 2 bytes up to 64K, or 8 bytes for longer payloads
         public static bool ParsePayloadBytes(byte[] byteData, ref JsonChat.Frame frame)
         {
-            if (byteData.Length != 2)
+            if (byteData.Length != 2 && byteData.Length != 8)
                 return false;
 
-            // 2-bytes is big endian order
-            frame.extendedPayload = (int)byteData[1];
-            frame.extendedPayload += (int)(byteData[0] << 8);
+            // the bytes are in big endian order
+            frame.extendedPayload = 0;
+            foreach (byte b in byteData)
+                frame.extendedPayload = (frame.extendedPayload << 8) + b;
 
             return true;
         }

@@ -478,13 +478,13 @@ namespace Common.Chat
                 else if ((num1 == 10))
                 {
                     // Status 10 encodes the same way with a 9 prefix: level 5 gives "905" and
-                    // level 12 gives "912".
+                    // level 12 gives "912"; level 100 gives "1000".
                     num1 = num1 - 1;
                     if ((num2 < 10))
                     {
                         lvl = num1.ToString() + "0" + num2.ToString();
                     }
-                    else if ((num2 >= 10))
+                    else if ((num2 >= 10) && (num2 != 100))
                     {
                         lvl = num1.ToString() + num2.ToString();
                     }
@@ -844,8 +844,8 @@ namespace Common.Chat
                 c = "#FFA1BFDF";
             }
             SysCustomer cust = new SysCustomer();
-            cust.NickName = username;
-            cust.Username = nickname;
+            cust.NickName = nickname;
+            cust.Username = username;
             cust.Type = t;
             cust.UserId = id;
             cust.FontColor = c;

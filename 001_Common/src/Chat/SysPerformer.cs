@@ -431,7 +431,7 @@ namespace Common.Chat
         public void SetDeviceNotInUse(int value)
         {
             if (GetDeviceInUse(value))
-                interactiveDevicesInUse -= value;
+                interactiveDevicesInUse &= ~value;
         }
 
         public int GetDevicesInUse()

@@ -651,8 +651,10 @@ namespace Common.Chat
               }
             }
           }
-          catch
+          catch (Exception e)
           {
+            ErrorManager.LogError(ErrorManager.ERROR, "WebServices->GetWebInteractiveDeviceAgreement() Exception: " + e.Message);
+            return false;
           }
 
           return result;
@@ -1529,7 +1531,7 @@ namespace Common.Chat
           try 
           {
             XmlNode customerProfileNode = WebServices.GetXmlDoc(url).SelectSingleNode("customer_profile");
-            ErrorManager.LogMessage(3, "WebServices->GetUserProfile() submitted URL: " + HideKey(url) + "\n" + customerProfileNode.InnerXml);
+            ErrorManager.LogMessage(3, "WebServices->GetUserProfile() submitted URL: " + HideKey(url) + "\n" + customerProfileNode?.InnerXml);
 
             if (customerProfileNode != null)
             {

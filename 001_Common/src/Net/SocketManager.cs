@@ -281,10 +281,15 @@ namespace Common.Net
 
             if (isWritable)
             {
-                // ***  Send non-blocking Data to the remote host
-                // ***  Since there is no other info on what's from / for
-                // ***  whom we just assume everything's fine ;o)                
-                this.socketID.Send(byteData);
+                // ***  Send Data to the remote host; a non-blocking socket may
+                // ***  take only a part of it, so the rest is sent as soon as
+                // ***  the socket is writable again
+                int sent = this.socketID.Send(byteData);
+                while (sent < byteData.Length && this.socketID.Poll(this.timeOut, SelectMode.SelectWrite))
+                {
+                    sent += this.socketID.Send(byteData, sent, byteData.Length - sent, SocketFlags.None);
+                }
+                isWritable = (sent == byteData.Length);
             }
             else
             {
@@ -324,7 +329,7 @@ namespace Common.Net
                 stopWatch.Stop();
                 System.TimeSpan ts = stopWatch.Elapsed;
                 long uSec = (long)(ts.TotalMilliseconds * 1000);
-                if (uSec >= this.timeOut)
+                if (this.timeOut >= 0 && uSec >= this.timeOut)
                 {
                     Common.Chat.ChatManager.PollTimeOut = true;
                 }
@@ -460,6 +465,7 @@ namespace Common.Net
         static public SocketConnection CreateConnection(int portNo, IPAddress hostAddress, bool block)
         {
 			SocketConnection sc = null;
+            Socket sCon = null;
 
             DateTime start = DateTime.Now;
 
@@ -469,10 +475,10 @@ namespace Common.Net
                 IPEndPoint remoteEndPoint = new IPEndPoint(hostAddress, portNo);
 
                 // Create an TCP/IP Socket
-                Socket sCon = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                sCon = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-                sCon.Blocking = block;
                 sCon.Connect( remoteEndPoint );
+                sCon.Blocking = block;
 
                 if (sCon.Connected)
                 {
@@ -484,6 +490,10 @@ namespace Common.Net
 		    }
 		    catch (SocketException socketErr)
 		    {
+                if (sCon != null)
+                {
+                    sCon.Close();
+                }
                 throw(new SocketException(socketErr.ErrorCode));
 			}
 

@@ -236,6 +236,7 @@ namespace Common.Net
             {
                 lock (connection.socketID)
                 {
+                    connection.sendDone.Reset();
                     connection.SocketID.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), connection);
                     connection.SendDone.WaitOne();
                 }
@@ -258,6 +259,7 @@ namespace Common.Net
 
                 lock (connection.socketID)
                 {
+                    connection.sendDone.Reset();
                     connection.SocketID.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), connection);
                     
                     if (!connection.SendDone.WaitOne(timeout, false))
@@ -304,10 +306,11 @@ namespace Common.Net
                 msg.numBytes = numBytes;
                 msg.byteData = new byte[msg.numBytes];
                 msg.delimiter = null;
+                connection.receiveDone.Reset();
                 connection.socketID.BeginReceive(msg.byteData, 0, msg.numBytes, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
                 if (!connection.receiveDone.WaitOne(timeout, false))
                 {
-                    connection.sendErrorMessage = "Receive timeout.";
+                    connection.receiveErrorMessage = "Receive timeout.";
                     connection.ReceiveError = true;
                     return null;
 
@@ -334,6 +337,7 @@ namespace Common.Net
                 msg.byteData = new byte[maxLen];
                 msg.delimiter = delimiter;
                 msg.delimiter_alt = delimiter_alt;
+                connection.receiveDone.Reset();
                 connection.socketID.BeginReceive(msg.byteData, 0, msg.numBytes, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
                 if (!connection.receiveDone.WaitOne(timeout,false))
                 {
@@ -471,9 +475,13 @@ namespace Common.Net
                     else
                     {
                         msg.totalBytesRead += bytesRead;
-                        if (bytesRead == msg.numBytes)
+                        if (msg.totalBytesRead == msg.numBytes)
                         {
                             msg.connection.ReceiveDone.Set();
+                        }
+                        else
+                        {
+                            connection.socketID.BeginReceive(msg.byteData, msg.totalBytesRead, msg.numBytes - msg.totalBytesRead, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
                         }
                     }
                     

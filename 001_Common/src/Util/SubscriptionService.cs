@@ -45,7 +45,7 @@ namespace Common.Util
         {
             lock( subscriberHashtable.SyncRoot )
             {
-                foreach( string key in subscriberHashtable.Keys )
+                foreach( string key in new ArrayList( subscriberHashtable.Keys ) )
                 {
                     CallbackFunction func = (CallbackFunction) subscriberHashtable[ key ];
 

@@ -19,7 +19,7 @@ namespace Common.WPF
 
         static void HtmlChanged( DependencyObject d, DependencyPropertyChangedEventArgs e )
         {
-            ( d as WebBrowser ).NavigateToString( e.NewValue as string );
+            ( d as WebBrowser ).NavigateToString( e.NewValue as string ?? "<html></html>" );
         }
     }
 }

@@ -65,12 +65,15 @@ namespace Common.Web
                 response = ( HttpWebResponse ) this.request.GetResponse();
                 StreamReader sr = new StreamReader( response.GetResponseStream() );
                 content = sr.ReadToEnd();
-                response.Close();
             }
             catch( WebException wex )
             {
                 ErrorManager.LogError( ErrorManager.Level.DESCRIBED_ERROR, $"WebException caught: ({wex.Status}), {wex.Message}" );
                 throw new RuntimeException( wex );
+            }
+            finally
+            {
+                CloseResponse();
             }
 
             return content;

@@ -51,7 +51,6 @@ namespace Common.XML
                 sOutText = sr.ReadToEnd();
 
                 doc.LoadXml( sOutText );
-                page.CloseResponse();
             }
             catch( XmlException xex )
             {
@@ -62,6 +61,10 @@ namespace Common.XML
             {
                 ErrorManager.LogError( ErrorManager.Level.SERIOUS_ERROR, $"Cannot XmlHandler.readUrl( '{sOutText}' ): {wex.Message}" );
                 throw new RuntimeException( wex );
+            }
+            finally
+            {
+                page.CloseResponse();
             }
             return doc;
         }
