@@ -458,7 +458,7 @@ namespace Performer_Application_v5.x
             int i = 0;
             while (i < e.Args.Count())
             {
-                if (e.Args[i] == "/username")
+                if (e.Args[i] == "/username" && i + 1 < e.Args.Count())
                 {
                     // Username and password are only prefilled into the login form later; they
                     // don't log in by themselves.
@@ -467,7 +467,7 @@ namespace Performer_Application_v5.x
                     continue;
                 }
 
-                if (e.Args[i] == "/password")
+                if (e.Args[i] == "/password" && i + 1 < e.Args.Count())
                 {
                     Password = e.Args[i + 1];
                     i += 2;
@@ -1095,7 +1095,8 @@ namespace Performer_Application_v5.x
 
             DialogResult = loginForm1.ShowDialog();
 
-            // Cancelling asks for confirmation; either answer returns without advancing the state.
+            // Cancelling asks for confirmation; OK ends the process here, as Shutdown only queues
+            // the exit, and Cancel returns without advancing the state.
             if (DialogResult != true)
             {
                 string msg = "Are you sure you want to cancel login?\n This will shut down the application!";
@@ -1106,6 +1107,7 @@ namespace Performer_Application_v5.x
                 {
                     mainWindow.normalExit = false;
                     Application.Current.Shutdown();
+                    Environment.Exit(0);
                 }
 
                 return;

@@ -432,8 +432,7 @@ namespace Performer_Application_v5.x
 
             if (!this.Dispatcher.CheckAccess())
             {
-                this.Dispatcher.Invoke(new ShowAudioVideoFormStartupDelegate(ShowAudioVideoSettingsFormStartup));
-                return ret;
+                return (bool)this.Dispatcher.Invoke(new ShowAudioVideoFormStartupDelegate(ShowAudioVideoSettingsFormStartup));
             }
 
             SetupAudioVideoForm settingsForm = new SetupAudioVideoForm(this);
@@ -1028,11 +1027,10 @@ namespace Performer_Application_v5.x
                         newDisconnects.Add(d);
                 }
 
-                // The field is replaced by a new list, while the monitor stays on the old list
-                // captured in lockedDisconnects, which is what the finally block releases.
+                // The kept entries go back into the same list, so the monitor on it, which the
+                // finally block releases, guards every caller.
                 videoDisconnects.Clear();
-                videoDisconnects = null;
-                videoDisconnects = newDisconnects;
+                videoDisconnects.AddRange(newDisconnects);
                 videoDisconnects.Add(disconnect);
             }
             finally
@@ -1079,8 +1077,7 @@ namespace Performer_Application_v5.x
                 }
 
                 chatDisconnects.Clear();
-                chatDisconnects = null;
-                chatDisconnects = newDisconnects;
+                chatDisconnects.AddRange(newDisconnects);
                 chatDisconnects.Add(disconnect);
             }
             finally

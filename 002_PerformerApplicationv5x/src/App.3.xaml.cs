@@ -325,6 +325,7 @@ namespace Performer_Application_v5.x
             if (!Dispatcher.CheckAccess())
             {
                 Dispatcher.Invoke(new ToggleNegotiationsDelegate(ToggleNegotiations));
+                return;
             }
             else
             {
@@ -357,6 +358,7 @@ namespace Performer_Application_v5.x
             if (!Dispatcher.CheckAccess())
             {
                 Dispatcher.Invoke(new ToggleVerboseNegotiationsDelegate(ToggleVerboseNegotiations));
+                return;
             }
 
             HandleNegotiationStatus(mainWindow.ShowOfferNegotiationAllow.IsChecked, mainWindow.ShowOfferNegotiationsVerbose.IsChecked);

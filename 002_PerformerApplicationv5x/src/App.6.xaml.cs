@@ -470,9 +470,9 @@ namespace Performer_Application_v5.x
                                 if (n1.Attributes["max"] != null) duration_max = Int32.Parse(n1.Attributes["max"].Value.ToLower());
                                 if (n1.Attributes["inc"] != null) duration_inc = Int32.Parse(n1.Attributes["inc"].Value.ToLower());
 
-                                // The duration range stops below its maximum: min 60, max 300 and
-                                // inc 60 give 60, 120, 180, 240, without 300.
-                                for (Int32 i = duration_min; duration_inc > 0 && i < duration_max; i += duration_inc)
+                                // The duration range includes its maximum, as the cpm range does:
+                                // min 60, max 300 and inc 60 give 60, 120, 180, 240, 300.
+                                for (Int32 i = duration_min; duration_inc > 0 && i <= duration_max; i += duration_inc)
                                 {
                                     config.negotiatedDurations.Add(i);
                                 }

@@ -834,12 +834,14 @@ namespace Performer_Application_v5.x
                         }
                         else
                         {
-                            // Reached when no active chat manager was found at all. res stays true
-                            // from the earlier reset, so this path reports code 624 and shows an
-                            // error but still returns true.
+                            // Reached when no active chat manager was found at all. This path
+                            // closes the wait form, reports code 624, shows an error and returns
+                            // false.
+                            msgForm.Close();
                             ServerErrorReporter.ReportError(
                             624, "model_id=" + performer.Id + "&error_text=" + HttpUtility.UrlEncode("No Chat Manager's available to use for logging in to chat."));
                             StandardDialogs.ShowError("There are currently no Chat Managers available to log into!", "Error");
+                            res = false;
                         }
                     }
                     else

@@ -119,7 +119,10 @@ namespace Performer_Application_v5.x
 				UseFFMPEG = true;
 				UseFMLE = false;
 				UseExternal = false;
-				SaveSettings();
+				Settings.Default.UseFFMPEGSaved = UseFFMPEG;
+				Settings.Default.UseFMLESaved = UseFMLE;
+				Settings.Default.UseExternalSaved = UseExternal;
+				Settings.Default.Save();
 			}
 
 			PlayShowSound = Settings.Default.ShowSound;

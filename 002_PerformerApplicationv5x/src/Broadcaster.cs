@@ -1971,13 +1971,13 @@ namespace Performer_Application_v5.x
 				b = StartFmsServer(isReconnect);
 				if (!b)
 				{
-					if (GetNextVideoManager(false))
+					if (GetNextVideoManager(true))
 					{
 						// try the next server
 						b = StartFmsServer(isReconnect);
 						if (!b)
 						{
-							if (GetNextVideoManager(false))
+							if (GetNextVideoManager(true))
 							{
 								// try the next server
 								b = StartFmsServer(isReconnect);
@@ -3294,7 +3294,8 @@ namespace Performer_Application_v5.x
 			string error;
 			long tick = DateTime.UtcNow.Ticks;
 			lastAudioTick = tick;
-		    double timestamp = (double)(tick - ticksAtStart) / 10000000;
+			// Until the first video frame sets ticksAtStart, audio counts from time 0.
+		    double timestamp = (ticksAtStart == 0) ? 0 : (double)(tick - ticksAtStart) / 10000000;
 			IngestAudio((UInt64)timestamp, pBuffer, bufferLen, (app.AudioMuted ? 0 : app.AudioLevel), out error);
 
 			if (audioCallBackCount == 30 && app.ShowDebugInfo)
@@ -3701,7 +3702,7 @@ namespace Performer_Application_v5.x
 					vNextToEncode++;
 					if (vNextToEncode >= vBuffers.Length)
 						vNextToEncode = 0;
-					vNumFramesReady--;
+					Interlocked.Decrement(ref vNumFramesReady);
 				}
 			}
 			return (b);
@@ -3757,7 +3758,7 @@ namespace Performer_Application_v5.x
 			}
 			finally
 			{
-				aNumFramesReady--;
+				Interlocked.Decrement(ref aNumFramesReady);
 				aNextToEncode++;
 				if (aNextToEncode >= aBuffers.Length)
 					aNextToEncode = 0;
@@ -4772,7 +4773,8 @@ namespace Performer_Application_v5.x
 			}
 			finally
 			{
-				vNumFramesReady++;
+				if (vBuffer != null)
+					Interlocked.Increment(ref vNumFramesReady);
 				vBuffer = null;
 			}
 			return (ret);
@@ -4842,7 +4844,7 @@ namespace Performer_Application_v5.x
 						currentAudioBuffer.frameNumber = (UInt64)nbAudioFrames;
 						nbAudioFrames++;
 						currentAudioBuffer = null;
-						aNumFramesReady++;
+						Interlocked.Increment(ref aNumFramesReady);
 					}
 				}
 			}
@@ -5009,7 +5011,7 @@ namespace Performer_Application_v5.x
 				}
 			}
 			watch.Stop();
-			app.NoiseGateThreshold = total / samples + 2000;
+			app.NoiseGateThreshold = (samples > 0 ? total / samples : 0) + 2000;
 			app.WriteChatDebug("Threshold determined ");
 		}
 

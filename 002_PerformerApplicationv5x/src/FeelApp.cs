@@ -118,9 +118,9 @@ namespace Performer_Application_v5.x
       {
         ArrayList keyVals;
         ParseJSONResponse(response, out keyVals);
-        // A response without partner_token leaves an empty token, yet the step still reports
-        // success.
+        // A response without partner_token leaves an empty token, and the step fails.
         partnerToken = FindValueForKey("partner_token", keyVals);
+        retVal = (partnerToken != "");
       }
 
       return retVal;
@@ -144,9 +144,10 @@ namespace Performer_Application_v5.x
       {
         ArrayList keyVals;
         ParseJSONResponse(response, out keyVals);
-        // As with the partner token, a missing auth_token gives an empty string while the step
-        // still succeeds.
+        // As with the partner token, a missing auth_token gives an empty string and the step
+        // fails.
         authToken = FindValueForKey("auth_token", keyVals);
+        retVal = (authToken != "");
       }
 
       return retVal;
@@ -161,10 +162,9 @@ namespace Performer_Application_v5.x
     {
       // Update the the status
       string restOfUrl = baseURL + "/user/" + modelId + "/status?partner_token=" + partnerToken;
-      // Called to refresh authenticated and online, and those two fields decide the branch below.
-      CheckUserStatus(restOfUrl);
-
-      if (authenticated == "True" && online == "True")
+      // Called to refresh authenticated and online; a failed check, or those two fields, decide
+      // the branch below.
+      if (CheckUserStatus(restOfUrl) && authenticated == "True")
       {
         return true;
       }
@@ -211,9 +211,9 @@ namespace Performer_Application_v5.x
         online = FindValueForKey("online", keyVals);
       }
 
-      // The result depends only on online. If the request failed, the flags keep the values from
-      // the previous check.
-      if (online == "True")
+      // The result is true only when the request succeeded and online is "True". If the request
+      // failed, the flags keep the values from the previous check.
+      if (retVal == true && online == "True")
       {
         retVal = true;
       }
@@ -232,6 +232,7 @@ namespace Performer_Application_v5.x
     public static bool HTTPGetRequest(string path, out string response)
     {
       response = "";
+      WebResponse resp = null;
       try
       {
         // Any exception is caught and returns false with an empty response. This includes the
@@ -239,7 +240,7 @@ namespace Performer_Application_v5.x
         WebRequest request = WebRequest.Create(path);
 
         // Get the response.
-        WebResponse resp = request.GetResponse();
+        resp = request.GetResponse();
 
         // Get the stream containing content returned by the server.
         Stream dataStream = resp.GetResponseStream();
@@ -257,6 +258,10 @@ namespace Performer_Application_v5.x
       }
       catch (Exception)
       {
+        if (resp != null)
+        {
+          resp.Close();
+        }
         return false;
       }
     }

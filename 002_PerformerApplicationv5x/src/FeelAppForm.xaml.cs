@@ -28,9 +28,9 @@ namespace Performer_Application_v5.x
             this.app = app;
             this.pathToCheckStatus = pathToCheckStatus;
 
-            // The text goes straight after data=, so the service encodes exactly the string the
+            // The text is escaped after data=, so the service encodes exactly the string the
             // caller passes.
-            path = path + text;
+            path = path + Uri.EscapeDataString(text);
             Uri resourceUri = new Uri(path);
             QRCodeImageBox.Source = new BitmapImage(resourceUri);
         }

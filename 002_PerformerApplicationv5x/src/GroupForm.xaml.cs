@@ -154,9 +154,8 @@ namespace Performer_Application_v5.x
         {
             get
             {
-                // Parses with int.Parse, so only whole-number text converts, while the Start check
-                // floors decimals such as 150.7 to 150.
-                return int.Parse(textBoxCreditGoal.Text);
+                // Parses as the Start check does, flooring decimals such as 150.7 to 150.
+                return (int)Math.Floor(double.Parse(textBoxCreditGoal.Text));
             }
             set
             {

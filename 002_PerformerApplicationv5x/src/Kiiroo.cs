@@ -210,9 +210,22 @@ namespace Performer_Application_v5.x
             return result;
         }
 
+        private static readonly object statusLock = new object();
+
         private static void OnStatus(Object source, ElapsedEventArgs e)
         {
-            Status();
+            // A tick that comes while the last poll still runs is skipped, so polls never overlap.
+            if (System.Threading.Monitor.TryEnter(statusLock))
+            {
+                try
+                {
+                    Status();
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(statusLock);
+                }
+            }
         }
 
         public static bool Status()

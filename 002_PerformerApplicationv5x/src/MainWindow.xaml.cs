@@ -1459,8 +1459,8 @@ namespace Performer_Application_v5.x
                 for (int i = 0; i < ChatConst.webemoticons.GetLength(0); i++)
                 {
                     string emoticon = HttpUtility.HtmlEncode(ChatConst.webemoticons[i, 0]);
-                    // Replace already swaps every occurrence, and the loop ends once none remain.
-                    while (text.IndexOf(emoticon) >= 0)
+                    // Replace swaps every occurrence at once.
+                    if (text.IndexOf(emoticon, StringComparison.Ordinal) >= 0)
                     {
                         text = text.Replace(emoticon, ChatConst.webemoticons[i, 1]);
                     }
@@ -1477,7 +1477,8 @@ namespace Performer_Application_v5.x
                     // The badge number combines status and level. Status 1 shows the level alone,
                     // so level 5 gives "5". Statuses 2 to 10 are reduced by one and put before the
                     // level padded to two digits, so status 3 with level 7 gives "207" and status
-                    // 10 with level 12 gives "912". Any other status leaves the badge empty.
+                    // 10 with level 12 gives "912", and with level 100 "1000". Any other status
+                    // leaves the badge empty.
                     if (iStatus == 1)
                     {
                         sLevel = iLevel.ToString();
@@ -1501,7 +1502,7 @@ namespace Performer_Application_v5.x
                         {
                             sLevel = iStatus.ToString() + "0" + iLevel.ToString();
                         }
-                        else if (iLevel >= 10)
+                        else if (iLevel >= 10 && iLevel != 100)
                         {
                             sLevel = iStatus.ToString() + iLevel.ToString();
                         }
@@ -3437,14 +3438,14 @@ namespace Performer_Application_v5.x
         {
             Common.Chat.SysCustomer customer = null;
             userName = null;
-            // innerText includes any badge text, so the third piece of innerHTML split on < and >
-            // is removed from it. For a line whose HTML begins with a badge span holding 207
-            // followed by "Ann: hi", the pieces are empty, the tag, 207, /span and "Ann: hi", and
-            // the text becomes "Ann: hi".
+            // innerText includes any badge text, so when innerHTML begins with the badge span, the
+            // third piece of innerHTML split on < and > is removed from it. For a line whose HTML
+            // begins with a badge span holding 207 followed by "Ann: hi", the pieces are empty, the
+            // tag, 207, /span and "Ann: hi", and the text becomes "Ann: hi".
             clickedText = pEvtObj.srcElement.innerText;
             string clickedHTML = pEvtObj.srcElement.innerHTML;
             string[] clickedHTMLArray = clickedHTML.Split(new char[] { '>', '<' });
-            if (clickedHTMLArray.Length >= 2)
+            if (clickedHTMLArray.Length > 2 && clickedHTML.StartsWith("<span", StringComparison.OrdinalIgnoreCase) && clickedHTMLArray[2] != "")
             {
                 clickedText = clickedText.Replace(clickedHTMLArray[2], string.Empty);
             }

@@ -79,7 +79,6 @@ namespace Performer_Application_v5.x
         private void Window_Closed(object sender, EventArgs e)
         {
             Cam2CamWebBrowser.Dispose();
-            Close();
         }
     }
 }

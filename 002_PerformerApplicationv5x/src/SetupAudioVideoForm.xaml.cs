@@ -1000,7 +1000,7 @@ namespace Performer_Application_v5.x
             DsDevice vidDevice = null;
             DsDevice audDevice = null;
             // Names match when CompareTo returns zero, and the first match wins. With no match,
-            // the device stays null.
+            // the device stays null and the stored name is kept.
             foreach (DsDevice dev in videoDevices)
             {
                 if (dev.Name.CompareTo(settings.videoDeviceName) == 0)
@@ -1018,9 +1018,9 @@ namespace Performer_Application_v5.x
                 }
             }
 
-            // FMLE settings return here as a plain copy, with captureInterval -1 and
+            // FMLE and External settings return here as a plain copy, with captureInterval -1 and
             // streamConfigAvailable false.
-            if (settings.useFMLE)
+            if (settings.useFMLE || settings.useExternal)
             {
                 return;
             }
@@ -1036,8 +1036,8 @@ namespace Performer_Application_v5.x
             // true and clear the FMLE and External flags.
             if (Broadcaster.HasIAMStreamConfig(vidDevice))
             {
-                validSettings.videoDeviceName = vidDevice.Name;
-                validSettings.audioDeviceName = audDevice.Name;
+                validSettings.videoDeviceName = vidDevice?.Name ?? settings.videoDeviceName;
+                validSettings.audioDeviceName = audDevice?.Name ?? settings.audioDeviceName;
                 validSettings.bitrate = bitrate;
                 validSettings.channels = channels;
                 validSettings.audioBitrate = audioBitrate;
@@ -1052,8 +1052,8 @@ namespace Performer_Application_v5.x
             }
             else
             {
-                validSettings.videoDeviceName = vidDevice.Name;
-                validSettings.audioDeviceName = audDevice.Name;
+                validSettings.videoDeviceName = vidDevice?.Name ?? settings.videoDeviceName;
+                validSettings.audioDeviceName = audDevice?.Name ?? settings.audioDeviceName;
                 validSettings.outputFPS = settings.outputFPS;
                 validSettings.captureInterval = -1;
                 validSettings.bitrate = settings.bitrate;
