@@ -101,8 +101,7 @@ namespace Common.Chat
                 int secs = SecondsRemaining % 60;
                 // Each part gets a leading zero only when it is below 10, so 125 becomes "02:05".
                 // Minutes of 10 or more are printed as they are, so 754 becomes "12:34".
-                string output = String.Format("{0}{1}:{2}{3}", mins < 10 ? "0" : "", mins, secs < 10 ? "0" : "", secs);
-                return output;
+                return String.Format("{0}{1}:{2}{3}", mins < 10 ? "0" : "", mins, secs < 10 ? "0" : "", secs);
             }
         }
 
@@ -308,30 +307,30 @@ namespace Common.Chat
         /// </summary>
         public static SysCustomer CreateCustomer(String username, String nickname, String type, bool returning, bool good, bool credits, bool notes, String status, String level, Int32 id, bool referred, bool converted)
         {
-            string t;
-            string c;
+            string tier;
+            string color;
 
             // Codes "7", "6" and "8" select vip, premium and guest, each with a fixed ARGB colour.
             // Any other code, including null, becomes basic.
             if (type == "7")
             {
-                t = "vip";
-                c = "#FFFFCC00";
+                tier = "vip";
+                color = "#FFFFCC00";
             }
             else if (type == "6")
             {
-                t = "premium";
-                c = "#FFFFFFFF";
+                tier = "premium";
+                color = "#FFFFFFFF";
             }
             else if (type == "8")
             {
-                t = "guest";
-                c = "#FF808080";
+                tier = "guest";
+                color = "#FF808080";
             }
             else
             {
-                t = "basic";
-                c = "#FFFFFFFF";
+                tier = "basic";
+                color = "#FFFFFFFF";
             }
             // Whatever branch runs, at most one of referred and converted ends up true, and
             // referred wins. For example referred=true, converted=true gives referred only;
@@ -367,8 +366,8 @@ namespace Common.Chat
             SysCustomer cust = new SysCustomer();
             cust.Username = username;
             cust.NickName = nickname;
-            cust.FontColor = c;
-            cust.Type = t;
+            cust.FontColor = color;
+            cust.Type = tier;
             cust.HasCreditsToSpend = credits;
             cust.HasNote = notes;
             cust.IsGoodCustomer = good;
@@ -388,25 +387,25 @@ namespace Common.Chat
         /// </summary>
         public static SysCustomer CreateCustomer(CustomerAddRequestPayload data, Boolean hasNote = false, Boolean hasReward = false, Boolean isReferred = false, Boolean showFeelApp = false)
         {
-            string t;
-            string c;
+            string tier;
+            string color;
             String lvl = "";
             bool good;
             bool hascredit;
             bool returning;
-            bool isReferred2;
-            bool isConverted;
-            int num1;
-            int num2;
+            bool referred;
+            bool converted;
+            int status;
+            int level;
 
             if (data.CustomerType == "7")
-                t = "vip";
+                tier = "vip";
             else if (data.CustomerType == "6")
-                t = "premium";
+                tier = "premium";
             else if (data.CustomerType == "8")
-                t = "guest";
+                tier = "guest";
             else
-                t = "basic";
+                tier = "basic";
 
             // Reads fixed positions of Bits: index 4 is returning, 5 is credits, 6 is good, and
             // only the character '1' counts as true. Bits must have at least seven characters, or
@@ -416,10 +415,10 @@ namespace Common.Chat
             hascredit = data.Bits[5] == '1';
             // Prepends "FF" to the payload colour, so "FFCC00" becomes "#FFFFCC00". The payload
             // value is expected to be six hex digits with no '#'.
-            c = "#FF" + data.FontColor;
+            color = "#FF" + data.FontColor;
 
-            isReferred2 = false;
-            isConverted = false;
+            referred = false;
+            converted = false;
             // When isReferred is false, both outputs stay false whatever the payload says. When it
             // is true, a referred payload yields Referred, a converted but not referred payload
             // yields Converted, and neither yields both false.
@@ -427,20 +426,20 @@ namespace Common.Chat
             {
                 if ((data.Referred && data.Converted)) // If Referred is true and Converted is not false...
                 {
-                    isReferred2 = true;
-                    isConverted = false;
+                    referred = true;
+                    converted = false;
                 }
                 else
                 {
                     if ((data.Referred && data.Converted == false)) // If Referred is true...
                     {
-                        isReferred2 = true;
-                        isConverted = false;
+                        referred = true;
+                        converted = false;
                     }
                     else if ((data.Referred == false && data.Converted))
                     {
-                        isReferred2 = false;
-                        isConverted = true;
+                        referred = false;
+                        converted = true;
                     }
                 }
             }
@@ -452,43 +451,43 @@ namespace Common.Chat
             {
                 // Convert.ToInt32 throws FormatException for non-numeric text, so a malformed
                 // Status or Level makes the whole factory fail.
-                num1 = Convert.ToInt32(data.Status);
-                num2 = Convert.ToInt32(data.Level);
+                status = Convert.ToInt32(data.Status);
+                level = Convert.ToInt32(data.Level);
 
 
                 // Status 1 uses the level as it is, e.g. level 42 gives "42". For status 2 to 9
                 // the prefix is status minus one, with the level padded to two digits: status 3
                 // with level 7 gives "207", and with level 15 gives "215".
-                if (num1 == 1)
+                if (status == 1)
                 {
-                    lvl = num2.ToString();
+                    lvl = level.ToString();
                 }
-                else if ((num1 > 1) && (num1 < 10))
+                else if ((status > 1) && (status < 10))
                 {
-                    num1 = num1 - 1;
-                    if (num2 < 10)
+                    status = status - 1;
+                    if (level < 10)
                     {
-                        lvl = num1.ToString() + "0" + num2.ToString();
+                        lvl = status.ToString() + "0" + level.ToString();
                     }
-                    else if ((num2 >= 10))
+                    else if (level >= 10)
                     {
-                        lvl = num1.ToString() + num2.ToString();
+                        lvl = status.ToString() + level.ToString();
                     }
                 }
-                else if ((num1 == 10))
+                else if (status == 10)
                 {
                     // Status 10 encodes the same way with a 9 prefix: level 5 gives "905" and
                     // level 12 gives "912"; level 100 gives "1000".
-                    num1 = num1 - 1;
-                    if ((num2 < 10))
+                    status = status - 1;
+                    if (level < 10)
                     {
-                        lvl = num1.ToString() + "0" + num2.ToString();
+                        lvl = status.ToString() + "0" + level.ToString();
                     }
-                    else if ((num2 >= 10) && (num2 != 100))
+                    else if ((level >= 10) && (level != 100))
                     {
-                        lvl = num1.ToString() + num2.ToString();
+                        lvl = status.ToString() + level.ToString();
                     }
-                    else if ((num2 == 100))
+                    else if (level == 100)
                     {
                         lvl = "1000";
                     }
@@ -506,9 +505,9 @@ namespace Common.Chat
             // Username and NickName both take the payload's NickName.
             cust.Username = data.NickName;
             cust.NickName = data.NickName;
-            cust.UserType = t;
-            cust.FontColor = c;
-            cust.Type = t;
+            cust.UserType = tier;
+            cust.FontColor = color;
+            cust.Type = tier;
             // int.Parse throws on a null or non-numeric Token or Id, so both must be numeric
             // strings.
             cust.Token = int.Parse(data.Token);
@@ -520,8 +519,8 @@ namespace Common.Chat
             cust.Status = data.Status;
             cust.Level = lvl;
             cust.HasRewardBadge = hasReward;
-            cust.Referred = isReferred2;
-            cust.Converted = isConverted;
+            cust.Referred = referred;
+            cust.Converted = converted;
             cust.ShowFeelAppIcon = showFeelApp;
             cust.Devices = deviceNameForLogicTooltip;
             cust.FeelAppBoth = devicesPearlLogic;
@@ -536,80 +535,80 @@ namespace Common.Chat
         /// </summary>
         public static SysCustomer CreateCustomer(CustomerAddGroupChatRequestPayload data, Boolean hasNote = false, Boolean hasReward = false, Boolean isReferred = false, Boolean showFeelApp = false)
         {
-           string t;
-           string c;
+           string tier;
+           string color;
            String lvl = "";
 
             if (data.CustomerType == "7")
-                t = "vip";
+                tier = "vip";
             else if (data.CustomerType == "6")
-                t = "premium";
+                tier = "premium";
             else if (data.CustomerType == "8")
-                t = "guest";
+                tier = "guest";
             else
-                t = "basic";
+                tier = "basic";
 
             var returning = data.Bits[4] == '1';
             var good = data.Bits[6] == '1';
             var hascredit = data.Bits[5] == '1';
-            c = "#FF" + data.FontColor;
+            color = "#FF" + data.FontColor;
 
-            Boolean isReferred2 = false;
-            Boolean isConverted = false;
+            Boolean referred = false;
+            Boolean converted = false;
             if ((isReferred)) // From the rules for the Dashboard. Good=Quality Referred=Referred
             {
                 if ((data.Referred && data.Converted)) // If Referred is true and Converted is not false...
                 {
-                    isReferred2 = true;
-                    isConverted = false;
+                    referred = true;
+                    converted = false;
                 }
                 else
                 {
                     if ((data.Referred && data.Converted == false)) // If Referred is true...
                     {
-                        isReferred2 = true;
-                        isConverted = false;
+                        referred = true;
+                        converted = false;
                     }
                     else if ((data.Referred == false && data.Converted))
                     {
-                        isReferred2 = false;
-                        isConverted = true;
+                        referred = false;
+                        converted = true;
                     }
                 }
             }
             if ((data.Status != "") && ((data.Status == null) == false) & ((data.Level != "") && ((data.Level == null) == false)))
             {
-                var num1 = Convert.ToInt32(data.Status);
-                var num2 = Convert.ToInt32(data.Level);
+                var status = Convert.ToInt32(data.Status);
+                var level = Convert.ToInt32(data.Level);
 
-                if (num1 == 1)
+                if (status == 1)
                 {
-                    lvl = num2.ToString();
+                    lvl = level.ToString();
                 }
-                else if ((num1 > 1) && (num1 < 10))
+                else if ((status > 1) && (status < 10))
                 {
-                    num1 = num1 - 1;
-                    if (num2 < 10)
+                    status = status - 1;
+                    if (level < 10)
                     {
-                        lvl = num1.ToString() + "0" + num2.ToString();
+                        lvl = status.ToString() + "0" + level.ToString();
                     }
-                    else if ((num2 >= 10))
+                    else if (level >= 10)
                     {
-                        lvl = num1.ToString() + num2.ToString();
+                        lvl = status.ToString() + level.ToString();
                     }
                 }
-                else if ((num1 == 10))
+                else if (status == 10)
                 {
-                    num1 = num1 - 1;
-                    if ((num2 < 10))
+                    status = status - 1;
+                    if (level < 10)
                     {
-                        lvl = num1.ToString() + "0" + num2.ToString();
+                        lvl = status.ToString() + "0" + level.ToString();
                     }
-                    else if ((num2 >= 10))
+                    else if (level >= 10)
                     {
-                        lvl = num1.ToString() + num2.ToString();
+                        lvl = status.ToString() + level.ToString();
                     }
-                    else if ((num2 == 100))
+                    else if (level == 100)
                     {
                         lvl = "1000";
                     }
@@ -653,9 +652,9 @@ namespace Common.Chat
             SysCustomer cust = new SysCustomer();
             cust.Username = data.NickName;
             cust.NickName = data.NickName;
-            cust.UserType = t;
-            cust.FontColor = c;
-            cust.Type = t;
+            cust.UserType = tier;
+            cust.FontColor = color;
+            cust.Type = tier;
             cust.Token = int.Parse(data.Token);
             cust.IsGoodCustomer = good;
             cust.IsReturningCustomer = returning;
@@ -665,8 +664,8 @@ namespace Common.Chat
             cust.Status = data.Status;
             cust.Level = lvl;
             cust.HasRewardBadge = hasReward;
-            cust.Referred = isReferred2;
-            cust.Converted = isConverted;
+            cust.Referred = referred;
+            cust.Converted = converted;
             cust.ShowFeelAppIcon = showFeelApp;
             cust.Devices = deviceNameForLogicTooltip;
             cust.FeelAppBoth = devicesPearlLogic;
@@ -682,84 +681,84 @@ namespace Common.Chat
         /// </summary>
         public static SysCustomer CreateCustomer(CustomerAddShowRequestPayload data, Boolean hasNote = false, Boolean hasReward = false, Boolean isReferred = false, Boolean showFeelApp = false)
         {
-            string t;
-            string c;
+            string tier;
+            string color;
             String lvl = "";
 
             // "FFCC00" gives vip and "FFFFFF" gives premium. Any other colour, including null,
             // gives guest.
             if (data.FontColor == "FFCC00")
-                t = "vip";
+                tier = "vip";
             else if (data.FontColor == "FFFFFF")
-                t = "premium";
+                tier = "premium";
             else if (data.FontColor == "FFFFFF")
-                t = "basic";
+                tier = "basic";
             else
-                t = "guest";
+                tier = "guest";
 
             // The same Bits positions are read as in the other payload overloads, with the same
             // seven-character minimum.
             var returning = data.Bits[4] == '1';
             var good = data.Bits[6] == '1';
             var hascredit = data.Bits[5] == '1';
-            c = "#FF" + data.FontColor;
+            color = "#FF" + data.FontColor;
 
-            Boolean isReferred2 = false;
-            Boolean isConverted = false;
+            Boolean referred = false;
+            Boolean converted = false;
             if ((isReferred)) // From the rules for the Dashboard. Good=Quality Referred=Referred
             {
                 if ((data.Referred && data.Converted)) // If Referred is true and Converted is not false...
                 {
-                    isReferred2 = true;
-                    isConverted = false;
+                    referred = true;
+                    converted = false;
                 }
                 else
                 {
                     if ((data.Referred && (data.Converted == false))) // If Referred is true...
                     {
-                        isReferred2 = true;
-                        isConverted = false;
+                        referred = true;
+                        converted = false;
                     }
                     else if ((data.Referred == false && data.Converted))
                     {
-                        isReferred2 = false;
-                        isConverted = true;
+                        referred = false;
+                        converted = true;
                     }
                 }
             }
             if ((data.Status != "") && ((data.Status == null) == false) & ((data.Level != "") && ((data.Level == null) == false)))
             {
-                var num1 = Convert.ToInt32(data.Status);
-                var num2 = Convert.ToInt32(data.Level);
+                var status = Convert.ToInt32(data.Status);
+                var level = Convert.ToInt32(data.Level);
 
-                if (num1 == 1)
+                if (status == 1)
                 {
-                    lvl = num2.ToString();
+                    lvl = level.ToString();
                 }
-                else if ((num1 > 1) && (num1 < 10))
+                else if ((status > 1) && (status < 10))
                 {
-                    num1 = num1 - 1;
-                    if (num2 < 10)
+                    status = status - 1;
+                    if (level < 10)
                     {
-                        lvl = num1.ToString() + "0" + num2.ToString();
+                        lvl = status.ToString() + "0" + level.ToString();
                     }
-                    else if ((num2 >= 10))
+                    else if (level >= 10)
                     {
-                        lvl = num1.ToString() + num2.ToString();
+                        lvl = status.ToString() + level.ToString();
                     }
                 }
-                else if ((num1 == 10))
+                else if (status == 10)
                 {
-                    num1 = num1 - 1;
-                    if ((num2 < 10))
+                    status = status - 1;
+                    if (level < 10)
                     {
-                        lvl = num1.ToString() + "0" + num2.ToString();
+                        lvl = status.ToString() + "0" + level.ToString();
                     }
-                    else if ((num2 >= 10))
+                    else if (level >= 10)
                     {
-                        lvl = num1.ToString() + num2.ToString();
+                        lvl = status.ToString() + level.ToString();
                     }
-                    else if ((num2 == 100))
+                    else if (level == 100)
                     {
                         lvl = "1000";
                     }
@@ -795,8 +794,8 @@ namespace Common.Chat
             // its NickName.
             cust.Username = data.Username;
             cust.NickName = data.NickName;
-            cust.Type = t;
-            cust.FontColor = c;
+            cust.Type = tier;
+            cust.FontColor = color;
             cust.Token = int.Parse(data.Token);
             cust.IsGoodCustomer = good;
             cust.IsReturningCustomer = returning;
@@ -811,8 +810,8 @@ namespace Common.Chat
             cust.Status = data.Status;
             cust.Level = lvl;
             cust.HasRewardBadge = hasReward;
-            cust.Referred = isReferred2;
-            cust.Converted = isConverted;
+            cust.Referred = referred;
+            cust.Converted = converted;
             cust.ShowFeelAppIcon = showFeelApp;
             cust.Devices = deviceNameForLogicTooltip;
             cust.FeelAppBoth = devicesPearlLogic;
@@ -828,27 +827,27 @@ namespace Common.Chat
         public static SysCustomer CreateMonitor(String username, String nickname, String type, Int32 id)
         {
 
-            String t;
-            String c;
+            String tier;
+            String color;
 
             // Only "Monitor" or "monitor" gives the monitor type with its fixed colour. Every
             // other value, including null, becomes studio with a different fixed colour.
             if (type == "Monitor" || type == "monitor")
             {
-                t = "monitor";
-                c = "#FFFF3333";
+                tier = "monitor";
+                color = "#FFFF3333";
             }
             else
             {
-                t = "studio";
-                c = "#FFA1BFDF";
+                tier = "studio";
+                color = "#FFA1BFDF";
             }
             SysCustomer cust = new SysCustomer();
             cust.NickName = nickname;
             cust.Username = username;
-            cust.Type = t;
+            cust.Type = tier;
             cust.UserId = id;
-            cust.FontColor = c;
+            cust.FontColor = color;
             return cust;
         }
 
@@ -859,22 +858,22 @@ namespace Common.Chat
         public static SysCustomer CreateMonitor(MonitorAddRequestPayload data, Boolean hasReward = false)
         {
 
-            String t;
-            String c;
+            String tier;
+            String color;
 
             if (data.NickName == "Monitor")
-                t = "monitor";
+                tier = "monitor";
             else
-                t = "studio";
+                tier = "studio";
 
             // The colour comes from the payload with an opaque "FF" prefix, as in the customer
             // overloads, rather than from the fixed colours of the argument-based overload.
-            c = "#FF" + data.FontColor;
+            color = "#FF" + data.FontColor;
             SysCustomer cust = new SysCustomer();
             cust.NickName = data.NickName;
             cust.Username = data.NickName;
-            cust.FontColor = c;
-            cust.Type = t;
+            cust.FontColor = color;
+            cust.Type = tier;
             cust.Token = int.Parse(data.Token);
             cust.UserId = int.Parse(data.Id);
             cust.HasRewardBadge = hasReward;
@@ -888,13 +887,11 @@ namespace Common.Chat
         /// </summary>
         private static string HexToColor(string color)
         {
-            string pound = "#" + color;
-            var r = (byte)Convert.ToInt32((color).Substring(1, 2), 16);
-            var g = (byte)Convert.ToInt32((color).Substring(3, 2), 16);
-            var b = (byte)Convert.ToInt32((color).Substring(5, 2), 16);
+            var r = (byte)Convert.ToInt32(color.Substring(1, 2), 16);
+            var g = (byte)Convert.ToInt32(color.Substring(3, 2), 16);
+            var b = (byte)Convert.ToInt32(color.Substring(5, 2), 16);
 
-            String c = Color.FromRgb(r, g, b).ToString();
-            return c;
+            return Color.FromRgb(r, g, b).ToString();
         }
 
         /// <summary>
