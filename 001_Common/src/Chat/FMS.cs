@@ -12,7 +12,7 @@ namespace Common.Chat
     /// <summary>
     /// An FMS server and the tests and relay commands run against it
     /// </summary>
-    public class FMS : global::Common.Net.Server
+    public class FMS : Server
     {
         #region Private/Protected member variables
 
@@ -179,7 +179,7 @@ namespace Common.Chat
                 if (data.managerStatus == 1 && data.status == 1 && data.score < bestManagerScore)
                 {
                     bestManager = data;
-                    bestManagerScore = (int)data.score;
+                    bestManagerScore = data.score;
                 }
             }
 
@@ -239,7 +239,7 @@ namespace Common.Chat
                                 ErrorManager.LogMessage(3, "FMS: LocationScore for " + webLocation[i].name + " (id " + webLocation[i].id + "): " + webLocation[i].score);
                                 if (webLocation[i].score >= 0 && webLocation[i].score < shortest_latency)
                                 {
-                                    shortest_latency = (long)webLocation[i].score;
+                                    shortest_latency = webLocation[i].score;
                                     bestLocationID = webLocation[i].id;
                                 }
                             }
@@ -307,7 +307,7 @@ namespace Common.Chat
                                 ErrorManager.LogMessage(3, "FMS: LocationScore for " + webLocation[i].name + " (id " + webLocation[i].id + "): " + webLocation[i].score);
                                 if (webLocation[i].score >= 0 && webLocation[i].score < shortest_latency)
                                 {
-                                    shortest_latency = (long)webLocation[i].score;
+                                    shortest_latency = webLocation[i].score;
                                     bestLocationID = webLocation[i].id;
                                 }
                             }
@@ -321,14 +321,14 @@ namespace Common.Chat
 
         private static long TestConnectivity(WebServices.ManagerData managerData, out string errorText)
         {
-            FMS FMS = new FMS(managerData);
+            FMS fms = new FMS(managerData);
             DateTime start = DateTime.Now;
             TimeSpan span;
             long latency = -1;
             errorText = "";
 
             bool speedtestSuccess = false;
-            if (FMS.UploadSpeedTest(100000) != -1)
+            if (fms.UploadSpeedTest(100000) != -1)
             {
                 speedtestSuccess = true;
             }
@@ -337,11 +337,11 @@ namespace Common.Chat
             {
                 span = DateTime.Now - start;
                 latency = (long)span.TotalMilliseconds;
-                ErrorManager.LogMessage(3, "FMS: Speedtest to " + FMS.publicName + ": " + latency + " ms   " + span.Ticks + " ticks");
+                ErrorManager.LogMessage(3, "FMS: Speedtest to " + fms.publicName + ": " + latency + " ms   " + span.Ticks + " ticks");
             }
             else
             {
-                errorText = "Speedtest to " + FMS.publicName + " failed. " + FMS.errorMessage;
+                errorText = "Speedtest to " + fms.publicName + " failed. " + fms.errorMessage;
                 ErrorManager.LogMessage(2, "FMS: " + errorText);
             }
 
