@@ -75,7 +75,7 @@ namespace Common.Chat
 		private string logHeader = "";
 		private string response = "";
 		private int errCode;
-		public static bool polltimeout = false;
+		private static bool polltimeout = false;
 		static string testManagerName = "";
 		public static bool PollTimeOut
 		{
@@ -114,7 +114,7 @@ namespace Common.Chat
 			xmlRequest.ChildNodes[xmlRequest.ChildNodes.Count-1].AppendChild(xmlReqNode);
 
 			xmlReqNode = xmlRequest.CreateElement("user");
-			xmlReqNode.SetAttribute("type", (((int)ChatUtil.ACCOUNT_TYPE.USER)).ToString());
+			xmlReqNode.SetAttribute("type", ((int)ChatUtil.ACCOUNT_TYPE.USER).ToString());
 			xmlReqNode.SetAttribute("username", username);
 			XmlChat.AddEncAttribute(xmlReqNode, "pw", password, XmlChat.ENCODING_TYPE.MD5MIX);
 			xmlRequest.ChildNodes[xmlRequest.ChildNodes.Count-1].AppendChild(xmlReqNode);

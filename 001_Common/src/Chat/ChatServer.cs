@@ -120,7 +120,7 @@ namespace Common.Chat
 			connectionPort = port;
 			connectType = ChatServer.CONNECT_TYPE.PA;
 			connectionSocketName = publicName + ":" + connectionPort + " CS Connection";
-			if (!Connect(publicName, connectionPort, 5000000))
+			if (!Connect(publicName, connectionPort, TIMEOUT_SEND_THREAD))
 			{
 				errorMessage = "Cannot make persistent send connection. " + errorMessage;
 				ErrorManager.LogError(2, errHeader + errorMessage);
@@ -292,9 +292,7 @@ namespace Common.Chat
 						reconnectThread.Name = "CS Reconnect Full " + publicName;
 						PostSubscriptionMessage("INT," + 80104 + ",CS_FULL_RECONNECT");
 						reconnectThread.Start();
-						int code = 690;
-						string arguments = "model_id=" + performerId + "&server=" + publicName + "&error_text=" + HttpUtility.UrlEncode("Performer was disconnected: " + reason);
-						ChatUtil.ReportCommonError(code, arguments);
+						ChatUtil.ReportCommonError(690, "model_id=" + performerId + "&server=" + publicName + "&error_text=" + HttpUtility.UrlEncode("Performer was disconnected: " + reason));
 					}
 					else
 					{
@@ -317,7 +315,6 @@ namespace Common.Chat
 				bool connected = false;
 				for (int i = 0; i < 10; i++)
 				{
-					ChatServer.CONNECT_TYPE connectType = this.connectType;
 					if (connectType == ChatServer.CONNECT_TYPE.PA)
 					{
 						connected = ConnectPA(connectionPort);
