@@ -26,7 +26,7 @@ namespace Common.Chat
         //////////////////////////////////////////////////////////////////////
         // Static
         //////////////////////////////////////////////////////////////////////
-        private static string ApplicationConfigutation = null;
+        private static string applicationConfiguration = null;
 
         ////
         // First Step to enabling a url is to add it below ONLY 
@@ -38,7 +38,7 @@ namespace Common.Chat
         private static string TermsVerify              = null;
         public static string ApplicationConfiguration
         {
-          get { return ApplicationConfigutation; }
+          get { return applicationConfiguration; }
         }
 
         // Cluster Info
@@ -129,7 +129,7 @@ namespace Common.Chat
 
               if ((node = WebServicesNode.SelectSingleNode("application_configurations")) != null)
               {
-                ApplicationConfigutation = node.FirstChild.Value + "?";
+                applicationConfiguration = node.FirstChild.Value + "?";
               }
 
               if ((node = WebServicesNode.SelectSingleNode("version_control")) != null)
@@ -1209,9 +1209,7 @@ namespace Common.Chat
 
             if (!result)
             {
-                int errCode;
-                errCode = 637;
-                ChatUtil.ReportCommonError(errCode, "model_id=" + performerId + "&error_text=" + HttpUtility.UrlEncode(resultErrMsg));
+                ChatUtil.ReportCommonError(637, "model_id=" + performerId + "&error_text=" + HttpUtility.UrlEncode(resultErrMsg));
             }
 
             return result;
