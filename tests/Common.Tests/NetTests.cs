@@ -29,7 +29,7 @@ namespace Common.Tests
                     Assert.Null(WebSocketConnection.Receive(ws, 2, 500));
                     Assert.True(ws.ReceiveError);
                 }
-                ws.SocketID.Close();
+                ws.Socket.Close();
             }
         }
 
@@ -40,7 +40,7 @@ namespace Common.Tests
             {
                 SocketConnection connection = SocketFactory.CreateConnection(server.Port, IPAddress.Loopback, false);
                 Assert.False(connection.Blocking);
-                connection.SocketID.SendBufferSize = 8192;
+                connection.Socket.SendBufferSize = 8192;
                 using (Socket peer = server.Accept())
                 {
                     Task<long> received = Task.Run(() =>

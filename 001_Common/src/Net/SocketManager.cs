@@ -42,14 +42,14 @@ namespace Common.Net
 		///<summary>
 		/// Variable to hold object reference to the .NET Socket
 		///</summary>
-        public Socket SocketID
+        public Socket Socket
         {
             get
             {
-                return this.socketID;
+                return this.socket;
             }
         }
-		protected Socket socketID;					// .NET Socket class
+		protected Socket socket;					// .NET Socket class
 
 		///<summary>
 		/// Used to indicate if a timed select model should be used
@@ -72,9 +72,9 @@ namespace Common.Net
 		/// Do not create a basic SocketObject.
 		///</summary>
 		/// <param name="portNo">Port the socket is listening for or connected to</param>
-		/// <param name="socketID">.NET Socket Object</param>
-		protected SocketObject( int portNo, Socket socketID ) :
-		this( portNo, socketID, false)
+		/// <param name="socket">.NET Socket Object</param>
+		protected SocketObject( int portNo, Socket socket ) :
+		this( portNo, socket, false)
 		{}
 
 		///<summary>
@@ -83,12 +83,12 @@ namespace Common.Net
 		/// Do not create a basic SocketObject.
 		///</summary>
 		/// <param name="portNo">Port the socket is listening for or connected to</param>
-		/// <param name="socketID">.NET Socket Object</param>
+		/// <param name="socket">.NET Socket Object</param>
 		/// <param name="useTimedSelect">Specifies which Select-MODEL to use</param>
-		protected SocketObject( int portNo, Socket socketID, bool useTimedSelect )
+		protected SocketObject( int portNo, Socket socket, bool useTimedSelect )
 		{
 			this.portNo = portNo;
-			this.socketID = socketID;
+			this.socket = socket;
             this.timedSelect = useTimedSelect;
 		}
 	#endregion
@@ -98,20 +98,20 @@ namespace Common.Net
     {
         get
         {
-            if( socketID == null )
+            if( socket == null )
             {
                 return false;
             }
             else
             {
-                return socketID.Blocking;
+                return socket.Blocking;
             }
         }
         set
         {
-            if( socketID != null )
+            if( socket != null )
             {
-                socketID.Blocking = value;
+                socket.Blocking = value;
             }
         }
     }
@@ -163,9 +163,9 @@ namespace Common.Net
 	///</summary>
 	public void Disconnect()
     {
-        if( socketID != null )
+        if( socket != null )
         {
-            socketID.Close();
+            socket.Close();
         }
     }
 	#endregion
@@ -178,12 +178,12 @@ namespace Common.Net
 //==========================================================================================================
     public class SocketConnection : SocketObject
     {
-        public SocketConnection( int portNo, Socket socketID ) 
-        : base( portNo, socketID, false )
+        public SocketConnection( int portNo, Socket socket ) 
+        : base( portNo, socket, false )
         {}
 
-        public SocketConnection( int portNo, Socket socketID, bool useTimedSelect ) 
-        : base( portNo, socketID, useTimedSelect )
+        public SocketConnection( int portNo, Socket socket, bool useTimedSelect ) 
+        : base( portNo, socket, useTimedSelect )
         {}
 
     #region Data Members
@@ -229,12 +229,12 @@ namespace Common.Net
         {
             get
             {
-                if (socketID == null) 
+                if (socket == null) 
                 {
                     return false;
                 }
 
-                return socketID.Connected;
+                return socket.Connected;
             }
         }
     #endregion
@@ -273,7 +273,7 @@ namespace Common.Net
             {
                 // ***  use Select methods for timed transactions
                 isWritable = false;
-                if (this.socketID.Poll(this.timeOut, SelectMode.SelectWrite))
+                if (this.socket.Poll(this.timeOut, SelectMode.SelectWrite))
                 {
                     isWritable = true;
                 }
@@ -284,10 +284,10 @@ namespace Common.Net
                 // ***  Send Data to the remote host; a non-blocking socket may
                 // ***  take only a part of it, so the rest is sent as soon as
                 // ***  the socket is writable again
-                int sent = this.socketID.Send(byteData);
-                while (sent < byteData.Length && this.socketID.Poll(this.timeOut, SelectMode.SelectWrite))
+                int sent = this.socket.Send(byteData);
+                while (sent < byteData.Length && this.socket.Poll(this.timeOut, SelectMode.SelectWrite))
                 {
-                    sent += this.socketID.Send(byteData, sent, byteData.Length - sent, SocketFlags.None);
+                    sent += this.socket.Send(byteData, sent, byteData.Length - sent, SocketFlags.None);
                 }
                 isWritable = (sent == byteData.Length);
             }
@@ -316,14 +316,14 @@ namespace Common.Net
             byte[] retValue = new byte[0];
             bool isReadable = true;
 
-            sizeAvailableData = this.socketID.Available;
+            sizeAvailableData = this.socket.Available;
 
             if (timedSelect)
             {
                 System.Diagnostics.Stopwatch stopWatch = new System.Diagnostics.Stopwatch();
                 stopWatch.Start();
 
-                isReadable = this.socketID.Poll(this.timeOut, SelectMode.SelectRead);
+                isReadable = this.socket.Poll(this.timeOut, SelectMode.SelectRead);
 
                 // ***  stop the stopwatch
                 stopWatch.Stop();
@@ -338,7 +338,7 @@ namespace Common.Net
             if (isReadable)
             {
                 // Always get fresh available bytes
-                sizeAvailableData = this.socketID.Available;
+                sizeAvailableData = this.socket.Available;
 
                 if (eolMark.Length > 0)
                 {
@@ -346,7 +346,7 @@ namespace Common.Net
                     byte[] returnBytes = new byte[sizeAvailableData];
 
                     // Get all available data
-                    sizeTotalData = this.socketID.Receive(returnBytes, returnBytes.Length, SocketFlags.Peek);
+                    sizeTotalData = this.socket.Receive(returnBytes, returnBytes.Length, SocketFlags.Peek);
                     if (sizeTotalData > 0)
                     {
                         string compareString = Encoding.ASCII.GetString(returnBytes, 0, returnBytes.Length); ;
@@ -366,7 +366,7 @@ namespace Common.Net
                         // ***
                         retValue = new byte[posEolMark];
 
-                        recBytes = this.socketID.Receive(retValue, retValue.Length, SocketFlags.None);
+                        recBytes = this.socket.Receive(retValue, retValue.Length, SocketFlags.None);
                         // ***
                     }
                 }
@@ -380,7 +380,7 @@ namespace Common.Net
                     }
 
                     retValue = new byte[bytesToGet];
-                    recBytes = socketID.Receive(retValue, retValue.Length, SocketFlags.None);
+                    recBytes = socket.Receive(retValue, retValue.Length, SocketFlags.None);
                 }
             }
 
@@ -501,8 +501,8 @@ namespace Common.Net
 		}	
 	#endregion
 
-	#region CompleteIncomming
-        static public SocketConnection CompleteIncomming(int socketID)
+	#region CompleteIncoming
+        static public SocketConnection CompleteIncoming(int socketID)
         {
 			SocketConnection sc = null;
 
@@ -518,23 +518,23 @@ namespace Common.Net
 //==========================================================================================================
     public class SocketListener : SocketObject
     {
-        public SocketListener( int portNo, Socket socketID ) : 
-			this( portNo, socketID, false)
+        public SocketListener( int portNo, Socket socket ) : 
+			this( portNo, socket, false)
 		{}
 
-        public SocketListener( int portNo, Socket socketID, bool useTimedSelect ) :
-        base( portNo, socketID, useTimedSelect )
+        public SocketListener( int portNo, Socket socket, bool useTimedSelect ) :
+        base( portNo, socket, useTimedSelect )
         {}
 
 		///<summary>
 		///Hands A SocketConnection away when there's a new request.
 		///</summary>
-		public SocketConnection AcceptIncomming()
+		public SocketConnection AcceptIncoming()
         {
             SocketConnection sc = null;
 
             // ***  returns SocketApp - for further communications
-            Socket accepted = this.socketID.Accept();
+            Socket accepted = this.socket.Accept();
 
             if (accepted != null)
             {

@@ -11,7 +11,7 @@ namespace Common.Net
         private string host = "";
         private int token = -1;
         private int portNo;
-        private Socket socketID;
+        private Socket socket;
 
         private ManualResetEvent connectDone = new ManualResetEvent(false);
         private ManualResetEvent sendDone = new ManualResetEvent(false);
@@ -28,9 +28,9 @@ namespace Common.Net
         private string sendErrorMessage = "";
         private string receiveErrorMessage = "";
 
-        public WebSocketConnection(string host, int token, int portNo, Socket socketID)
+        public WebSocketConnection(string host, int token, int portNo, Socket socket)
         {
-            this.socketID = socketID;
+            this.socket = socket;
             this.portNo = portNo;
             this.token = token;
             this.host = host;
@@ -40,7 +40,7 @@ namespace Common.Net
         {
             get
             {
-                if (socketID != null && socketID.Connected)
+                if (socket != null && socket.Connected)
                 {
                     return true;
                 }
@@ -48,11 +48,11 @@ namespace Common.Net
             }
         }
 
-        public Socket SocketID
+        public Socket Socket
         {
             get
             {
-                return socketID;
+                return socket;
             }
         }
 
@@ -166,7 +166,7 @@ namespace Common.Net
 
         public static void Connect(IPEndPoint remoteEP, WebSocketConnection connection, int timeout = 10000)
         {
-            connection.SocketID.BeginConnect(remoteEP, new AsyncCallback(ConnectCallback), connection);
+            connection.Socket.BeginConnect(remoteEP, new AsyncCallback(ConnectCallback), connection);
             if (!connection.ConnectDone.WaitOne(timeout, false))
             {
                 connection.connectError = true;
@@ -179,7 +179,7 @@ namespace Common.Net
             try
             {
                 WebSocketConnection connection = (WebSocketConnection)ar.AsyncState;
-                connection.socketID.EndConnect(ar);
+                connection.socket.EndConnect(ar);
                 connection.connectDone.Set();
             }
             catch (Exception ex)
@@ -195,8 +195,8 @@ namespace Common.Net
         {
             try
             {
-                connection.socketID.Shutdown(SocketShutdown.Both);
-                connection.socketID.BeginDisconnect(false, new AsyncCallback(DisconnectCallback), connection);
+                connection.socket.Shutdown(SocketShutdown.Both);
+                connection.socket.BeginDisconnect(false, new AsyncCallback(DisconnectCallback), connection);
 
                 if (!connection.disconnectDone.WaitOne(timeout, false))
                 {
@@ -217,7 +217,7 @@ namespace Common.Net
             try
             {
                 WebSocketConnection connection = (WebSocketConnection)ar.AsyncState;
-                connection.socketID.EndDisconnect(ar);
+                connection.socket.EndDisconnect(ar);
                 connection.disconnectDone.Set();
             }
             catch (Exception ex)
@@ -234,10 +234,10 @@ namespace Common.Net
         {
             try
             {
-                lock (connection.socketID)
+                lock (connection.socket)
                 {
                     connection.sendDone.Reset();
-                    connection.SocketID.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), connection);
+                    connection.Socket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), connection);
                     connection.SendDone.WaitOne();
                 }
             
@@ -257,10 +257,10 @@ namespace Common.Net
             {
                 byte[] byteData = Encoding.UTF8.GetBytes(data);
 
-                lock (connection.socketID)
+                lock (connection.socket)
                 {
                     connection.sendDone.Reset();
-                    connection.SocketID.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), connection);
+                    connection.Socket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), connection);
                     
                     if (!connection.SendDone.WaitOne(timeout, false))
                     {
@@ -281,7 +281,7 @@ namespace Common.Net
             try
             {
                 WebSocketConnection connection = (WebSocketConnection)ar.AsyncState;
-                int bytesSent = connection.SocketID.EndSend(ar);
+                int bytesSent = connection.Socket.EndSend(ar);
                 
                 //if sent 0, looks like connection was terminated, we should mark its is disconnected.
                 if (bytesSent==0) {
@@ -307,7 +307,7 @@ namespace Common.Net
                 msg.byteData = new byte[msg.numBytes];
                 msg.delimiter = null;
                 connection.receiveDone.Reset();
-                connection.socketID.BeginReceive(msg.byteData, 0, msg.numBytes, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
+                connection.socket.BeginReceive(msg.byteData, 0, msg.numBytes, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
                 if (!connection.receiveDone.WaitOne(timeout, false))
                 {
                     connection.receiveErrorMessage = "Receive timeout.";
@@ -338,7 +338,7 @@ namespace Common.Net
                 msg.delimiter = delimiter;
                 msg.delimiter_alt = delimiter_alt;
                 connection.receiveDone.Reset();
-                connection.socketID.BeginReceive(msg.byteData, 0, msg.numBytes, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
+                connection.socket.BeginReceive(msg.byteData, 0, msg.numBytes, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
                 if (!connection.receiveDone.WaitOne(timeout,false))
                 {
                     connection.receiveErrorMessage = "Receive timeout.";
@@ -373,7 +373,7 @@ namespace Common.Net
 
                 WebSocketMessage msg = (WebSocketMessage)ar.AsyncState;
                 WebSocketConnection connection = msg.connection;
-                int bytesRead = connection.socketID.EndReceive(ar);
+                int bytesRead = connection.socket.EndReceive(ar);
                 if (bytesRead < 1)
                 {
                     connection.receiveErrorMessage = "Empty receive.";
@@ -469,7 +469,7 @@ namespace Common.Net
                         else
                         {
                             //keep reading
-                            connection.socketID.BeginReceive(msg.byteData, msg.totalBytesRead, 1, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
+                            connection.socket.BeginReceive(msg.byteData, msg.totalBytesRead, 1, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
                         }
                     }
                     else
@@ -481,7 +481,7 @@ namespace Common.Net
                         }
                         else
                         {
-                            connection.socketID.BeginReceive(msg.byteData, msg.totalBytesRead, msg.numBytes - msg.totalBytesRead, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
+                            connection.socket.BeginReceive(msg.byteData, msg.totalBytesRead, msg.numBytes - msg.totalBytesRead, SocketFlags.None, new AsyncCallback(ReceiveCallback), msg);
                         }
                     }
                     
