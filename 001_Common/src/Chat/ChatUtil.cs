@@ -94,22 +94,22 @@ namespace Common.Chat
 			string result = "";
 			if (stagingMode && useStaging)
 			{
-				result = "http://webservices.service-hub.example";
+				result = httpWebServiceStaging;
 			}
 			else if (devMode)
 			{
-				result = "http://dev.webservices.service-hub.example";
+				result = httpWebServiceDev;
 			}
 			else
 			{
-				result = "http://webservices.service-hub.example";
+				result = httpWebService;
 			}
 			return result;
 		}
 
 		public static string GetStudioHttpDomain()
 		{
-			return devMode ? "http://dev.studios.live-site.example" : "http://studios.live-site.example";
+			return devMode ? httpStudioDev : httpStudio;
 		}
 
 		public static string GetLandavikHttpDomain(bool useStaging)
@@ -117,15 +117,15 @@ namespace Common.Chat
 			string result = "";
 			if (stagingMode && useStaging)
 			{
-				result = "https://live-site.example";
+				result = httpLandavikStaging;
 			}
 			else if (devMode)
 			{
-				result = "http://dev.live-site.example";
+				result = httpLandavikDev;
 			}
 			else
 			{
-				result = "https://www.live-site.example";
+				result = httpLandavik;
 			}
 			return result;
 		}
@@ -135,15 +135,15 @@ namespace Common.Chat
 			string result = "";
 			if (stagingMode && useStaging)
 			{
-				result = "http://staging.advice-site.example";
+				result = httpPrineVelStaging;
 			}
 			else if (devMode)
 			{
-				result = "http://dev.advice-site.example";
+				result = httpPrineVelDev;
 			}
 			else
 			{
-				result = "http://www.advice-site.example";
+				result = httpPrineVel;
 			}
 			return result;
 		}
