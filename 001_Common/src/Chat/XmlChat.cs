@@ -347,8 +347,7 @@ namespace Common.Chat
 						retVal = Common.Util.Crypt.ShuffleMixDecrypt(enc, "<shuffle-mix-key>");
 						break;
 					default:
-						Exception e = new Exception("An undefined encoding method of " +  encodingType + " was detected for attribute " + attribute + ".");
-						throw e;
+						throw new Exception("An undefined encoding method of " +  encodingType + " was detected for attribute " + attribute + ".");
 				}
 			}
 			else
@@ -465,8 +464,7 @@ namespace Common.Chat
 					enc = Common.Util.Crypt.ShuffleMixEncrypt(value, "<shuffle-mix-key>");
 					break;
 				default:
-					Exception e = new Exception("An undefined encoding method of " +  encType + " was detected for attribute " + attribute + ".");
-				throw e;
+					throw new Exception("An undefined encoding method of " +  encType + " was detected for attribute " + attribute + ".");
 			}
 			element.SetAttribute(attribute, enc);
 			element.SetAttribute(attribute + "Enc", ((Int32)encType).ToString());

@@ -342,8 +342,7 @@ namespace Common.Net
 			}
 			catch (Exception e)
 			{
-				string msg = "Exception when disconnecting socket " + socketName + ". " + e.Message;
-				ErrorManager.LogError(2, msg);
+				ErrorManager.LogError(2, "Exception when disconnecting socket " + socketName + ". " + e.Message);
 			}
 		}
 	}

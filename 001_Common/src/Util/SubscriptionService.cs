@@ -55,13 +55,13 @@ namespace Common.Util
 
                         if( spawnThread )
                         {
-                            MessThreadParams propStruct;
-                            propStruct.func = func;
-                            propStruct.message = message;
+                            MessageThreadParams threadParams;
+                            threadParams.func = func;
+                            threadParams.message = message;
 
                             Thread thread = new Thread( new ParameterizedThreadStart( this.ExecuteMessageProc ) );
                             thread.Name = tag + " message " + messageCounter;
-                            thread.Start( propStruct );
+                            thread.Start( threadParams );
                         }
                         else
                             func( message );
@@ -70,11 +70,11 @@ namespace Common.Util
             }
         }
 
-        private void ExecuteMessageProc( object messThreadParams )
+        private void ExecuteMessageProc( object threadParams )
         {
             try
             {
-                ((MessThreadParams) messThreadParams).func( ((MessThreadParams) messThreadParams).message );
+                ((MessageThreadParams) threadParams).func( ((MessageThreadParams) threadParams).message );
             }
             catch( Exception cause )
             {
@@ -84,7 +84,7 @@ namespace Common.Util
 
         public delegate void CallbackFunction( string message );
 
-        private struct MessThreadParams
+        private struct MessageThreadParams
         {
             public CallbackFunction func;
             public string message;
