@@ -70,9 +70,9 @@ namespace Performer_Application_v5.x
                 return;
             }
 
-            // Any site type other than Adult is sent as "psychic", which selects the second URL
+            // Any site type other than ADULT is sent as "psychic", which selects the second URL
             // branch.
-            StartCustomerVideo(videoHost, custId, custName, width, height, Performer.SiteType == SysPerformer.PERFORMER_SITE_TYPE.Adult ? "adult" : "psychic");
+            StartCustomerVideo(videoHost, custId, custName, width, height, Performer.SiteType == SysPerformer.PERFORMER_SITE_TYPE.ADULT ? "adult" : "psychic");
         }
 
         /// <summary>

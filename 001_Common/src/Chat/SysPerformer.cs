@@ -358,8 +358,7 @@ namespace Common.Chat
             ADULT = 1,
             PSYCHIC = 2,
             WST_TRIBBLE = 3,
-            FAMILY = PSYCHIC,
-            Adult = ADULT
+            FAMILY = PSYCHIC
         }
 
         #endregion
