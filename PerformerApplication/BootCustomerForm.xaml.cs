@@ -9,7 +9,7 @@ using Common.Forms;
 namespace Performer_Application_v5.x
 {
     /// <summary>
-    /// Interaction logic for bootcustomerform.xaml
+    /// Interaction logic for BootCustomerForm.xaml
     /// </summary>
     public partial class BootCustomerForm : Window
     {
