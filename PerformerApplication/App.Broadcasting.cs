@@ -172,11 +172,11 @@ namespace Performer_Application_v5.x
 
             int captureWidth = 1280;
             int captureHeight = 720;
-            int forcedPixFmt = 5;
+            int pixFmt = 5;
             
             if (ForceCaptureSettings)
             {
-                forcedPixFmt = forceCapturePixFmt;
+                pixFmt = forceCapturePixFmt;
                 captureWidth = forceCaptureWidth;
                 captureHeight = forceCaptureHeight;
                 VideoBitrate = forceCaptureBitRate;
@@ -193,7 +193,7 @@ namespace Performer_Application_v5.x
             config.outHeight = 720;
             config.inWidth = captureWidth;
             config.inHeight = captureHeight;
-            config.pixFmt = forcedPixFmt;
+            config.pixFmt = pixFmt;
             config.fps = FrameRate;
             config.gop = 2;
             config.keyIntMin = 2f;
@@ -219,7 +219,7 @@ namespace Performer_Application_v5.x
             config.rcLookahead = "15";
             config.sliceMaxSize = "";
             config.aqMode = "variance";
-            config.aqStrenth = ".2";
+            config.aqStrength = ".2";
             config.directPred = "";
             config.subMe = -1;
             config.refs = 3;
@@ -307,9 +307,9 @@ namespace Performer_Application_v5.x
                 try
                 {
 
-                    bool result2 = Broadcaster.RetrieveVideoCapabilities(videoDevice, out videoCapabilities);
+                    bool gotCapabilities = Broadcaster.RetrieveVideoCapabilities(videoDevice, out videoCapabilities);
                     ArrayList allDeviceResolutions = new ArrayList();
-                    if (result2)
+                    if (gotCapabilities)
                     {
                         foreach (Broadcaster.VideoConfiguration videoConfig in videoCapabilities)
                         {
@@ -381,9 +381,9 @@ namespace Performer_Application_v5.x
                 try
                 {
 
-                    bool result2 = Broadcaster.RetrieveVideoCapabilities(videoDevice, out videoCapabilities);
+                    bool gotCapabilities = Broadcaster.RetrieveVideoCapabilities(videoDevice, out videoCapabilities);
                     ArrayList allDeviceResolutions = new ArrayList();
-                    if (result2)
+                    if (gotCapabilities)
                     {
                         foreach (Broadcaster.VideoConfiguration videoConfig in videoCapabilities)
                         {
@@ -531,10 +531,8 @@ namespace Performer_Application_v5.x
     #region FMLE SETTINGS
     public string GetFMLEConfigPath()
     {
-        string tPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + CompanyName;
-        string filePath = Path.Combine(tPath, "fmle.xml");
-
-        return filePath;
+        string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + CompanyName;
+        return Path.Combine(folderPath, "fmle.xml");
     }
     public void GetFMLEParams(Common.Chat.FMS fms, out string rtmp, out string stream)
     {
@@ -598,8 +596,8 @@ namespace Performer_Application_v5.x
             dataRate = 800;
         }
 
-        string tPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + CompanyName;
-        string filePath = Path.Combine(tPath, "fmle.xml");
+        string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + CompanyName;
+        string filePath = Path.Combine(folderPath, "fmle.xml");
 
         try
         {

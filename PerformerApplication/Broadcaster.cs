@@ -85,8 +85,8 @@ namespace Performer_Application_v5.x
 		}
 		public ulong BytesTransferred { get { return (bytesTransferred); } }
 		public ulong Kbps { get { 
-				long tmpElapsedMillis = (long) DateTime.UtcNow.Ticks;
-				long diff = tmpElapsedMillis - ticksAtStart;
+				long nowTicks = DateTime.UtcNow.Ticks;
+				long diff = nowTicks - ticksAtStart;
 				ulong seconds = (ulong)((diff) / 10000000L);
 				if (seconds <= 0)
 					return 0;
@@ -552,11 +552,11 @@ namespace Performer_Application_v5.x
 			ErrorManager.LogMessage(3, "Using test fms? " + FMS.UseTestFMS.ToString() + ", previous fms server name = " + oldFmsServerName.ToString());
 			if (FMS.UseTestFMS || oldFmsServerName == "")
 			{
-				b = FMS.GetOriginFms(((SysUser)app.Performer).Id, out fmsList, "");
+				b = FMS.GetOriginFms(app.Performer.Id, out fmsList, "");
 			}
 			else
 			{
-				b = FMS.GetOriginFms(((SysUser)app.Performer).Id, out fmsList, oldFmsServerName);
+				b = FMS.GetOriginFms(app.Performer.Id, out fmsList, oldFmsServerName);
 			}
 
 			//	keep trying until a FMS we can connect to properly is found
@@ -570,12 +570,12 @@ namespace Performer_Application_v5.x
 				while (retryFms && fmsList.Count >= tries)
 				{
 					tries++;
-					app.ClusterId = FMS.GetBestCluster(((SysUser)app.Performer).Id, fmsList, out error, out hostname);
+					app.ClusterId = FMS.GetBestCluster(app.Performer.Id, fmsList, out error, out hostname);
 					if (app.ClusterId < 0)
 					{
 						ErrorManager.LogMessage(3, "Failed to get server {0} to connect properly, will remove and try another one.", hostname);
 						Console.WriteLine("Failed to get server {0} to connect properly, will remove and try another one.", hostname);
-						if (!FMS.GetOriginFms(((SysUser)app.Performer).Id, out fmsList, hostname))
+						if (!FMS.GetOriginFms(app.Performer.Id, out fmsList, hostname))
 						{
 							errorMessage = "Couldn't retrieve cluster id, no up and running Flash Media Servers found.";
 							if (error.Length > 0)
@@ -619,7 +619,7 @@ namespace Performer_Application_v5.x
 					{
 						tempSpeed = fms.UploadSpeedTest(500000);
 						ErrorManager.LogMessage(3,"UploadSpeedTest() measure speed at "+tempSpeed.ToString());
-						bandwidthTest.Add(string.Format("model_id={0}&error_text={1}&server={2}", ((SysUser)app.Performer).Id, (int)tempSpeed, fms.PublicName));
+						bandwidthTest.Add(string.Format("model_id={0}&error_text={1}&server={2}", app.Performer.Id, (int)tempSpeed, fms.PublicName));
 						if (tempSpeed > 0)
 						{
 							successfulSpeedArray[numberOfSuccessfulSpeeds++] = tempSpeed;
@@ -629,7 +629,7 @@ namespace Performer_Application_v5.x
 						{
 							tempLatency = fms.LatencyTest();
 							ErrorManager.LogMessage(3, "LatencyTest() measured latency at " + tempLatency);
-							latencyTest.Add(string.Format("model_id={0}&error_text={1}&server={2}", ((SysUser)app.Performer).Id, (int)tempLatency, fms.PublicName));
+							latencyTest.Add(string.Format("model_id={0}&error_text={1}&server={2}", app.Performer.Id, (int)tempLatency, fms.PublicName));
 							if (tempLatency > 0)
 							{
 								successfulLatencyArray[numberOfSuccessfulLatency++] = tempLatency;
@@ -795,7 +795,7 @@ namespace Performer_Application_v5.x
 		 */
 		bool StartABRServer(bool isReconnect)
 		{
-			bool b = WebServices.GetABRServers(((SysUser)app.Performer).Id, app.VideoBitrate, app.PreviousIngest, app.PreviousEgress, out ingestServer, out egressServer);
+			bool b = WebServices.GetABRServers(app.Performer.Id, app.VideoBitrate, app.PreviousIngest, app.PreviousEgress, out ingestServer, out egressServer);
 			if (app.UseTestIngest)
 			{
 				ingestServer = app.TestIngest;
@@ -891,11 +891,11 @@ namespace Performer_Application_v5.x
 					else
 						break;				// error
 				}
-				string msg = "Broadcast verification indicates performer " + ((SysUser)app.Performer).Name + " has been disconnected from " + host + ", error message: " + errorMessage;
+				string msg = "Broadcast verification indicates performer " + app.Performer.Name + " has been disconnected from " + host + ", error message: " + errorMessage;
 				ErrorManager.LogError(3, errHeader + msg);
 				Console.WriteLine(errHeader + msg);
-				ServerErrorReporter.ReportError(611, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + host + "&error_text=" + HttpUtility.UrlEncode(msg));
-				Console.WriteLine("model_id=" + ((SysUser)app.Performer).Id + "&server=" + host + "&error_text=" + HttpUtility.UrlEncode(msg));
+				ServerErrorReporter.ReportError(611, "model_id=" + app.Performer.Id + "&server=" + host + "&error_text=" + HttpUtility.UrlEncode(msg));
+				Console.WriteLine("model_id=" + app.Performer.Id + "&server=" + host + "&error_text=" + HttpUtility.UrlEncode(msg));
 				//	tell user he has been disconnected
 
 				app.WriteChat("Your internet connection appears to be unstable and is causing your video stream to be periodically interrupted.", true);
@@ -957,11 +957,11 @@ namespace Performer_Application_v5.x
 					else
 						break;				// error
 				}
-				string msg = "Broadcast verification indicates performer " + ((SysUser)app.Performer).Name + " has been disconnected from " + host + ", error message: " + errorMessage;
+				string msg = "Broadcast verification indicates performer " + app.Performer.Name + " has been disconnected from " + host + ", error message: " + errorMessage;
 				ErrorManager.LogError(3, errHeader + msg);
 				Console.WriteLine(errHeader + msg);
-				ServerErrorReporter.ReportError(611, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + host + "&error_text=" + HttpUtility.UrlEncode(msg));
-				Console.WriteLine("model_id=" + ((SysUser)app.Performer).Id + "&server=" + host + "&error_text=" + HttpUtility.UrlEncode(msg));
+				ServerErrorReporter.ReportError(611, "model_id=" + app.Performer.Id + "&server=" + host + "&error_text=" + HttpUtility.UrlEncode(msg));
+				Console.WriteLine("model_id=" + app.Performer.Id + "&server=" + host + "&error_text=" + HttpUtility.UrlEncode(msg));
 				//	tell user he has been disconnected
 
 				app.WriteChat("Your internet connection appears to be unstable and is causing your video stream to be periodically interrupted.", true);
@@ -1579,31 +1579,31 @@ namespace Performer_Application_v5.x
 				int hr;
 
 				hr = capGraph.FindInterface(PinCategory.Capture, MediaType.Audio, capFilter, typeof(IAMStreamConfig).GUID, out object v);
-				IAMStreamConfig videoStreamConfig = v as IAMStreamConfig;
-				if (videoStreamConfig == null)
+				IAMStreamConfig audioStreamConfig = v as IAMStreamConfig;
+				if (audioStreamConfig == null)
 					throw new Exception("Failed to get IAMStreamConfig for audio.");
 
 				// Retreive the media type and the audio structure
-				hr = videoStreamConfig.GetFormat(out media);
+				hr = audioStreamConfig.GetFormat(out media);
 				DsError.ThrowExceptionForHR(hr);
 
 				// Copy the media structure into a custom structure
-				WaveFormatEx videoInfoHeader = new WaveFormatEx();
+				WaveFormatEx waveFormat = new WaveFormatEx();
 
 				// set wave info
-				Marshal.PtrToStructure(media.formatPtr, videoInfoHeader);
+				Marshal.PtrToStructure(media.formatPtr, waveFormat);
 				//			note:		cbSize is 0 for PCM, there is no extra 'format' byte array after the structure
-				videoInfoHeader.wFormatTag = 1;
-				videoInfoHeader.nChannels = (short) config.channels;
-				videoInfoHeader.nSamplesPerSec = config.sampleRate;
-				videoInfoHeader.nBlockAlign = (short) ((config.channels * (16 / 8)));  // bits per sample / 8 * channels (using 16s for audio samples)
-				videoInfoHeader.nAvgBytesPerSec = videoInfoHeader.nSamplesPerSec * videoInfoHeader.nBlockAlign;
-				videoInfoHeader.wBitsPerSample = 16;
-				videoInfoHeader.cbSize = 0; 
+				waveFormat.wFormatTag = 1;
+				waveFormat.nChannels = (short) config.channels;
+				waveFormat.nSamplesPerSec = config.sampleRate;
+				waveFormat.nBlockAlign = (short) ((config.channels * (16 / 8)));  // bits per sample / 8 * channels (using 16s for audio samples)
+				waveFormat.nAvgBytesPerSec = waveFormat.nSamplesPerSec * waveFormat.nBlockAlign;
+				waveFormat.wBitsPerSample = 16;
+				waveFormat.cbSize = 0; 
 
-				Marshal.StructureToPtr(videoInfoHeader, media.formatPtr, false);				// Copy the custom structure back into the media structure
+				Marshal.StructureToPtr(waveFormat, media.formatPtr, false);				// Copy the custom structure back into the media structure
 
-				hr = videoStreamConfig.SetFormat(media);										// Set the new format
+				hr = audioStreamConfig.SetFormat(media);										// Set the new format
 				DsError.ThrowExceptionForHR(hr);
 
 				DsUtils.FreeAMMediaType(media);
@@ -2162,7 +2162,7 @@ namespace Performer_Application_v5.x
 			{
 				if (broadcastThread.IsAlive)
 				{
-					ServerErrorReporter.ReportError(626, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + EgressServerHostname + "&error_text=" + HttpUtility.UrlEncode("A broadcast thread named '" + broadcastThread.Name + "' is already running. Aborting before starting broadcast thread to " + EgressServerHostname + "."));
+					ServerErrorReporter.ReportError(626, "model_id=" + app.Performer.Id + "&server=" + EgressServerHostname + "&error_text=" + HttpUtility.UrlEncode("A broadcast thread named '" + broadcastThread.Name + "' is already running. Aborting before starting broadcast thread to " + EgressServerHostname + "."));
 					ErrorManager.LogMessage(2, "Another broadcast-thread is already running!!!");
 					broadcastThread.Abort();
 				}
@@ -2301,7 +2301,7 @@ namespace Performer_Application_v5.x
 						error = "The Performer App could however directly connect to " + fms.PublicName + " (time to connect = " + time + "ms).";
 					errorMessage += "\n" + error;
 
-					ServerErrorReporter.ReportError(618, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + fms.PublicName + "&error_text=" + HttpUtility.UrlEncode(errorMessage));
+					ServerErrorReporter.ReportError(618, "model_id=" + app.Performer.Id + "&server=" + fms.PublicName + "&error_text=" + HttpUtility.UrlEncode(errorMessage));
 					StandardDialogs.ShowError("The Performer App was unable to verify that your stream is being broadcast. Please make sure you have copied all the information to the correct places and have started broadcasting.", "Unable to Verify Broadcast.");
 				}
 			}
@@ -2368,7 +2368,7 @@ namespace Performer_Application_v5.x
 			{
 				if (broadcastThread.IsAlive)
 				{
-					ServerErrorReporter.ReportError(626, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + EgressServerHostname + "&error_text=" + HttpUtility.UrlEncode("A broadcast thread named '" + broadcastThread.Name + "' is already running. Aborting before starting broadcast thread to " + EgressServerHostname + "."));
+					ServerErrorReporter.ReportError(626, "model_id=" + app.Performer.Id + "&server=" + EgressServerHostname + "&error_text=" + HttpUtility.UrlEncode("A broadcast thread named '" + broadcastThread.Name + "' is already running. Aborting before starting broadcast thread to " + EgressServerHostname + "."));
 					ErrorManager.LogMessage(2, "Another broadcast-thread is already running!!!");
 					broadcastThread.Abort();
 				}
@@ -2421,7 +2421,7 @@ namespace Performer_Application_v5.x
 						error = "The Performer App could however directly connect to " + fms.PublicName + " (time to connect = " + time + "ms).";
 					errorMessage += "\n" + error;
 
-					ServerErrorReporter.ReportError(618, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + fms.PublicName + "&error_text=" + HttpUtility.UrlEncode(errorMessage));
+					ServerErrorReporter.ReportError(618, "model_id=" + app.Performer.Id + "&server=" + fms.PublicName + "&error_text=" + HttpUtility.UrlEncode(errorMessage));
 					StandardDialogs.ShowError("The Performer App was unable to verify that your stream is being broadcast. Please make sure you have copied all the information to the correct places and have started broadcasting.", "Unable to Verify Broadcast.");
 				}
 			}
@@ -2471,11 +2471,11 @@ namespace Performer_Application_v5.x
 				{
 					tries++;
 					ErrorManager.LogMessage(3, logHeader + "Sending BroadcastInfo to " + cm.PublicName + ".");
-					b = cm.SendBroadcastInfo(((SysUser)app.Performer).Id, fms.PublicName, "hls-live", broadcastedWidth, broadcastedHeight);
+					b = cm.SendBroadcastInfo(app.Performer.Id, fms.PublicName, "hls-live", broadcastedWidth, broadcastedHeight);
 					if (!b)
 					{
 						ErrorManager.LogError(2, errHeader + "Failed to send broadcast-info to  " + cm.PublicName + " (attempt " + tries + ").");
-						lastError = ((Server)cm).ErrorMessage;
+						lastError = cm.ErrorMessage;
 						lastServer = cm.PublicName;
 						string failedName = cm.PublicName;
 						ChatManager failed = app.ChatManagers.Single(manager => manager.PublicName == failedName);
@@ -2534,7 +2534,7 @@ namespace Performer_Application_v5.x
 			long tmpBroadcastStarted = 0;
 			if (fms != null)
 			{
-				b = fms.PingFmsRelay(((SysUser)app.Performer).Id, out tmpBroadcastStarted);
+				b = fms.PingFmsRelay(app.Performer.Id, out tmpBroadcastStarted);
 				ErrorManager.LogMessage(5, "Broadcaster.ConfirmBroadcast() PingFMSRelay: " + fms.PublicName + " Time Started Broadcast = " + tmpBroadcastStarted.ToString());
 
 				if (b)
@@ -2587,7 +2587,7 @@ namespace Performer_Application_v5.x
 
 				if (!b)
 				{
-					errorMessage = ((Server)fms).ErrorMessage;
+					errorMessage = fms.ErrorMessage;
 					ErrorManager.LogMessage(5, "Broadcaster.ConfirmBroadcast() errorMessage = " + errorMessage);
 					Console.WriteLine("Broadcaster.ConfirmBroadcast() errorMessage = " + errorMessage);
 				}
@@ -2608,8 +2608,8 @@ namespace Performer_Application_v5.x
 			if (egressServer != null && egressServer != "")
 			{
 				System.Net.IPHostEntry he = System.Net.Dns.GetHostEntry(egressServer);
-				FMS CSConnection = new FMS(he.AddressList[0], 51200, 52201, egressServer);
-				b = CSConnection.PingFmsRelay(((SysUser)app.Performer).Id, out tmpBroadcastStarted);
+				FMS egressFms = new FMS(he.AddressList[0], 51200, 52201, egressServer);
+				b = egressFms.PingFmsRelay(app.Performer.Id, out tmpBroadcastStarted);
 				ErrorManager.LogMessage(5, "Broadcaster.ConfirmBroadcast() PingABRFMSRelay: " + egressServer + " Time Started Broadcast = " + tmpBroadcastStarted.ToString());
 
 				if (b)
@@ -2663,7 +2663,7 @@ namespace Performer_Application_v5.x
 
 				if (!b)
 				{
-					errorMessage = ((Server)CSConnection).ErrorMessage;
+					errorMessage = egressFms.ErrorMessage;
 					ErrorManager.LogMessage(5, "Broadcaster.ConfirmBroadcast() errorMessage = " + errorMessage);
 					Console.WriteLine("Broadcaster.ConfirmBroadcast() errorMessage = " + errorMessage);
 				}
@@ -2728,9 +2728,9 @@ namespace Performer_Application_v5.x
 					else
 						break;				// error
 				}
-				string msg = "Broadcast verification indicates performer " + ((SysUser)app.Performer).Name + " has been disconnected from " + url + ", error message: " + errorMessage;
+				string msg = "Broadcast verification indicates performer " + app.Performer.Name + " has been disconnected from " + url + ", error message: " + errorMessage;
 				ErrorManager.LogError(3, errHeader + msg);
-				ServerErrorReporter.ReportError(611, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + url + "&error_text=" + HttpUtility.UrlEncode(msg));
+				ServerErrorReporter.ReportError(611, "model_id=" + app.Performer.Id + "&server=" + url + "&error_text=" + HttpUtility.UrlEncode(msg));
 				//	tell user he has been disconnected
 				app.WriteChat("You have been disconnected from the Flash Media Server (" + url + ").", true);
 				disconnectReason = "consecutive failures - confirm fmle broadcast";
@@ -2806,9 +2806,9 @@ namespace Performer_Application_v5.x
 					else
 						break;				// error
 				}
-				string msg = "Broadcast verification indicates performer " + ((SysUser)app.Performer).Name + " has been disconnected from " + url + ", error message: " + errorMessage;
+				string msg = "Broadcast verification indicates performer " + app.Performer.Name + " has been disconnected from " + url + ", error message: " + errorMessage;
 				ErrorManager.LogError(3, errHeader + msg);
-				ServerErrorReporter.ReportError(611, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + url + "&error_text=" + HttpUtility.UrlEncode(msg));
+				ServerErrorReporter.ReportError(611, "model_id=" + app.Performer.Id + "&server=" + url + "&error_text=" + HttpUtility.UrlEncode(msg));
 				//	tell user he has been disconnected
 				app.WriteChat("You have been disconnected from the Flash Media Server (" + url + ").", true);
 				disconnectReason = "consecutive failures - confirm external broadcast";
@@ -2911,8 +2911,8 @@ namespace Performer_Application_v5.x
 				config.fps = app.ForceBroadcastFrameRate;
 			}
 
-			string fms_url = ((SysUser)app.Performer).Id + "-" + egressServer + ".f4v";
-			string file_url = "mp4:" + ((SysUser)app.Performer).Id + "-" + egressServer + ".f4v";
+			string fms_url = app.Performer.Id + "-" + egressServer + ".f4v";
+			string file_url = "mp4:" + app.Performer.Id + "-" + egressServer + ".f4v";
 
 			// Adobe required metadata format in XML encoded string.
 			// XML encoded metada is embedded in .f4v when streamed.
@@ -2920,14 +2920,14 @@ namespace Performer_Application_v5.x
 			// Remember, XML encoded strings are not quoted like JSON, if you quote, it will show in the player
 			XmlDocument metadataDoc;
 			XmlElement rootNode, modelId, fps, current_fps, modelName, bitrate, bitrate2, imgQuality, aDeviceName, vDeviceName, widthNode, heightNode,
-					   audioInOpen, widescreenNode, disconnects, vcodec, h264, audioEnabled;
+					   audioInOpen, widescreenNode, disconnectsNode, vcodec, h264, audioEnabled;
 
 			metadataDoc = new XmlDocument();
 			rootNode = metadataDoc.CreateElement("custom_data");
 			metadataDoc.AppendChild(rootNode);
 			// Naming convention must be followed to work correctly with AAFS edge server.
 			modelId = metadataDoc.CreateElement("model_id");
-			modelId.InnerText = ((SysUser)app.Performer).Id.ToString();
+			modelId.InnerText = app.Performer.Id.ToString();
 			rootNode.AppendChild(modelId);
 			fps = metadataDoc.CreateElement("fps");
 			fps.InnerText = config.fps.ToString();
@@ -2936,7 +2936,7 @@ namespace Performer_Application_v5.x
 			current_fps.InnerText = config.fps.ToString();
 			rootNode.AppendChild(current_fps);
 			modelName = metadataDoc.CreateElement("model_name");
-			modelName.InnerText = ((SysUser)app.Performer).Name;
+			modelName.InnerText = app.Performer.Name;
 			rootNode.AppendChild(modelName);
 			bitrate = metadataDoc.CreateElement("bitrate");
 			bitrate.InnerText = config.bitrate.ToString();
@@ -2980,9 +2980,9 @@ namespace Performer_Application_v5.x
 			rootNode.AppendChild(audioInOpen);
 			widescreenNode = metadataDoc.CreateElement("widescreen");
 			rootNode.AppendChild(widescreenNode);
-			disconnects = metadataDoc.CreateElement("disconnects");
-			disconnects.InnerText = "0";
-			rootNode.AppendChild(disconnects);
+			disconnectsNode = metadataDoc.CreateElement("disconnects");
+			disconnectsNode.InnerText = "0";
+			rootNode.AppendChild(disconnectsNode);
 			vcodec = metadataDoc.CreateElement("video_codec");
 			vcodec.InnerText = "5";
 			rootNode.AppendChild(vcodec);
@@ -3009,9 +3009,9 @@ namespace Performer_Application_v5.x
 			+ " buffer=0"
 			+ " conn="
 			+ "S:"
-			+ Crypt.ByteArrayToHexString(Crypt.MD5hash(((SysUser)app.Performer).Id + ingestServer + "STREAM_AUTH_SALT"))
+			+ Crypt.ByteArrayToHexString(Crypt.MD5hash(app.Performer.Id + ingestServer + "STREAM_AUTH_SALT"))
 			+ " conn=" + "S:"
-			+ ((SysUser)app.Performer).Id + "-" + ingestServer + ".f4v"
+			+ app.Performer.Id + "-" + ingestServer + ".f4v"
 			+ " conn=S:broadcaster"
 			+ " conn=" + "S:"
 			+ metadataDocStr
@@ -3068,7 +3068,7 @@ namespace Performer_Application_v5.x
 					config.fps,
 					(int)qWorking.gopSize,
 					(float)qWorking.keyIntMin,
-					(float)qWorking.bFrameMult,
+					qWorking.bFrameMult,
 					qWorking.bFrameAdd,
 					qWorking.scThreshold,
 					config.bitrate,
@@ -3262,7 +3262,7 @@ namespace Performer_Application_v5.x
 			long elapsed = (videoTicks - ticksAtStart);
 			// take into account truncation of fixed-point ns timestamps
 			elapsed /= 10000;				// to ms
-			double shouldBeFrame = (double) config.fps * (double)(elapsed / 1000.0);
+			double shouldBeFrame = config.fps * (elapsed / 1000.0);
 
 			if (frameCount + 1L - shouldBeFrame >= 1.0)
 			{
@@ -3329,9 +3329,9 @@ namespace Performer_Application_v5.x
 			ErrorManager.LogMessage(3, "Using test fms? " + FMS.UseTestFMS.ToString() + ", previous fms server name = " + oldFmsServerName.ToString());
 			bool b;
 			if (FMS.UseTestFMS || oldFmsServerName == "")
-				b = FMS.GetOriginFms(((SysUser)app.Performer).Id, out fmsList, "");
+				b = FMS.GetOriginFms(app.Performer.Id, out fmsList, "");
 			else
-				b = FMS.GetOriginFms(((SysUser)app.Performer).Id, out fmsList, oldFmsServerName);
+				b = FMS.GetOriginFms(app.Performer.Id, out fmsList, oldFmsServerName);
 
 			//	keep trying until a FMS we can connect to properly is found
 			int tries = 0;
@@ -3344,12 +3344,12 @@ namespace Performer_Application_v5.x
 				while (retryFms && fmsList.Count >= tries)
 				{
 					tries++;
-					app.ClusterId = FMS.GetBestCluster(((SysUser)app.Performer).Id, fmsList, out error, out hostname);
+					app.ClusterId = FMS.GetBestCluster(app.Performer.Id, fmsList, out error, out hostname);
 					if (app.ClusterId < 0)
 					{
 						ErrorManager.LogMessage(3, "Failed to get server {0} to connect properly, will remove and try another one.", hostname);
 						Console.WriteLine("Failed to get server {0} to connect properly, will remove and try another one.", hostname);
-						if (!FMS.GetOriginFms(((SysUser)app.Performer).Id, out fmsList, hostname))
+						if (!FMS.GetOriginFms(app.Performer.Id, out fmsList, hostname))
 						{
 							errorMessage = "Couldn't retrieve cluster id, no up and running Flash Media Servers found.";
 							if (error.Length > 0)
@@ -3460,7 +3460,7 @@ namespace Performer_Application_v5.x
 			this.bytesTransferred = 0;
 			int totalErrors = 0;
 			string error;
-			int bytesTransferred;
+			int sentBytes;
 			int sentPackets;
 			int failedPackets;
 
@@ -3476,7 +3476,7 @@ namespace Performer_Application_v5.x
 
 				while (packetQueue.Count > 0)
 				{
-					failedPackets = SendPackets(out error, out bytesTransferred, out sentPackets);
+					failedPackets = SendPackets(out error, out sentBytes, out sentPackets);
 
 					GetError();
 
@@ -3496,7 +3496,7 @@ namespace Performer_Application_v5.x
 					else
 					{
 						totalErrors = 0;
-						this.bytesTransferred += (UInt64)bytesTransferred;
+						this.bytesTransferred += (UInt64)sentBytes;
 					}
 
 					if (!isBroadcasting)
@@ -3552,16 +3552,16 @@ namespace Performer_Application_v5.x
 
 				if (packetsInQueue > 0)
 				{
-					double secs = millisPerFrame * packetsInQueue;
-					if (secs >= 1000)
+					double bufferedMillis = millisPerFrame * packetsInQueue;
+					if (bufferedMillis >= 1000)
 					{
-						ErrorManager.LogError(5, "SendPackets() is backing up - Currently this video time in buffer size is " + secs + " Number of video to send is " + packetsInQueue);
-						Console.WriteLine("SendPackets() is backing up - Currently this video time in buffer size is " + secs + " Number of video to send is " + packetsInQueue);
+						ErrorManager.LogError(5, "SendPackets() is backing up - Currently this video time in buffer size is " + bufferedMillis + " Number of video to send is " + packetsInQueue);
+						Console.WriteLine("SendPackets() is backing up - Currently this video time in buffer size is " + bufferedMillis + " Number of video to send is " + packetsInQueue);
 					}
 				}
 				while (packetQueue2.Count > 0)
 				{
-					tempPacket = (AVPacket)packetQueue2.Dequeue();
+					tempPacket = packetQueue2.Dequeue();
 
 					if (tempPacket.pkt != IntPtr.Zero)
 					{
@@ -3596,7 +3596,7 @@ namespace Performer_Application_v5.x
 				// free the remaining packets since we cannot free in the sendpacket call
 				while (packetQueue2.Count > 0)
 				{
-					AVPacket packetOld = (AVPacket)packetQueue2.Dequeue();
+					AVPacket packetOld = packetQueue2.Dequeue();
 					ret += 1;
 					FreePacket(packetOld.pkt);
 					packetOld = null;
@@ -3606,7 +3606,7 @@ namespace Performer_Application_v5.x
 			{
 				while (packetQueue2.Count > 0)
 				{
-					AVPacket pkt = (AVPacket)packetQueue2.Dequeue();
+					AVPacket pkt = packetQueue2.Dequeue();
 					FreePacket(pkt.pkt);
 					pkt = null;
 				}
@@ -3975,8 +3975,8 @@ namespace Performer_Application_v5.x
 			double desiredAspectRatio = ((double)desiredWidth / (double)desiredHeight);
 			foreach (VideoConfiguration vc in configs)
 			{
-				double perc = ((double)vc.width / (double)vc.height);
-				if (desiredAspectRatio == perc)
+				double configAspectRatio = ((double)vc.width / (double)vc.height);
+				if (desiredAspectRatio == configAspectRatio)
 					filteredConfigs.Add(vc);
 			}
 			if (filteredConfigs.Count > 0)
@@ -4153,7 +4153,7 @@ namespace Performer_Application_v5.x
 			}
 
 			// if we still have a tie, go with the highest quality pixel format 
-			bool yuv420exists = false, rgb24exists = false, mjpgExists = false, uyvyExists = false;
+			bool yuv420exists = false, rgb24exists = false, mjpgExists = false, otherFormatExists = false;
 			foreach (VideoConfiguration vc in configs)
 			{
 				if ((Guid)vc.pixelFormat == MediaSubType.I420)
@@ -4163,7 +4163,7 @@ namespace Performer_Application_v5.x
 				else if ((Guid)vc.pixelFormat == MediaSubType.MJPG)
 					mjpgExists = true;
 				else
-					uyvyExists = true;
+					otherFormatExists = true;
 			}
 
 			if (yuv420exists)
@@ -4214,7 +4214,7 @@ namespace Performer_Application_v5.x
 				}
 			}
 
-			if (uyvyExists)
+			if (otherFormatExists)
 			{
 				// otherwise go with first remaining format
 				interval = configs[0].minFrameInterval;
@@ -4316,7 +4316,7 @@ namespace Performer_Application_v5.x
 				{
 					relocateThread.Abort();
 					ErrorManager.LogMessage(2, logHeader + "Aborting running \"New FMS\"-thread.");
-					ServerErrorReporter.ReportError(627, "model_id=" + ((SysUser)app.Performer).Id + "&server=" + EgressServerHostname);
+					ServerErrorReporter.ReportError(627, "model_id=" + app.Performer.Id + "&server=" + EgressServerHostname);
 				}
 				relocateThread = null;
 			}
@@ -4333,11 +4333,11 @@ namespace Performer_Application_v5.x
 
 			if (FMS.UseTestFMS || oldFmsServerName == "")
 			{
-				gotServers = FMS.GetOriginFms(((SysUser)app.Performer).Id, out fmsList, "");
+				gotServers = FMS.GetOriginFms(app.Performer.Id, out fmsList, "");
 			}
 			else
 			{
-				gotServers = FMS.GetOriginFms(((SysUser)app.Performer).Id, out fmsList, oldFmsServerName);
+				gotServers = FMS.GetOriginFms(app.Performer.Id, out fmsList, oldFmsServerName);
 			}
 
 			if (gotServers)
@@ -4347,7 +4347,7 @@ namespace Performer_Application_v5.x
 			if (!b)
 			{
 				app.WriteChat("Stopping the chat system and stopping broadcasting...", false);
-				ServerErrorReporter.ReportError(609, "model_id=" + ((SysUser)app.Performer).Id + "&error_text=" + HttpUtility.UrlEncode(errorMessage));
+				ServerErrorReporter.ReportError(609, "model_id=" + app.Performer.Id + "&error_text=" + HttpUtility.UrlEncode(errorMessage));
 				if (app.IsOnChat)
 				{
 					app.ToggleChat();
@@ -4403,7 +4403,7 @@ namespace Performer_Application_v5.x
 			if (!b)
 			{
 				app.WriteChat("Stopping the chat system and stopping broadcasting...", false);
-				ServerErrorReporter.ReportError(609, "model_id=" + ((SysUser)app.Performer).Id + "&error_text=" + HttpUtility.UrlEncode(errorMessage));
+				ServerErrorReporter.ReportError(609, "model_id=" + app.Performer.Id + "&error_text=" + HttpUtility.UrlEncode(errorMessage));
 				if (app.IsOnChat)
 				{
 					app.ToggleChat();
@@ -4495,7 +4495,7 @@ namespace Performer_Application_v5.x
 			if (fms == null)
 			{
 				string error = "";
-				app.ClusterId = FMS.GetBestCluster(((SysUser)app.Performer).Id, fmsList, out error);
+				app.ClusterId = FMS.GetBestCluster(app.Performer.Id, fmsList, out error);
 				if (app.ClusterId < 0)
 				{
 					errorMessage = "No more up and running Flash Media Servers found.";
@@ -4552,8 +4552,7 @@ namespace Performer_Application_v5.x
 			int width, height;
 			GetDimensionsForResolution(settings.outputResolution, out width, out height);
 
-			bool b = ChooseBestFormat2(width, height, (long)(1.0 / settings.outputFPS * 10000000), workingConfigs, out settings.format, out settings.captureInterval, out settings.videoCaptureWidth, out settings.videoCaptureHeight);
-			return (b);
+			return (ChooseBestFormat2(width, height, (long)(1.0 / settings.outputFPS * 10000000), workingConfigs, out settings.format, out settings.captureInterval, out settings.videoCaptureWidth, out settings.videoCaptureHeight));
 		}
 
 		public static bool TestConfig(DsDevice device, DsGuid px, long fps, long frameInt, int width, int height)
@@ -5049,7 +5048,7 @@ namespace Performer_Application_v5.x
 			public string rcLookahead;
 			public string sliceMaxSize;
 			public string aqMode;
-			public string aqStrenth;
+			public string aqStrength;
 			public string directPred;		
 			public int subMe;
 			public int refs;
