@@ -42,7 +42,7 @@ namespace Performer_Application_v5.x
         /// </summary>
         private ArrayList proposals = new ArrayList();
 
-        private delegate void AddProposalDelegate(ShowOfferForm cpf);
+        private delegate void AddProposalDelegate(ShowOfferForm offerForm);
         private delegate void ExitChatDelegate();
 
         protected string version = "";
@@ -126,7 +126,7 @@ namespace Performer_Application_v5.x
 
         private delegate void HandlePerformerShowStopDelegate();
 
-        private delegate void SwitchloginTypeDelegate();
+        private delegate void ChooseLoginTypeDelegate();
 
         /// <summary>
         /// The values run 0 to 3 in order, so LOGIN_FINISHED is the highest and comparing against

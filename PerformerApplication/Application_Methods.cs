@@ -317,8 +317,7 @@ namespace Performer_Application_v5.x
             form.Show();
             form.Refresh();
 
-			// Casts performer to SysUser to get the key, so performer must be of that type here.
-			result = WebServices.GetWebAlertInfo(modelId, ((SysUser)performer).WebserviceKey, out resultArray);
+			result = WebServices.GetWebAlertInfo(modelId, performer.WebserviceKey, out resultArray);
 
             form.Close();
 
@@ -641,8 +640,8 @@ namespace Performer_Application_v5.x
 			{
 				GroupForm groupForm = new GroupForm(this);
 
-				groupForm.CountdownMinutes = defaultCountdown;
-				groupForm.DurationMinutes = defaultDuration;
+				groupForm.CountdownSeconds = defaultCountdown;
+				groupForm.DurationSeconds = defaultDuration;
 				groupForm.Description = defaultDescription;
 				groupForm.CreditGoal = defaultCreditGoal;
 				groupForm.MinimumPledge = defaultMinimumPledge;
@@ -654,8 +653,8 @@ namespace Performer_Application_v5.x
 					// The accepted values become the new defaults before the request is sent, so
 					// they are kept even if sending fails.
 					defaultCreditGoal = groupForm.CreditGoal;
-					defaultCountdown = groupForm.CountdownMinutes;
-					defaultDuration = groupForm.DurationMinutes;
+					defaultCountdown = groupForm.CountdownSeconds;
+					defaultDuration = groupForm.DurationSeconds;
 					defaultDescription = groupForm.Description;
 					defaultMinimumPledge = groupForm.MinimumPledge;
 					defaultPretendAmount = groupForm.PretendAmount;
@@ -723,12 +722,12 @@ namespace Performer_Application_v5.x
         /// one, with the saved LoginTypeId preselected. It sends request 3040 only when the chosen
         /// id differs from the current one.
         /// </summary>
-        public void SwitchloginType()
+        public void ChooseLoginType()
         {
             // jump to the main thread if we're not on the right thread
             if (!this.Dispatcher.CheckAccess())
             {
-                this.Dispatcher.Invoke(new SwitchloginTypeDelegate(SwitchloginType), new Object[] { });
+                this.Dispatcher.Invoke(new ChooseLoginTypeDelegate(ChooseLoginType), new Object[] { });
             }
             else
             {

@@ -31,20 +31,20 @@ namespace Performer_Application_v5.x
 
     private void Button_Click(object sender, RoutedEventArgs e)
     {
-      var text = this.textEmail.Text.Trim();
+      var email = this.textEmail.Text.Trim();
       var errorMessage = "";
 
       // The checks run in order and the first one that matches wins. An address like '@x.com' has
       // '@' at index 0 and fails the second check.
-      if (text.Length == 0)
+      if (email.Length == 0)
       {
         errorMessage = "No e-mail address given!\nPlease supply an e-mail address.";
       }
-      else if (text.IndexOf('@') <= 0)
+      else if (email.IndexOf('@') <= 0)
       {
         errorMessage = "The given e-mail address appears to be invalid!.\nAn e-mail address needs to include @.";
       }
-      else if (text.IndexOf(' ') > 0)
+      else if (email.IndexOf(' ') > 0)
       {
         errorMessage = "The given e-mail address appears to be invalid!\nAn e-mail address can't contain spaces.";
       }
@@ -52,7 +52,7 @@ namespace Performer_Application_v5.x
       if (errorMessage.Length == 0)
       {
         // An empty errorMessage after this call counts as a successful save.
-        WebServices.SaveEmail(this.performerId, text, this.webServiceKey, out errorMessage);
+        WebServices.SaveEmail(this.performerId, email, this.webServiceKey, out errorMessage);
       }
 
       if (errorMessage.Length > 0)

@@ -108,11 +108,11 @@ namespace Performer_Application_v5.x
     {
       bool retVal;
 
-      string restOfUrl = baseURL + "/partner/" + token + "/token";
+      string url = baseURL + "/partner/" + token + "/token";
 
       string response;
       // If the request fails, partnerToken keeps its earlier value and Init stops here.
-      retVal = HTTPGetRequest(restOfUrl, out response);
+      retVal = HTTPGetRequest(url, out response);
 
       if (retVal == true)
       {
@@ -135,10 +135,10 @@ namespace Performer_Application_v5.x
     {
       bool retVal;
 
-      string restOfUrl = baseURL + "/user/" + modelId + "/auth?partner_token=" + pToken;
+      string url = baseURL + "/user/" + modelId + "/auth?partner_token=" + pToken;
 
       string response;
-      retVal = HTTPGetRequest(restOfUrl, out response);
+      retVal = HTTPGetRequest(url, out response);
 
       if (retVal == true)
       {
@@ -161,17 +161,17 @@ namespace Performer_Application_v5.x
     private static bool GetQRCode(string authToken)
     {
       // Update the the status
-      string restOfUrl = baseURL + "/user/" + modelId + "/status?partner_token=" + partnerToken;
+      string url = baseURL + "/user/" + modelId + "/status?partner_token=" + partnerToken;
       // Called to refresh authenticated and online; a failed check, or those two fields, decide
       // the branch below.
-      if (CheckUserStatus(restOfUrl) && authenticated == "True")
+      if (CheckUserStatus(url) && authenticated == "True")
       {
         return true;
       }
       else
       {
         // The whole Init succeeds only if this form closes with DialogResult true.
-        FeelAppForm form = new FeelAppForm(app, authToken, restOfUrl);
+        FeelAppForm form = new FeelAppForm(app, authToken, url);
         form.ShowDialog();
 
         if (form.DialogResult == true)

@@ -37,9 +37,7 @@ namespace Performer_Application_v5.x
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            bool flag = FeelApp.CheckUserStatus(pathToCheckStatus);
-
-            if (flag)
+            if (FeelApp.CheckUserStatus(pathToCheckStatus))
             {
                 base.DialogResult = true;
             }

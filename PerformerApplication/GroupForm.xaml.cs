@@ -107,10 +107,10 @@ namespace Performer_Application_v5.x
         }
 
         /// <summary>
-        /// Despite the name, reads and writes the seconds value stored for the countdown; a value
+        /// Reads and writes the seconds value stored for the countdown; a value
         /// not in the list selects the first entry.
         /// </summary>
-        public int CountdownMinutes
+        public int CountdownSeconds
         {
             get
             {
@@ -132,7 +132,7 @@ namespace Performer_Application_v5.x
         /// Works in the same seconds as durationSeconds; an unmatched value selects the first show
         /// length.
         /// </summary>
-        public int DurationMinutes
+        public int DurationSeconds
         {
             get
             {
@@ -313,8 +313,8 @@ namespace Performer_Application_v5.x
             // fails.
             if ((pledge < app.ConfigInfo.groupChatMinPledge) || (pledge > app.ConfigInfo.groupChatMaxPledge))
             {
-                string pledgeValue = String.Format("The minimum pledge must be a value between {0} and {1} credits.", app.ConfigInfo.groupChatMinPledge, app.ConfigInfo.groupChatMaxPledge);
-                StandardDialogs.ShowError(pledgeValue, "Error");
+                string errorMessage = String.Format("The minimum pledge must be a value between {0} and {1} credits.", app.ConfigInfo.groupChatMinPledge, app.ConfigInfo.groupChatMaxPledge);
+                StandardDialogs.ShowError(errorMessage, "Error");
                 return;
             }
 

@@ -50,9 +50,9 @@ namespace Performer_Application_v5.x
             messageForm.Show();
             messageForm.Refresh();
             // The save runs synchronously on this thread while the wait message is on screen.
-            bool flag = Common.Chat.WebServices.SaveWebInteractiveDeviceAgreement(this.modelID, this.deviceID, this.webServiceKey);
+            bool saved = Common.Chat.WebServices.SaveWebInteractiveDeviceAgreement(this.modelID, this.deviceID, this.webServiceKey);
             messageForm.Close(2500);
-            if (flag)
+            if (saved)
             {
                 DialogResult = true;
             }

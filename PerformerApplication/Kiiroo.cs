@@ -300,16 +300,14 @@ namespace Performer_Application_v5.x
         public static bool StopUI()
         {
             string response;
-            bool result = HTTPPostRequest("stopui", "authCode=" + token, out response);
-            return result;
+            return HTTPPostRequest("stopui", "authCode=" + token, out response);
         }
         
 
         private static bool MakeReadOnly()
         {
             string response;
-            bool result = HTTPPostRequest("enablereadonly", "authCode=" + token, out response);
-            return result;
+            return HTTPPostRequest("enablereadonly", "authCode=" + token, out response);
         }
 
         public static bool ConnectDevice()
@@ -355,8 +353,7 @@ namespace Performer_Application_v5.x
         public static bool JoinRoom()
         {
             string response;
-            bool result = HTTPPostRequest("joinroom", "authCode=" + token, out response);
-            return result;
+            return HTTPPostRequest("joinroom", "authCode=" + token, out response);
         }
 
         public static bool LeaveRoom()

@@ -62,9 +62,9 @@ namespace Performer_Application_v5.x
             MessageForm messageForm = new MessageForm("Sending Data", "Please wait while we process your acceptance of the Log On Agreement");
             messageForm.Show();
             messageForm.Refresh();
-            bool flag = Common.Chat.WebServices.SaveWebLogOnAgreement(this.modelID, this.webServiceKey);
+            bool saved = Common.Chat.WebServices.SaveWebLogOnAgreement(this.modelID, this.webServiceKey);
             messageForm.Close(2500);
-            if (flag)
+            if (saved)
             {
                 answer = true;
                 DialogResult = true;

@@ -49,20 +49,20 @@ namespace Performer_Application_v5.x
             // Add the data to the form
             for ( int group = 0; group < this.loginGroupList.Count; group++ )
             {
-                var g = (LoginGroupInfo)this.loginGroupList[group];
+                var loginGroup = (LoginGroupInfo)this.loginGroupList[group];
                 var comboItems = new ObservableCollection<TextBlock>();
-                for ( int type = 0; type < g.types.Count; type++ )
+                for ( int type = 0; type < loginGroup.types.Count; type++ )
                 {
-                    var t = (LoginTypeInfo)g.types[type];
+                    var loginType = (LoginTypeInfo)loginGroup.types[type];
 
                     var item = new LoginRateOption
                     {
-                        Text = t.typeText,
-                        Info = t
+                        Text = loginType.typeText,
+                        Info = loginType
                     };
 
                     comboItems.Add( item );
-                    if ( t.id == this.defaultLoginTypeId )
+                    if ( loginType.id == this.defaultLoginTypeId )
                     {
                         defaultGroup = group;
                         defaultIndex = type;
@@ -73,8 +73,8 @@ namespace Performer_Application_v5.x
                 // match found in the same group.
                 optionsList.Add( new RateOptions
                 {
-                    title = g.name,
-                    description = g.description,
+                    title = loginGroup.name,
+                    description = loginGroup.description,
                     rate = "Select a Rate: ",
                     combo = comboItems,
                     selectedIndex = ( group == defaultGroup ) ? defaultIndex : -1

@@ -167,7 +167,7 @@ namespace Performer_Application_v5.x
         /// Chat page as an MSHTML document. The non-script path replaces its body innerHTML
         /// wholesale on every change.
         /// </summary>
-        private IHTMLDocument2 DocumentText;
+        private IHTMLDocument2 ChatDocument;
 
         /// <summary>
         /// The only URL the chat browser may load in place. webBrowserChat_Navigating cancels
@@ -893,15 +893,15 @@ namespace Performer_Application_v5.x
         }
 
         /// <summary>
-        /// Each load brings a new document, so the chat writes get it as DocumentText, its body
+        /// Each load brings a new document, so the chat writes get it as ChatDocument, its body
         /// markup as documentTextOriginal, and its mouse, key and context-menu events are hooked
         /// up again.
         /// </summary>
         private void webBrowserChat_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
         {
-            DocumentText = (IHTMLDocument2)((WebBrowser)sender).Document;
-            documentTextOriginal = DocumentText.body.innerHTML;
-            DocumentEvents = (HTMLDocumentEvents2_Event)DocumentText;
+            ChatDocument = (IHTMLDocument2)((WebBrowser)sender).Document;
+            documentTextOriginal = ChatDocument.body.innerHTML;
+            DocumentEvents = (HTMLDocumentEvents2_Event)ChatDocument;
             DocumentEvents.onmousedown += webBrowserChat_onmousedown;
             DocumentEvents.onclick += webBrowserChat_Click;
             DocumentEvents.ondblclick += webBrowserChat_DblClick;
@@ -1265,12 +1265,12 @@ namespace Performer_Application_v5.x
         /// taken, so a URL ending in #smile gives smile. The name plus a space replaces the chat
         /// box selection; with no match and no '#', only a space is inserted.
         /// </summary>
-        private void SendEmojiName(string emoji)
+        private void SendEmojiName(string url)
         {
             string emojiName = "";
             bool IsEmojiUsed = false;
-            string[] emojiArray = emoji.Split(new char[] { '/' });
-            foreach (string thePart in emojiArray)
+            string[] urlParts = url.Split(new char[] { '/' });
+            foreach (string thePart in urlParts)
             {
                 if (thePart.IndexOf(".png") >= 0)
                 {
@@ -1288,9 +1288,9 @@ namespace Performer_Application_v5.x
             }
             if (!IsEmojiUsed)
             {
-                emojiArray = emoji.Split(new char[] { '#' });
-                if (emojiArray.Length > 1)
-                    emojiName = emojiArray[1];
+                urlParts = url.Split(new char[] { '#' });
+                if (urlParts.Length > 1)
+                    emojiName = urlParts[1];
             }
             chatTextBox.SelectedText = emojiName + " ";
             chatTextBox.Focus();
@@ -1585,13 +1585,13 @@ namespace Performer_Application_v5.x
                     }
                     lock (this.documentLock)
                     {
-                        DocumentText.body.innerHTML = content;
+                        ChatDocument.body.innerHTML = content;
                         // scrollIntoView(0) aligns the bottom of the body with the view, which
                         // shows the newest line, unless the performer has paused scrolling by
                         // clicking in chat.
                         if(!this.stopScroll)
                         {
-                          DocumentText.body.scrollIntoView(0);
+                          ChatDocument.body.scrollIntoView(0);
                         }
                     }
                 }
@@ -1736,7 +1736,7 @@ namespace Performer_Application_v5.x
                     lock (this.documentLock)
                     {
                        
-                        DocumentText.body.innerHTML = documentTextOriginal;
+                        ChatDocument.body.innerHTML = documentTextOriginal;
                         Console.WriteLine("**** ClearMessages - done without JS func call ****");
                     }
                 }
@@ -1806,7 +1806,7 @@ namespace Performer_Application_v5.x
                         content += "</div>";
                         lock (this.documentLock)
                         {
-                            DocumentText.body.innerHTML = content;
+                            ChatDocument.body.innerHTML = content;
                         }
                     }
                 }
@@ -2436,7 +2436,7 @@ namespace Performer_Application_v5.x
 
         private void ChangeRateButton_Click(object sender, RoutedEventArgs e)
         {
-            app.SwitchloginType();
+            app.ChooseLoginType();
         }
 
         /// <summary>
@@ -2835,8 +2835,8 @@ namespace Performer_Application_v5.x
             string newSize = comboBoxFontSize.Text;
             if (comboBoxFontSize.SelectedItem != null)
             {
-                string size = (sender as ComboBox).SelectedItem.ToString();
-                string[] sizeArray = size.Split(new char[] { ' ' });
+                string itemText = (sender as ComboBox).SelectedItem.ToString();
+                string[] sizeArray = itemText.Split(new char[] { ' ' });
                 int count = 0;
                 foreach (string sz in sizeArray)
                 {
@@ -3048,8 +3048,7 @@ namespace Performer_Application_v5.x
             }
 
             int whisperIndex = clickedText.IndexOf("(whisper):");
-            string text = clickedText.Substring(0, (whisperIndex > 0) ? whisperIndex : index);
-            Clipboard.SetDataObject(text);
+            Clipboard.SetDataObject(clickedText.Substring(0, (whisperIndex > 0) ? whisperIndex : index));
         }
 
         /// <summary>
@@ -3069,8 +3068,7 @@ namespace Performer_Application_v5.x
                 return;
             }
 
-            string text = clickedText.Substring(index + 1, clickedText.Length - index - 1);
-            Clipboard.SetDataObject(text);
+            Clipboard.SetDataObject(clickedText.Substring(index + 1, clickedText.Length - index - 1));
 
         }
 
@@ -3208,8 +3206,8 @@ namespace Performer_Application_v5.x
         /// </summary>
         private void Cam2camButton_Click(object sender, MouseButtonEventArgs e)
         {
-            FrameworkElement resource = (FrameworkElement)(e.OriginalSource);
-           if(resource.Parent is Button)
+            FrameworkElement pressedElement = (FrameworkElement)(e.OriginalSource);
+           if(pressedElement.Parent is Button)
            {
             Common.Chat.SysCustomer clickedUser = null;
             try
@@ -3261,9 +3259,9 @@ namespace Performer_Application_v5.x
                 {
                     clickedUser = ((Common.Chat.SysCustomer)item.Content);
                 }
-                string resourceName = (e.OriginalSource as FrameworkElement).Name;
+                string elementName = (e.OriginalSource as FrameworkElement).Name;
 
-                if (resourceName == "Username")
+                if (elementName == "Username")
                 {
                     this.Dispatcher.BeginInvoke((ThreadStart)(() =>
                     {
@@ -3291,7 +3289,7 @@ namespace Performer_Application_v5.x
                         catch { }
                     }
                 }
-                else if (resourceName == "Usernote")
+                else if (elementName == "Usernote")
                 {
                     NotesClickedUser = clickedUser;
 
@@ -3362,9 +3360,9 @@ namespace Performer_Application_v5.x
 
             if (MessageBox.Show(message, caption, buttons, icon) == MessageBoxResult.Yes)
             {
-                string degradeReason = " reason: performer requested to restart broadcast.";
+                string restartReason = " reason: performer requested to restart broadcast.";
                 ServerErrorReporter.ReportError(636, "model_id=" + this.app.Performer.Id + "&server=" + this.app.broadcaster.EgressServerHostname + "&error_text=" + HttpUtility.UrlEncode("performer requested to restart broadcast."));
-                app.RestartBroadcast(degradeReason);
+                app.RestartBroadcast(restartReason);
             }
 
         }

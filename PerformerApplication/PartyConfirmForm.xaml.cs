@@ -14,7 +14,7 @@ namespace Performer_Application_v5.x
     public partial class PartyConfirmForm : Window
     {
         private HTMLDocumentEvents2_Event DocumentEvents;
-        private IHTMLDocument2 DocumentText;
+        private IHTMLDocument2 PartyDocument;
         private string url;
 
         public bool CheckBoxChecked {
@@ -51,8 +51,8 @@ namespace Performer_Application_v5.x
         /// </summary>
         private void WebPageDialogue_LoadCompleted(object sender, NavigationEventArgs e)
         {
-            DocumentText = (IHTMLDocument2)PartyWebBrowser.Document;
-            DocumentEvents = (HTMLDocumentEvents2_Event)DocumentText;
+            PartyDocument = (IHTMLDocument2)PartyWebBrowser.Document;
+            DocumentEvents = (HTMLDocumentEvents2_Event)PartyDocument;
             DocumentEvents.oncontextmenu += DocumentEvents_oncontextmenu;
             DocumentEvents.onkeydown += DocumentEvents_onkeydown;
         }

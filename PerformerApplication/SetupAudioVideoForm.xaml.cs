@@ -127,7 +127,7 @@ namespace Performer_Application_v5.x
         int previousAudioChannel;
         int previousAudioBitrate;
         bool previousAutoUnmute;
-        bool previouscheckBoxVSEncoder, previouscheckBoxFMLE, previouscheckBoxExternal;
+        bool previouscheckBoxInternal, previouscheckBoxFMLE, previouscheckBoxExternal;
         bool previousAutoConfig;
 
         /// <summary>
@@ -475,7 +475,7 @@ namespace Performer_Application_v5.x
             // Centers the dialog on the main window, which is made its owner on the next line.
             this.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
             this.Owner = System.Windows.Application.Current.MainWindow;
-            this.app = (App)app;
+            this.app = app;
 
             // Item sources are set before devices load and before any property setter can run,
             // since the AudioBitrate setter searches these items.
@@ -549,7 +549,7 @@ namespace Performer_Application_v5.x
             previousAudioChannel = app.Channels;
             previousAudioBitrate = app.AudioBitrate;
             previousAutoUnmute = app.AutoUnmuteAudio;
-            previouscheckBoxVSEncoder = app.UseFFMPEG;
+            previouscheckBoxInternal = app.UseFFMPEG;
             previouscheckBoxFMLE = app.UseFMLE;
             previouscheckBoxExternal = app.UseExternal;
             previousAutoConfig = app.AutoConfig;
@@ -853,7 +853,7 @@ namespace Performer_Application_v5.x
             // Every check still runs after the first difference, so each encoder checkbox that
             // differs is written to the console.
             if (checkBoxAutoUnmute.IsChecked != previousAutoUnmute) settingChanged = true;
-            if (checkBoxInternal.IsChecked != previouscheckBoxVSEncoder)
+            if (checkBoxInternal.IsChecked != previouscheckBoxInternal)
             {
                 System.Console.WriteLine("Settings changed at BuiltInBroadcaster_Click");
                 settingChanged = true;
