@@ -41,14 +41,13 @@ namespace Performer_Application_v5.x
         /// </summary>
         private void HandleRoomStateRequest(string json)
         {
-            var kiirooUsers = "";
+            var kiirooUserTokens = "";
             // A null parse result stops the handler before any reply is sent, so the server
             // receives no response for that sequence.
             RoomStateRequest req = JsonChat.ParseMessage<RoomStateRequest>(json);
             if (req == null)
             {
-                String msg = "Failed to update Stats.";
-                mainWindow.WriteSystemErrorMessage(msg);
+                mainWindow.WriteSystemErrorMessage("Failed to update Stats.");
                 return;
             }
             var x = 0;
@@ -59,7 +58,7 @@ namespace Performer_Application_v5.x
             // give "11,27", and an empty list gives an empty string.
             if (KiirooEnabledForAll == true)
             {
-                kiirooUsers = "all";
+                kiirooUserTokens = "all";
             }
             else
             {
@@ -71,11 +70,11 @@ namespace Performer_Application_v5.x
                     System.Threading.Monitor.Enter(KiirooUsers, ref lockTaken);
                     for (x = 0; x < KiirooUsers.Count; x++)
                     {
-                        kiirooUsers = kiirooUsers + ((KiirooUser)KiirooUsers[x]).token;
+                        kiirooUserTokens = kiirooUserTokens + ((KiirooUser)KiirooUsers[x]).token;
                         // The comma goes only between tokens, never after the last one.
                         if (x + 1 < KiirooUsers.Count)
                         {
-                            kiirooUsers = kiirooUsers + ",";
+                            kiirooUserTokens = kiirooUserTokens + ",";
                         }
                     }
                 }
@@ -99,13 +98,12 @@ namespace Performer_Application_v5.x
                 IngestVideoHost = IngestVideoHost,
                 VideoExternal = AllowingVideoExternal && PermissionVideoExternal ? "True" : "False",
                 KiirooCallCode = Kiiroo.RoomID,
-                KiirooUsers = kiirooUsers
+                KiirooUsers = kiirooUserTokens
             };
 
             // The response reuses the request's command and sequence number so the server can
             // match the reply to its request.
-            var sendtostudio = JsonChat.CreateResponse(req.Command, req.Sequence, resp);
-            SendCommandToCS(sendtostudio);
+            SendCommandToCS(JsonChat.CreateResponse(req.Command, req.Sequence, resp));
 
             TotalCreditsText = req.Data.StatsTotalCredits;
             CreditsFromShowsText = req.Data.StatsShowCredits;
@@ -209,8 +207,8 @@ namespace Performer_Application_v5.x
                     {
                         try
                         {
-                            SoundPlayer showPlayer1 = new SoundPlayer(Performer_Application_v5.x.Properties.Resources.showStartSound);
-                            showPlayer1.Play();
+                            SoundPlayer showPlayer = new SoundPlayer(Performer_Application_v5.x.Properties.Resources.showStartSound);
+                            showPlayer.Play();
                         }
                         catch (Exception fe)
                         {
@@ -381,7 +379,7 @@ namespace Performer_Application_v5.x
                 NotifyChange("KiirooEnableButton");
                 NotifyChange("KiirooDisconnectButton");
                 NotifyChange("KiirooInstructions");
-                mainWindow.KiiroTab.Refresh();
+                mainWindow.KiirooTab.Refresh();
             }
         }
 
@@ -481,7 +479,7 @@ namespace Performer_Application_v5.x
                     {
                         string targetUsername = inputStr.Substring(1, spaceIdx - 1);
 
-                        mainWindow.WriteChat("modelBubble", ((SysUser)performer).Name + " (" + targetUsername + "): " + inputStr.Substring(spaceIdx + 1), false);
+                        mainWindow.WriteChat("modelBubble", performer.Name + " (" + targetUsername + "): " + inputStr.Substring(spaceIdx + 1), false);
 
                         ChatMessageRequestPayload chatMessageRequest = new ChatMessageRequestPayload
                         {
@@ -499,7 +497,7 @@ namespace Performer_Application_v5.x
                 }
                 else //Send chat
                 {
-                    mainWindow.WriteChat("modelBubble", ((SysUser)performer).Name + ": " + inputStr, false);
+                    mainWindow.WriteChat("modelBubble", performer.Name + ": " + inputStr, false);
 
                     ChatMessageRequestPayload chatMessageRequest = new ChatMessageRequestPayload
                     {
@@ -530,8 +528,8 @@ namespace Performer_Application_v5.x
         /// </summary>
         private void HandleFakeShowStartResponse(string json)
         {
-            GenericResponse req = JsonChat.ParseMessage<GenericResponse>(json);
-            if (req.Data.Success == "true")
+            GenericResponse resp = JsonChat.ParseMessage<GenericResponse>(json);
+            if (resp.Data.Success == "true")
             {
                 IsOnFake = true;
                 ShowActionMessage("Fake show started.");
@@ -546,10 +544,10 @@ namespace Performer_Application_v5.x
 
         private void HandleFakeShowEndResponse(string json)
         {
-            GenericResponse req = JsonChat.ParseMessage<GenericResponse>(json);
+            GenericResponse resp = JsonChat.ParseMessage<GenericResponse>(json);
             // Only an exact lowercase "true" counts as success; on failure IsOnFake is set back to
             // true so the app still treats the fake show as running.
-            if (req.Data.Success == "true")
+            if (resp.Data.Success == "true")
             {
                 afterShowTimer = 30; // Make it 30 sec. before showing online video.
                 DoLimbo = true;    // Set bool to start timer
@@ -578,8 +576,8 @@ namespace Performer_Application_v5.x
         /// </summary>
         private void HandleBreakStartResponse(string json)
         {
-            GenericResponse req = JsonChat.ParseMessage<GenericResponse>(json);
-            if (req.Data.Success == "true")
+            GenericResponse resp = JsonChat.ParseMessage<GenericResponse>(json);
+            if (resp.Data.Success == "true")
             {
                 IsOnBreak = true;
                 ShowActionMessage("You are now on a break.");
@@ -595,8 +593,8 @@ namespace Performer_Application_v5.x
         /// </summary>
         private void HandleBreakEndResponse(string json)
         {
-            GenericResponse req = JsonChat.ParseMessage<GenericResponse>(json);
-            if (req.Data.Success == "true")
+            GenericResponse resp = JsonChat.ParseMessage<GenericResponse>(json);
+            if (resp.Data.Success == "true")
             {
                 IsOnBreak = false;
                 ShowActionMessage("You are now back online after a break.");
@@ -654,7 +652,7 @@ namespace Performer_Application_v5.x
             else if (reqInShow && !IsOnShow)
             {
                 ErrorManager.LogError(SeverityType.WARNING, logHeader + "Received CHAT_SERVER_CHAT that's tagged for show, but no show is going on: " + json);
-                ServerErrorReporter.ReportError(628, "model_id=" + ((SysUser)performer).Id +
+                ServerErrorReporter.ReportError(628, "model_id=" + performer.Id +
                 "&server=" + GetChatServerName() +
                 "&error_text=" + System.Web.HttpUtility.UrlEncode(json));
             }
@@ -673,7 +671,7 @@ namespace Performer_Application_v5.x
                     }
                     catch (Exception e)
                     {
-                        ServerErrorReporter.ReportError(705, "model_id=" + ((SysUser)performer).Id + "&error_text=boost Error=" + e.Message);
+                        ServerErrorReporter.ReportError(705, "model_id=" + performer.Id + "&error_text=boost Error=" + e.Message);
                     }
                 }
             }
@@ -697,7 +695,7 @@ namespace Performer_Application_v5.x
                 }
                 catch (Exception e)
                 {
-                    ServerErrorReporter.ReportError(705, "model_id=" + ((SysUser)performer).Id + "&error_text=" + req.Data.Nickname.ToLower() + " Error=" + e.Message);
+                    ServerErrorReporter.ReportError(705, "model_id=" + performer.Id + "&error_text=" + req.Data.Nickname.ToLower() + " Error=" + e.Message);
                 }
             }
         }
@@ -780,7 +778,7 @@ namespace Performer_Application_v5.x
             else if (reqInShow && !IsOnShow)
             {
                 ErrorManager.LogError(SeverityType.WARNING, logHeader + "Received CHAT_SERVER_WHISPER that's tagged for show, but no show is going on: " + json);
-                ServerErrorReporter.ReportError(628, "model_id=" + ((SysUser)performer).Id +
+                ServerErrorReporter.ReportError(628, "model_id=" + performer.Id +
                 "&server=" + GetChatServerName() +
                 "&error_text=" + System.Web.HttpUtility.UrlEncode(json));
             }
@@ -885,7 +883,7 @@ namespace Performer_Application_v5.x
 
                 // Every successful change is reported with code 640 and the old and new type
                 // names, URL-encoded.
-                ServerErrorReporter.ReportError(640, "model_id=" + ((SysUser)performer).Id +
+                ServerErrorReporter.ReportError(640, "model_id=" + performer.Id +
                 "&server=" + cs.PublicName +
                 "&error_text=" + System.Web.HttpUtility.UrlEncode(previousLoginTypeInfo.typeText + " -> " + currentLoginTypeInfo.typeText));
             }

@@ -96,7 +96,7 @@ namespace Performer_Application_v5.x
             {
                 IsOnGroup = false;
                 IsOnGroupShow = false;
-                acceptGroupChatButtonLabel = false;
+                acceptGroupChatStarting = false;
                 acceptGroupChatButtonEnabled = true;
                 NotifyChange("AcceptGroupChatButtonLabel");
                 NotifyChange("AcceptGroupChatButtonEnabled");
@@ -112,7 +112,7 @@ namespace Performer_Application_v5.x
             if (IsOnKiiroo)
             {
                 IsOnKiiroo = false;
-                NotifyChange("KiiroTabVisible");
+                NotifyChange("KiirooTabVisible");
             }
 
             #region Sets buttons
@@ -191,8 +191,7 @@ namespace Performer_Application_v5.x
                 WebAppConfig tempConfig;
                 // If the config cannot be fetched, nothing changes and the comparison is tried
                 // again on the next tick.
-                bool rtn = GetWebAppConfigInfo(performer.Id, out tempConfig);
-                if (rtn)
+                if (GetWebAppConfigInfo(performer.Id, out tempConfig))
                 {
                     if (tempConfig.permissionFakeShow != this.config.permissionFakeShow)
                     {

@@ -319,7 +319,6 @@ namespace Performer_Application_v5.x
         /// </summary>
         public Boolean HandleCounterAcceptRequest(ShowCounterOfferForm scof, string id, int cpm, int duration)
         {
-            Boolean res = false;
             NegotiationCounterOfferRequestPayload payload = new NegotiationCounterOfferRequestPayload
             {
                 OfferId = id,
@@ -328,8 +327,7 @@ namespace Performer_Application_v5.x
             };
             byte[] outMessage;
             JsonChat.CreateRequest(3203, payload, out outMessage);
-            res = SendCommandToCS(outMessage);
-            return res;
+            return SendCommandToCS(outMessage);
         }
 
         /// <summary>
@@ -363,7 +361,7 @@ namespace Performer_Application_v5.x
         /// </summary>
         private void HandleAcceptGroupChat()
         {
-            acceptGroupChatButtonLabel = true;
+            acceptGroupChatStarting = true;
             NotifyChange("AcceptGroupChatButtonLabel");
             acceptGroupChatButtonEnabled = false;
             NotifyChange("AcceptGroupChatButtonEnabled");
@@ -382,8 +380,7 @@ namespace Performer_Application_v5.x
             // started.
             if (request == null)
             {
-                String errMessage = "Failed to start Cam2Cam.";
-                mainWindow.WriteSystemErrorMessage(errMessage);
+                mainWindow.WriteSystemErrorMessage("Failed to start Cam2Cam.");
                 return;
             }
 
@@ -432,8 +429,7 @@ namespace Performer_Application_v5.x
 
             if (request == null)
             {
-                String errMessage = "Failed to stop Cam2Cam.";
-                mainWindow.WriteSystemErrorMessage(errMessage);
+                mainWindow.WriteSystemErrorMessage("Failed to stop Cam2Cam.");
                 return;
             }
 
@@ -488,8 +484,7 @@ namespace Performer_Application_v5.x
 
             if (request == null)
             {
-                String errMessage = "Failed to Get Video Settings.";
-                mainWindow.WriteSystemErrorMessage(errMessage);
+                mainWindow.WriteSystemErrorMessage("Failed to Get Video Settings.");
                 return;
             }
 
@@ -538,8 +533,7 @@ namespace Performer_Application_v5.x
 
             if (request == null)
             {
-                String errMessage = "Failed to update Video Settings from HandleVideoSettingsSetRequest.";
-                mainWindow.WriteSystemErrorMessage(errMessage);
+                mainWindow.WriteSystemErrorMessage("Failed to update Video Settings from HandleVideoSettingsSetRequest.");
                 return;
             }
 

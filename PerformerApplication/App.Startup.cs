@@ -335,7 +335,7 @@ namespace Performer_Application_v5.x
             {
                 // A true flag swaps the label to "Starting..." while the accept action is in
                 // progress.
-                return acceptGroupChatButtonLabel ? "Starting..." : "Accept Current Credits and Start"; 
+                return acceptGroupChatStarting ? "Starting..." : "Accept Current Credits and Start"; 
             }
         }
 
@@ -881,10 +881,10 @@ namespace Performer_Application_v5.x
                     // Professional: 64-bit: 7601" picks the x64 installer.
                     string[] pieces = os_version.Split(new Char[] { ':' });
 
-                    ErrorManager.LogError(1,
+                    ErrorManager.LogError(ErrorManager.ERROR,
                         "Performer App v" + ChatUtil.AppVersion + ". Performer has version IE" + browser_version +
                         " installed. The performer was notified to update IE to atleast 11 or greater. OS info: " + os_version);
-                    ErrorManager.LogError(1, "error_text=" + "browser version: " +
+                    ErrorManager.LogError(ErrorManager.ERROR, "error_text=" + "browser version: " +
                         browser_version + ", os version: " + os_version);
                     Common.Util.ServerErrorReporter.ReportError(641, "error_text=" + "browser version: " +
                         browser_version + ", os version: " + os_version);
@@ -938,18 +938,18 @@ namespace Performer_Application_v5.x
 
             // Each field is appended only when present, so a missing OSArchitecture shortens the
             // string and shifts later pieces in the caller's split.
-            foreach (System.Management.ManagementObject os1 in searcher.Get())
+            foreach (System.Management.ManagementObject osObject in searcher.Get())
             {
                 //Get the Caption (Name) of the Operating System.
-                if (os1["Caption"] != null)
-                    os = os1["Caption"].ToString();
+                if (osObject["Caption"] != null)
+                    os = osObject["Caption"].ToString();
 
                 //Get the OSArchitecture type installed on the Operating System.
-                if (os1["OSArchitecture"] != null)
-                    os = os + ": " + os1["OSArchitecture"].ToString();
+                if (osObject["OSArchitecture"] != null)
+                    os = os + ": " + osObject["OSArchitecture"].ToString();
 
-                if (os1["BuildNumber"] != null)
-                    os = os + ": " + os1["BuildNumber"].ToString();
+                if (osObject["BuildNumber"] != null)
+                    os = os + ": " + osObject["BuildNumber"].ToString();
             }
 
             return os;
@@ -1190,8 +1190,8 @@ namespace Performer_Application_v5.x
                 // process alive until the test returns.
                 SpeedTestBeforeLogin();
             };
-            Thread thrLogin = new Thread(thrSpeedTest);
-            thrLogin.Start();
+            Thread speedTestThread = new Thread(thrSpeedTest);
+            speedTestThread.Start();
 
             // The speed test isn't awaited here; the state moves to step two while it runs, and
             // its result is signalled through WaitHandleForSpeedTest.

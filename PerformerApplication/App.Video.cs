@@ -180,13 +180,13 @@ namespace Performer_Application_v5.x
         /// window's browser stay alive. When showing, it also restores a minimised window to its
         /// normal state.
         /// </summary>
-        public void ShowCustomerVideo(int custId, bool check)
+        public void ShowCustomerVideo(int custId, bool show)
         {
             if (custVideoTable[custId] != null)
             {
                 Cam2camData data = (Cam2camData)custVideoTable[custId];
                 PreviewForm form = data.videoForm;
-                if (check == true)
+                if (show == true)
                 {
                     form.Visibility = Visibility.Visible;
                 }
@@ -194,14 +194,14 @@ namespace Performer_Application_v5.x
                 {
                     form.Visibility = Visibility.Hidden;
                 }
-                if (check == true)
+                if (show == true)
                 {
                     form.WindowState = WindowState.Normal;
                 }
             }
             else
             {
-                ErrorManager.LogError(2, errHeader + "Trying to " + (check ? "show" : "hide") + " cam2cam window, but couldn't find custId " + custId + ".");
+                ErrorManager.LogError(2, errHeader + "Trying to " + (show ? "show" : "hide") + " cam2cam window, but couldn't find custId " + custId + ".");
             }
         }
 
@@ -623,10 +623,8 @@ namespace Performer_Application_v5.x
 
                 if (avSettings.useFMLE)
                 {
-                    DsDevice videoDev = Broadcaster.FindVideoDevice(avSettings.videoDeviceName);
-                    this.VideoDevice = videoDev;
-                    DsDevice audioDev = Broadcaster.FindAudioDevice(avSettings.audioDeviceName);
-                    this.AudioDevice = audioDev;
+                    this.VideoDevice = Broadcaster.FindVideoDevice(avSettings.videoDeviceName);
+                    this.AudioDevice = Broadcaster.FindAudioDevice(avSettings.audioDeviceName);
 
                     // Changing away from the built-in broadcaster shuts it down so it stops
                     // capturing. The preview then shows an icon instead of the live bitmap.
@@ -644,10 +642,8 @@ namespace Performer_Application_v5.x
                 }
                 else if (avSettings.useExternal)
                 {
-                    DsDevice videoDev = Broadcaster.FindVideoDevice(avSettings.videoDeviceName);
-                    this.VideoDevice = videoDev;
-                    DsDevice audioDev = Broadcaster.FindAudioDevice(avSettings.audioDeviceName);
-                    this.AudioDevice = audioDev;
+                    this.VideoDevice = Broadcaster.FindVideoDevice(avSettings.videoDeviceName);
+                    this.AudioDevice = Broadcaster.FindAudioDevice(avSettings.audioDeviceName);
 
                     if (wasUsingFFMPEG)
                     {
@@ -682,11 +678,9 @@ namespace Performer_Application_v5.x
                     AudioBitrate = avSettings.audioBitrate;
                     Channels = avSettings.channels;
 
-                    DsDevice videoDev = Broadcaster.FindVideoDevice(avSettings.videoDeviceName);
-                    this.VideoDevice = videoDev;
+                    this.VideoDevice = Broadcaster.FindVideoDevice(avSettings.videoDeviceName);
                     this.VideoDeviceName = this.VideoDevice.Name;
-                    DsDevice audioDev = Broadcaster.FindAudioDevice(avSettings.audioDeviceName);
-                    this.AudioDevice = audioDev;
+                    this.AudioDevice = Broadcaster.FindAudioDevice(avSettings.audioDeviceName);
                     this.AudioDeviceName = this.AudioDevice.Name;
                     this.AutoUnmuteAudio = avSettings.autoUnmuteAudio;
                     this.AutoConfig = avSettings.autoConfig;
@@ -764,8 +758,7 @@ namespace Performer_Application_v5.x
             {
                 if (!IsOnChat)
                 {
-                    DsDevice videoDev = Broadcaster.FindVideoDevice(settings.videoDeviceName);
-                    this.VideoDevice = videoDev;
+                    this.VideoDevice = Broadcaster.FindVideoDevice(settings.videoDeviceName);
                     this.VideoDeviceName = this.VideoDevice.Name;
                 }
 
@@ -775,8 +768,7 @@ namespace Performer_Application_v5.x
             // object is expected to name a device that is present.
             if (audioDevice == null || audioDevice.Name != settings.audioDeviceName)
             {                
-                DsDevice audioDev = Broadcaster.FindAudioDevice(settings.audioDeviceName);
-                this.AudioDevice = audioDev;
+                this.AudioDevice = Broadcaster.FindAudioDevice(settings.audioDeviceName);
                 this.AudioDeviceName = this.AudioDevice.Name;
             }
 
@@ -850,8 +842,7 @@ namespace Performer_Application_v5.x
             {
                 if (!IsOnChat)
                 {
-                    DsDevice videoDev = Broadcaster.FindVideoDevice(settings.videoDeviceName);
-                    this.VideoDevice = videoDev;
+                    this.VideoDevice = Broadcaster.FindVideoDevice(settings.videoDeviceName);
                     this.VideoDeviceName = this.VideoDevice.Name;
                 }
 
@@ -859,8 +850,7 @@ namespace Performer_Application_v5.x
 
             if (audioDevice == null || audioDevice.Name != settings.audioDeviceName)
             {
-                DsDevice audioDev = Broadcaster.FindAudioDevice(settings.audioDeviceName);
-                this.AudioDevice = audioDev;
+                this.AudioDevice = Broadcaster.FindAudioDevice(settings.audioDeviceName);
                 this.AudioDeviceName = this.AudioDevice.Name;
             }
 
@@ -1023,7 +1013,7 @@ namespace Performer_Application_v5.x
                 {
                     TimeSpan dur = now - d.timeDisconnected;
                     double durMinutes = dur.TotalMinutes;
-                    if (durMinutes < 5)
+                    if (durMinutes < DISCONNECTS_TIME_INTERVAL)
                         newDisconnects.Add(d);
                 }
 
@@ -1040,9 +1030,9 @@ namespace Performer_Application_v5.x
 
             // The count includes the disconnect just added, so the third disconnect within five
             // minutes triggers the check.
-            if (videoDisconnects.Count >= 3)
+            if (videoDisconnects.Count >= REQUIRED_DISCONNECTS_PER_TIME_INTERVAL)
             {
-                if ((now - lastVideoDisconnectWarning).TotalMinutes >= 1)
+                if ((now - lastVideoDisconnectWarning).TotalMinutes >= DISCONNECTS_MAX_WARNING_RATE)
                 {
                     lastVideoDisconnectWarning = now;
                     mainWindow.WriteSystemErrorMessage("Your internet connection appears to be unstable and is causing your video stream to be periodically interrupted.");
@@ -1072,7 +1062,7 @@ namespace Performer_Application_v5.x
                 {
                     TimeSpan dur = now - d.timeDisconnected;
                     double durMinutes = dur.TotalMinutes;
-                    if (durMinutes < 5)
+                    if (durMinutes < DISCONNECTS_TIME_INTERVAL)
                         newDisconnects.Add(d);
                 }
 
@@ -1085,9 +1075,9 @@ namespace Performer_Application_v5.x
                 Monitor.Exit(lockedDisconnects);
             }
 
-            if (chatDisconnects.Count >= 3)
+            if (chatDisconnects.Count >= REQUIRED_DISCONNECTS_PER_TIME_INTERVAL)
             {
-                if ((now - lastChatDisconnectWarning).TotalMinutes >= 1)
+                if ((now - lastChatDisconnectWarning).TotalMinutes >= DISCONNECTS_MAX_WARNING_RATE)
                 {
                     lastChatDisconnectWarning = now;
                     mainWindow.WriteSystemErrorMessage("Your internet connection appears to be unstable which may cause some chat messages to not be received.");

@@ -44,13 +44,13 @@ namespace Performer_Application_v5.x
             // with the character that opens the query. For model id 42 the query continues
             // model_id=42&app_type=… and so on. This runs outside the try block, so a null
             // performer throws to the caller instead of returning false.
-            String webDestination2 = WebServices.ApplicationConfiguration +
+            String webDestination = WebServices.ApplicationConfiguration +
                 "model_id=" + modelId +
                 "&app_type=" + tag +
                 "&app_version=" + ChatUtil.AppVersion +
                 "&key=" + performer.WebserviceKey;
             // Records the full request URL before the request is made.
-            ErrorManager.LogError(5, "WEBSERVICES GetWebAppConfigInfo()\n" + webDestination2);
+            ErrorManager.LogError(5, "WEBSERVICES GetWebAppConfigInfo()\n" + webDestination);
 
             // set defaults
 
@@ -135,7 +135,7 @@ namespace Performer_Application_v5.x
             try
             {
                 // load file from web
-                System.Xml.XmlNode node = WebServices.GetXmlDoc(webDestination2).SelectSingleNode("configurations");
+                System.Xml.XmlNode node = WebServices.GetXmlDoc(webDestination).SelectSingleNode("configurations");
                 // A reply without a configurations root skips every override and still returns
                 // true with pure defaults.
                 if (node != null)
@@ -592,7 +592,7 @@ namespace Performer_Application_v5.x
                                 if (xmlP.Attributes["subme"] != null)
                                     p.subme = Int32.Parse(xmlP.Attributes["subme"].Value.ToLower());
                                 if (xmlP.Attributes["refs"] != null)
-                                    p.refs = Int32.Parse(xmlP.Attributes["refs"].Value.ToLower().ToLower());
+                                    p.refs = Int32.Parse(xmlP.Attributes["refs"].Value.ToLower());
                                 // Flag attributes use 1 for on: a value that parses to 1 sets
                                 // true, and 0 or 2 set false. "true" throws FormatException
                                 // because it is not an integer.

@@ -147,7 +147,7 @@ namespace Performer_Application_v5.x
         bool groupReachedGoal;
         bool groupShowStarted;
         bool acceptGroupChatButtonEnabled;
-        bool acceptGroupChatButtonLabel;
+        bool acceptGroupChatStarting;
         bool gotDevices;
         bool isCapturing;
         bool audioMuted;
@@ -412,15 +412,13 @@ namespace Performer_Application_v5.x
                     return "00:00:00";
 
                 TimeSpan ts = DateTime.Now - this.timeLoggedIn;
-                string s = String.Format("{0}{1}:{2}{3}:{4}{5}",
+                return String.Format("{0}{1}:{2}{3}:{4}{5}",
                     ts.Hours < 10 ? "0" : "",
                     ts.Hours,
                     ts.Minutes < 10 ? "0" : "",
                     ts.Minutes,
                     ts.Seconds < 10 ? "0" : "",
                     ts.Seconds);
-
-                return s;
             }
         }
 
@@ -436,15 +434,13 @@ namespace Performer_Application_v5.x
                     return "00:00:00";
 
                 TimeSpan ts = DateTime.Now - this.timeStartedParty;
-                string s = String.Format("{0}{1}:{2}{3}:{4}{5}",
+                return String.Format("{0}{1}:{2}{3}:{4}{5}",
                     ts.Hours < 10 ? "0" : "",
                     ts.Hours,
                     ts.Minutes < 10 ? "0" : "",
                     ts.Minutes,
                     ts.Seconds < 10 ? "0" : "",
                     ts.Seconds);
-
-                return s;
             }
 
         }
@@ -460,13 +456,11 @@ namespace Performer_Application_v5.x
                 int minutes = groupSecondsRemaining / 60;
                 int seconds = groupSecondsRemaining % 60;
 
-                string s = String.Format("{0}{1}:{2}{3}",
+                return String.Format("{0}{1}:{2}{3}",
                     minutes < 10 ? "0" : "",
                     minutes,
                     seconds < 10 ? "0" : "",
                     seconds);
-
-                return s;
             }
         }
 
@@ -478,8 +472,7 @@ namespace Performer_Application_v5.x
         {
             get
             {
-                string s = Kiiroo.LocalDevice;
-                return s;
+                return Kiiroo.LocalDevice;
             }
         }
 
@@ -487,8 +480,7 @@ namespace Performer_Application_v5.x
         {
             get
             {
-                 string s = Kiiroo.ConnectedDeviceName;
-                return s;
+                return Kiiroo.ConnectedDeviceName;
             }
         }
         
@@ -664,7 +656,7 @@ namespace Performer_Application_v5.x
                 return Visibility.Collapsed;
             }
         }
-        public Visibility KiiroTabVisible
+        public Visibility KiirooTabVisible
         {
             get
             {
@@ -798,7 +790,7 @@ namespace Performer_Application_v5.x
             set
             {
                 onKiiroo = value;
-                NotifyChange("KiiroTabVisible");
+                NotifyChange("KiirooTabVisible");
             }
         }
         

@@ -161,14 +161,14 @@ namespace Performer_Application_v5.x
             }
 
 
-            // The Kiiro tab is selected only while device 2 or 4 is the one in use. The two change
+            // The Kiiroo tab is selected only while device 2 or 4 is the one in use. The two change
             // notifications refresh bindings on KiirooStatus and KiirooDevice.
             if (performer.GetDevicesInUse() == 2 || performer.GetDevicesInUse() == 4)
             {
                 Console.WriteLine("Kiiroo Control Should be VISIBLE");
 
                 IsOnKiiroo = true;
-                mainWindow.TabViewer.SelectedItem = mainWindow.KiiroTab;
+                mainWindow.TabViewer.SelectedItem = mainWindow.KiirooTab;
                 NotifyChange("KiirooStatus");
                 NotifyChange("KiirooDevice");
             }
@@ -407,8 +407,8 @@ namespace Performer_Application_v5.x
 
                 // Request code 3050 carries the topic payload. The sequence number returned by
                 // CreateRequest is not kept, so no reply is awaited.
-                JsonChat.CreateRequest(3050, tttrp, out byte[] s);
-                retval = SendCommandToCS(s);
+                JsonChat.CreateRequest(3050, tttrp, out byte[] jsonBytes);
+                retval = SendCommandToCS(jsonBytes);
                 string errMsg;
                 if (!retval)
                 {
@@ -531,17 +531,17 @@ namespace Performer_Application_v5.x
         {
             // The current list is passed by ref so the service can update it in place. The result
             // is written back even when all attempts fail.
-            var oldQuickMessages = performer.QuickMessages;
+            var quickMessages = performer.QuickMessages;
 
             // Up to three calls in a row with no delay. Only the third failure is reported (code
             // 614) and shown to the performer.
-            bool res = WebServices.LoadQuickMessages(performer.Id, performer.WebserviceKey, ref oldQuickMessages, out string errMsg);
+            bool res = WebServices.LoadQuickMessages(performer.Id, performer.WebserviceKey, ref quickMessages, out string errMsg);
             if (!res)
             {
-                res = WebServices.LoadQuickMessages(performer.Id, performer.WebserviceKey, ref oldQuickMessages, out errMsg);
+                res = WebServices.LoadQuickMessages(performer.Id, performer.WebserviceKey, ref quickMessages, out errMsg);
                 if (!res)
                 {
-                    res = WebServices.LoadQuickMessages(performer.Id, performer.WebserviceKey, ref oldQuickMessages, out errMsg);
+                    res = WebServices.LoadQuickMessages(performer.Id, performer.WebserviceKey, ref quickMessages, out errMsg);
                     if (!res)
                     {
                         ServerErrorReporter.ReportError(
@@ -550,16 +550,16 @@ namespace Performer_Application_v5.x
                     }
                 }
             }
-            performer.QuickMessages = oldQuickMessages;
+            performer.QuickMessages = quickMessages;
         }
 
         public bool LoadChatManagers(out ChatManager cm)
         {
             // The result of GetChatManagers is overwritten at once. Success is judged only by
             // whether FindActiveChatManager yielded a manager.
-            bool b = ChatManager.GetChatManagers(0, out chatManagers);
-            b = ChatManager.FindActiveChatManager(chatManagers, out cm);
-            if (b)
+            bool found = ChatManager.GetChatManagers(0, out chatManagers);
+            found = ChatManager.FindActiveChatManager(chatManagers, out cm);
+            if (found)
                 chatManagersUpdated = DateTime.Now;
             // The refresh timestamp used by LoadChatManagersIfOld moves only when an active
             // manager was found.
@@ -577,7 +577,7 @@ namespace Performer_Application_v5.x
             // res is also the return value, so every early exit below reports whether the
             // broadcaster start or the later chat-server steps succeeded.
             bool res = false;
-            bool res2 = false;
+            bool serverStarted = false;
             string errMsg = "";
             int cookie = 0;
 
@@ -713,13 +713,13 @@ namespace Performer_Application_v5.x
                             // The first attempt uses the freshly loaded manager. The cookie from a
                             // successful start is passed to ConnectPA below, and the desc output
                             // is not used.
-                            res2 = tmpCm.StartChatServer(performer, currentLoginTypeInfo.id, broadcaster.EgressServerHostname, broadcaster.IngestServerHostname, chatWidth, chatHeight, 5, broadcaster.LiveEventName, false, out cookie, out int desc);
+                            serverStarted = tmpCm.StartChatServer(performer, currentLoginTypeInfo.id, broadcaster.EgressServerHostname, broadcaster.IngestServerHostname, chatWidth, chatHeight, 5, broadcaster.LiveEventName, false, out cookie, out int desc);
                             Console.WriteLine("1 ------  Server Started Information: EgressPublicName {0}, IngestPublicName {1},Width {2}, Height {3}, LiveEventName {4}",
                                                                 broadcaster.EgressServerHostname, broadcaster.IngestServerHostname, chatWidth, chatHeight, broadcaster.LiveEventName);
 
 
                             // try to start chat server on up to five servers
-                            if (res2 == false)
+                            if (serverStarted == false)
                             {
                                 // attempts counts only retries, so the first call plus up to five
                                 // retries makes six start attempts at most.
@@ -728,9 +728,9 @@ namespace Performer_Application_v5.x
 
                                 // Each pass logs and reports the failed manager, removes it from
                                 // chatManagers, picks another active one and tries again. Example:
-                                // if the second manager succeeds, attempts ends at 1 and res2 is
+                                // if the second manager succeeds, attempts ends at 1 and serverStarted is
                                 // true.
-                                while (res2 == false && attempts < 5)
+                                while (serverStarted == false && attempts < 5)
                                 {
                                     try
                                     {
@@ -765,7 +765,7 @@ namespace Performer_Application_v5.x
 
                                         if (tmpCm != null)
                                         {
-                                            res2 = tmpCm.StartChatServer(performer, currentLoginTypeInfo.id, broadcaster.EgressServerHostname, broadcaster.IngestServerHostname, chatWidth, chatHeight, 5, broadcaster.LiveEventName, false, out cookie, out int retVal);
+                                            serverStarted = tmpCm.StartChatServer(performer, currentLoginTypeInfo.id, broadcaster.EgressServerHostname, broadcaster.IngestServerHostname, chatWidth, chatHeight, 5, broadcaster.LiveEventName, false, out cookie, out int retVal);
                                             Console.WriteLine("1 ------  Server Started Information: EgressPublicName {0}, IngestPublicName {1},Width {2}, Height {3}, LiveEventName {4}",
                                                                 broadcaster.EgressServerHostname, broadcaster.IngestServerHostname, chatWidth, chatHeight, broadcaster.LiveEventName);
                                         }
@@ -783,7 +783,7 @@ namespace Performer_Application_v5.x
                                     errMsg = "Failed to start a Chat Server, " + attempts + " attempts were made. No more servers available to login to.\nError message: " + errorMessage;
                                     res = false;
                                 }
-                                else if (res2 == false)
+                                else if (serverStarted == false)
                                 {
                                     errMsg = "Couldn't start a Chat Server even after " + attempts + " attempts.\nLast attempt was made to " + tmpCm.PublicName + ". Error message: " + tmpCm.ErrorMessage;
                                     res = false;
@@ -792,10 +792,10 @@ namespace Performer_Application_v5.x
 
 
                             // Failing this far is a really bad sign
-                            if (res2 == false)
+                            if (serverStarted == false)
                             {
                                 // Covers both retry outcomes. errMsg was set by the retry branch
-                                // whenever res2 is still false here.
+                                // whenever serverStarted is still false here.
                                 msgForm.Close();
                                 ErrorManager.LogError(ErrorManager.Level.ERROR, errHeader + errMsg);
                                 StandardDialogs.ShowError(errMsg, "Error starting Chat Server");
@@ -1051,15 +1051,15 @@ namespace Performer_Application_v5.x
             // Any other value is set to 0, and the guard below then skips the dialog.
             switch (penalty)
             {
-                case 3033:
+                case MessageTypes.AdminBoot.RESTRICT:
                     penaltyType = "ban";
                     penaltyInfo = "BAN will block the user from your room.\nIf the user returns, please use an ALERT for further assistance.";
                     break;
-                case 3032:
+                case MessageTypes.AdminBoot.WARN:
                     penaltyType = "eject";
                     penaltyInfo = "EJECT will remove the user from your room.\nThey can return after they login again.";
                     break;
-                case 3034:
+                case MessageTypes.AdminSilence.WARN:
                     penaltyType = "silence";
                     penaltyInfo = "SILENCE makes the customer's chat invisible to everyone besides the silenced customer,  i.e. they can continue chatting but no one will see what s/he types.\nThe silence is in effect for 5 minutes.";
                     break;
@@ -1171,7 +1171,7 @@ namespace Performer_Application_v5.x
                 // Leaving group mode clears the group show flag and resets the accept button's
                 // label and enabled state. Each field change is followed by a notification so that
                 // bound controls update.
-                acceptGroupChatButtonLabel = false;
+                acceptGroupChatStarting = false;
                 NotifyChange("AcceptGroupChatButtonLabel");
 
                 acceptGroupChatButtonEnabled = true;
